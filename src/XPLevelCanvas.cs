@@ -1,0 +1,59 @@
+using System.Collections;
+using UnityEngine;
+using TMPro;
+using UnityEngine.UI;
+
+public class XPLevelCanvas : MonoBehaviour
+{
+    [SerializeField]private CanvasGroup canvasGroup;
+    [SerializeField] private TextMeshProUGUI xpText;
+    [SerializeField] private TextMeshProUGUI levelText;
+    [SerializeField] private Slider xpSlider;
+
+    private PlayerStats playerStats;
+
+    private void Start()
+    {
+        StartCoroutine(WaitForPlayerStats());
+    }
+
+    private IEnumerator WaitForPlayerStats()
+    {
+        // Polls once per frame until a PlayerStats owned by this client exists. If none ever
+        // appears, it keeps polling.
+        while (playerStats == null)
+        {
+            foreach (var stats in FindObjectsOfType<PlayerStats>())
+            {
+                if (stats.IsOwner)
+                {
+                    playerStats = stats;
+                    break;
+                }
+            }
+            yield return null;
+        }
+
+        playerStats.OnStatsChanged += UpdateUI;
+        // Fills the UI at once instead of waiting for the first OnStatsChanged.
+        UpdateUI();
+    }
+
+    private void UpdateUI()
+    {
+        int xp = playerStats.GetXP();
+        int level = playerStats.GetLevel();
+        int xpToLevelUp = playerStats.GetXPToLevelUp();
+
+        levelText.text = $"Level {level}";
+        xpText.text = $"{xp} / {xpToLevelUp} XP";
+        xpSlider.maxValue = xpToLevelUp;
+        xpSlider.value = xp;
+    }
+
+    public void ShowCanvas(bool show)
+    {
+        // Only the alpha changes, so interactable and blocksRaycasts keep their current values.
+        canvasGroup.alpha = show ? 1f : 0f;
+    }
+}
