@@ -412,7 +412,7 @@ public class WeaponUnlockDatabase : ScriptableObject
         
         foreach (var weaponName in weaponNames)
         {
-            if (weaponName == WeaponNames.Empty)
+            if (weaponName == WeaponNames.Unset)
                 continue;
                 
             // The entries are created in memory as ScriptableObject instances and are not saved as

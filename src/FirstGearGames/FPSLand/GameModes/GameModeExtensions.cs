@@ -17,7 +17,7 @@ namespace FirstGearGames.FPSLand.GameModes
             return gameMode switch
             {
                 GameModeType.FreeForAll => false,
-                GameModeType.TeamDeathmatch or GameModeType.CaptureTheFlag or GameModeType.SearchAndDestroy => true,
+                GameModeType.TeamDeathMatch or GameModeType.CaptureTheFlag => true,
                 _ => false
             };
         }
@@ -48,7 +48,7 @@ namespace FirstGearGames.FPSLand.GameModes
             return gameMode switch
             {
                 GameModeType.FreeForAll => 1,
-                GameModeType.TeamDeathmatch or GameModeType.CaptureTheFlag or GameModeType.SearchAndDestroy
+                GameModeType.TeamDeathMatch or GameModeType.CaptureTheFlag
                     => (killerTeam != victimTeam && killerTeam != TeamType.None && victimTeam != TeamType.None) ? 1 : 0,
                 _ => 0
             };

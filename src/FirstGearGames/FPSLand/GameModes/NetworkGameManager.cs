@@ -484,7 +484,7 @@ namespace FirstGearGames.FPSLand.GameModes
         {
             PlayerScoreData[] ranked;
             
-            ranked = _currentGameMode == GameModeType.FFA ? 
+            ranked = _currentGameMode == GameModeType.FreeForAll ? 
                 _playerScores.GetPlayersByFFAPoints() : 
                 _playerScores.GetPlayersByKills();
             
@@ -612,7 +612,7 @@ namespace FirstGearGames.FPSLand.GameModes
         
         private string DetermineWinner()
         {
-            if (_currentGameMode == GameModeType.FFA)
+            if (_currentGameMode == GameModeType.FreeForAll)
             {
                 PlayerScoreData[] leaderboard = GetFFALeaderboard();
                 if (leaderboard.Length > 0)
@@ -665,7 +665,7 @@ namespace FirstGearGames.FPSLand.GameModes
             bool gameEnded = false;
             string winner = "";
             
-            if (_currentGameMode == GameModeType.FFA)
+            if (_currentGameMode == GameModeType.FreeForAll)
             {
                 PlayerScoreData[] leaderboard = GetFFALeaderboard();
                 if (leaderboard.Length > 0 && leaderboard[0].GetFFAPoints() >= scoreLimit)
@@ -854,7 +854,7 @@ namespace FirstGearGames.FPSLand.GameModes
                 Debug.Log($"  {player}");
             }
             
-            if (_currentGameMode == GameModeType.FFA)
+            if (_currentGameMode == GameModeType.FreeForAll)
             {
                 Debug.Log("FFA Leaderboard:");
                 var leaderboard = GetFFALeaderboard();

@@ -16,6 +16,7 @@ using FirstGearGames.FPSLand.AI;
 using FirstGearGames.FPSLand.Managers.Controller;
 using FishNet.Managing.Server;
 using FishNet.Managing.Client;
+using SceneManager = UnityEngine.SceneManagement.SceneManager;
 
 namespace FirstGearGames.FPSLand.GameModes
 {

@@ -109,7 +109,7 @@ namespace FirstGearGames.FPSLand.Weapons
             foreach (WeaponNames weapon in allWeapons)
             {
                 // skip 'none'
-                if (weapon == WeaponNames.none) continue;
+                if (weapon == WeaponNames.Unset) continue;
 
                 weaponProgressionData.Add(new WeaponXPData(weapon, 0, 1));
             }

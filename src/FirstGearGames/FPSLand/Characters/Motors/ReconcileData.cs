@@ -58,6 +58,6 @@ namespace FirstGearGames.FPSLand.Characters.Motors
         /// <summary>
         /// Queued user inputs.
         /// </summary>
-        public Queue<ReplicateData> UserInputs = new Queue<ReplicateData>();
+        public Queue<Motor.ReplicateData> UserInputs = new Queue<Motor.ReplicateData>();
     }
 }

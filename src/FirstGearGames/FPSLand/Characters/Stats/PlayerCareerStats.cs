@@ -223,7 +223,7 @@ namespace FirstGearGames.FPSLand.Characters.Stats
                 // Start new session
                 StartSession();
             }
-            else if (newState == GameState.EndGameScreen)
+            else if (newState == GameState.GameOver)
             {
                 // End session and save
                 EndSessionAndSave();
@@ -537,7 +537,7 @@ namespace FirstGearGames.FPSLand.Characters.Stats
             if (IsOwner)
             {
                 // The delayed save gives the end-of-match flow time to run first. The
-                // EndGameScreen state change saves too, so two saves can happen close together.
+                // GameOver state change saves too, so two saves can happen close together.
                 StartCoroutine(SaveMatchResultsAfterDelay());
             }
 

@@ -857,7 +857,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 
                 if (PersistentGameManager.Instance != null)
                 {
-                    TeamType teamType = PersistentGameManager.Instance.CurrentGameMode.GetPlayerTeam(aiPlayerData.playerId);
+                    TeamType teamType = PersistentGameManager.Instance.CurrentGameMode.GetPlayerTeam(aiPlayerData.playerId, FindObjectsOfType<PlayerTeam>().Length);
                     UnityEngine.Debug.Log($"[Health] AI Player {aiPlayerData.playerId} assigned to team {teamType}");
                     return teamType;
                 }
@@ -894,7 +894,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                  {
                      if (PersistentGameManager.Instance != null)
                      {
-                         TeamType teamType = PersistentGameManager.Instance.CurrentGameMode.GetPlayerTeam(networkObject.OwnerId);
+                         TeamType teamType = PersistentGameManager.Instance.CurrentGameMode.GetPlayerTeam(networkObject.OwnerId, FindObjectsOfType<PlayerTeam>().Length);
                          UnityEngine.Debug.Log($"[Health] Network Player {networkObject.OwnerId} assigned to team {teamType}");
                          return teamType;
                      }
@@ -940,7 +940,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
 
                 if (PersistentGameManager.Instance != null)
                 {
-                    TeamType teamType = PersistentGameManager.Instance.CurrentGameMode.GetPlayerTeam(aiPlayerData.playerId);
+                    TeamType teamType = PersistentGameManager.Instance.CurrentGameMode.GetPlayerTeam(aiPlayerData.playerId, FindObjectsOfType<PlayerTeam>().Length);
                     UnityEngine.Debug.Log($"[Health] AI Player {aiPlayerData.playerId} assigned to team {teamType}");
                     return teamType;
                 }
@@ -954,7 +954,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
 
                 if (PersistentGameManager.Instance != null)
                 {
-                    TeamType teamType = PersistentGameManager.Instance.CurrentGameMode.GetPlayerTeam(networkObject.OwnerId);
+                    TeamType teamType = PersistentGameManager.Instance.CurrentGameMode.GetPlayerTeam(networkObject.OwnerId, FindObjectsOfType<PlayerTeam>().Length);
                     UnityEngine.Debug.Log($"[Health] Network Player {networkObject.OwnerId} assigned to team {teamType}");
                     return teamType;
                 }

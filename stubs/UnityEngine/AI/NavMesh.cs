@@ -1,0 +1,66 @@
+// Stand-in for UnityEngine.AI (Unity engine navigation): plain NavMesh where every point is walkable.
+using UnityEngine;
+
+namespace UnityEngine.AI
+{
+    /// <summary>
+    /// State of a calculated path.
+    /// </summary>
+    public enum NavMeshPathStatus
+    {
+        /// <summary>The path reaches the destination.</summary>
+        PathComplete = 0,
+        /// <summary>The path stops short of the destination.</summary>
+        PathPartial = 1,
+        /// <summary>No path.</summary>
+        PathInvalid = 2
+    }
+
+    /// <summary>
+    /// A result of NavMesh.SamplePosition.
+    /// </summary>
+    public struct NavMeshHit
+    {
+        /// <summary>The point found on the mesh.</summary>
+        public Vector3 position { get; set; }
+        /// <summary>True when a point was found.</summary>
+        public bool hit { get; set; }
+        /// <summary>Distance from the sampled point.</summary>
+        public float distance { get; set; }
+    }
+
+    /// <summary>
+    /// A path: its corners and status.
+    /// </summary>
+    public sealed class NavMeshPath
+    {
+        /// <summary>Corner points from start to end.</summary>
+        public Vector3[] corners { get; internal set; } = new Vector3[0];
+        /// <summary>Whether the path is complete.</summary>
+        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
+    }
+
+    /// <summary>
+    /// The navigation mesh: here everything is walkable and paths are straight lines.
+    /// </summary>
+    public static class NavMesh
+    {
+        /// <summary>Mask of every area.</summary>
+        public const int AllAreas = -1;
+
+        /// <summary>Returns the sampled point itself.</summary>
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        {
+            hit = new NavMeshHit { position = sourcePosition, hit = true, distance = 0f };
+            return true;
+        }
+
+        /// <summary>A complete straight path from source to target.</summary>
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+        {
+            path.corners = new[] { sourcePosition, targetPosition };
+            path.status = NavMeshPathStatus.PathComplete;
+            return true;
+        }
+    }
+}

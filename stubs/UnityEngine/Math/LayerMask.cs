@@ -1,0 +1,63 @@
+// Stand-in for UnityEngine (Unity engine): LayerMask and the layer-name table.
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>
+    /// A bit mask of the 32 layers.
+    /// </summary>
+    [Serializable]
+    public struct LayerMask
+    {
+        private static readonly string[] _names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI",
+            null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null,
+            null, null, null, null, null, null, null, null };
+
+        [SerializeField] private int m_Mask;
+
+        /// <summary>The mask bits.</summary>
+        public int value
+        {
+            get => m_Mask;
+            set => m_Mask = value;
+        }
+
+        /// <summary>Mask from bits.</summary>
+        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
+        /// <summary>Bits of the mask.</summary>
+        public static implicit operator int(LayerMask mask) => mask.m_Mask;
+
+        /// <summary>
+        /// Names a layer (the project settings' part; the host fills the table).
+        /// </summary>
+        public static void SetLayerName(int layer, string name)
+        {
+            _names[layer] = name;
+        }
+
+        /// <summary>Layer index of a name, -1 when unknown.</summary>
+        public static int NameToLayer(string layerName)
+        {
+            return string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(_names, layerName);
+        }
+
+        /// <summary>Name of a layer, empty when unnamed.</summary>
+        public static string LayerToName(int layer)
+        {
+            return layer >= 0 && layer < 32 ? _names[layer] ?? "" : "";
+        }
+
+        /// <summary>Mask of the named layers (unknown names skipped).</summary>
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (string name in layerNames)
+            {
+                int layer = NameToLayer(name);
+                if (layer != -1)
+                    mask |= 1 << layer;
+            }
+            return mask;
+        }
+    }
+}

@@ -1,0 +1,117 @@
+// Stand-in for UnityEngine (Unity engine): Vector2 maths.
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    /// <summary>
+    /// A 2D vector or point.
+    /// </summary>
+    [Serializable]
+    public struct Vector2 : IEquatable<Vector2>
+    {
+        /// <summary>X component.</summary>
+        public float x;
+        /// <summary>Y component.</summary>
+        public float y;
+
+        /// <summary>
+        /// Creates a vector.
+        /// </summary>
+        public Vector2(float x, float y)
+        {
+            this.x = x;
+            this.y = y;
+        }
+
+        /// <summary>(0, 0).</summary>
+        public static Vector2 zero => new Vector2(0f, 0f);
+        /// <summary>(1, 1).</summary>
+        public static Vector2 one => new Vector2(1f, 1f);
+        /// <summary>(0, 1).</summary>
+        public static Vector2 up => new Vector2(0f, 1f);
+        /// <summary>(0, -1).</summary>
+        public static Vector2 down => new Vector2(0f, -1f);
+        /// <summary>(-1, 0).</summary>
+        public static Vector2 left => new Vector2(-1f, 0f);
+        /// <summary>(1, 0).</summary>
+        public static Vector2 right => new Vector2(1f, 0f);
+
+        /// <summary>Length of the vector.</summary>
+        public float magnitude => (float)Math.Sqrt(x * x + y * y);
+        /// <summary>Squared length of the vector.</summary>
+        public float sqrMagnitude => x * x + y * y;
+        /// <summary>This vector with length 1, or zero when too small.</summary>
+        public Vector2 normalized
+        {
+            get
+            {
+                float mag = magnitude;
+                return mag > 1E-05f ? this / mag : zero;
+            }
+        }
+
+        /// <summary>Linear interpolation, t clamped to 0..1.</summary>
+        public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
+        }
+
+        /// <summary>Distance between two points.</summary>
+        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
+
+        /// <summary>Dot product.</summary>
+        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
+
+        /// <summary>Moves current towards target by at most maxDistanceDelta.</summary>
+        public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDistanceDelta)
+        {
+            Vector2 delta = target - current;
+            float dist = delta.magnitude;
+            if (dist <= maxDistanceDelta || dist == 0f)
+                return target;
+            return current + delta / dist * maxDistanceDelta;
+        }
+
+        /// <summary>Adds two vectors.</summary>
+        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
+        /// <summary>Subtracts two vectors.</summary>
+        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
+        /// <summary>Negates a vector.</summary>
+        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
+        /// <summary>Multiplies by a number.</summary>
+        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+        /// <summary>Multiplies by a number.</summary>
+        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
+        /// <summary>Divides by a number.</summary>
+        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
+
+        /// <summary>Approximate equality (squared distance under 1e-10, as Unity).</summary>
+        public static bool operator ==(Vector2 a, Vector2 b)
+        {
+            float dx = a.x - b.x, dy = a.y - b.y;
+            return dx * dx + dy * dy < 9.99999944E-11f;
+        }
+
+        /// <summary>Approximate inequality.</summary>
+        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+
+        /// <summary>Exact equality.</summary>
+        public bool Equals(Vector2 other) => x == other.x && y == other.y;
+        /// <summary>Exact equality.</summary>
+        public override bool Equals(object other) => other is Vector2 v && Equals(v);
+        /// <summary>Hash of the components.</summary>
+        public override int GetHashCode() => HashCode.Combine(x, y);
+
+        /// <summary>"(x.xx, y.yy)".</summary>
+        public override string ToString() => ToString("F2");
+
+        /// <summary>Formats each component.</summary>
+        public string ToString(string format)
+        {
+            CultureInfo c = CultureInfo.InvariantCulture;
+            return "(" + x.ToString(format, c) + ", " + y.ToString(format, c) + ")";
+        }
+    }
+}
