@@ -11,11 +11,11 @@ namespace Unity.Services.Core
     public static class UnityServices
     {
         /// <summary>
-        /// Starts the services. Completes asynchronously, as the real call does.
+        /// Starts the services. Completes after a short delay, as the real call does over the network.
         /// </summary>
         public static async Task InitializeAsync()
         {
-            await Task.Yield();
+            await Task.Delay(200);
         }
     }
 

@@ -51,12 +51,8 @@ namespace UnityEngine
         public static Color yellow => new Color(1f, 0.921568632f, 0.0156862754f, 1f);
         /// <summary>(0, 1, 1, 1).</summary>
         public static Color cyan => new Color(0f, 1f, 1f, 1f);
-        /// <summary>(1, 0, 1, 1).</summary>
-        public static Color magenta => new Color(1f, 0f, 1f, 1f);
         /// <summary>(0.5, 0.5, 0.5, 1).</summary>
         public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        /// <summary>(0.5, 0.5, 0.5, 1).</summary>
-        public static Color grey => gray;
         /// <summary>(0, 0, 0, 0).</summary>
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
@@ -66,13 +62,6 @@ namespace UnityEngine
             t = Mathf.Clamp01(t);
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
-
-        /// <summary>Component-wise product.</summary>
-        public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-        /// <summary>Multiplies every component.</summary>
-        public static Color operator *(Color a, float f) => new Color(a.r * f, a.g * f, a.b * f, a.a * f);
-        /// <summary>Adds components.</summary>
-        public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
 
         /// <summary>Approximate equality.</summary>
         public static bool operator ==(Color a, Color b)

@@ -12,8 +12,6 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         /// <summary>Positive infinity.</summary>
         public const float Infinity = float.PositiveInfinity;
-        /// <summary>Negative infinity.</summary>
-        public const float NegativeInfinity = float.NegativeInfinity;
         /// <summary>Degrees to radians factor.</summary>
         public const float Deg2Rad = PI / 180f;
         /// <summary>Radians to degrees factor.</summary>
@@ -23,18 +21,10 @@ namespace UnityEngine
 
         /// <summary>Sine.</summary>
         public static float Sin(float f) => (float)Math.Sin(f);
-        /// <summary>Cosine.</summary>
-        public static float Cos(float f) => (float)Math.Cos(f);
-        /// <summary>Tangent.</summary>
-        public static float Tan(float f) => (float)Math.Tan(f);
         /// <summary>Arc-sine.</summary>
         public static float Asin(float f) => (float)Math.Asin(f);
-        /// <summary>Arc-cosine.</summary>
-        public static float Acos(float f) => (float)Math.Acos(f);
         /// <summary>Arc-tangent of y/x.</summary>
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
-        /// <summary>Square root.</summary>
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
         /// <summary>Absolute value.</summary>
         public static float Abs(float f) => Math.Abs(f);
         /// <summary>Absolute value.</summary>
@@ -63,8 +53,6 @@ namespace UnityEngine
         }
         /// <summary>Rounds down.</summary>
         public static float Floor(float f) => (float)Math.Floor(f);
-        /// <summary>Rounds up.</summary>
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
         /// <summary>Rounds to nearest (halves to even, as Unity).</summary>
         public static float Round(float f) => (float)Math.Round(f);
         /// <summary>Rounds down to int.</summary>
@@ -83,11 +71,6 @@ namespace UnityEngine
 
         /// <summary>Linear interpolation, t clamped to 0..1.</summary>
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        /// <summary>Linear interpolation without clamping.</summary>
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        /// <summary>Where value lies between a and b, 0..1.</summary>
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
-
         /// <summary>Moves current towards target by at most maxDelta.</summary>
         public static float MoveTowards(float current, float target, float maxDelta)
         {
@@ -107,12 +90,6 @@ namespace UnityEngine
 
         /// <summary>Loops t in 0..length.</summary>
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-
-        /// <summary>True when two floats are nearly equal.</summary>
-        public static bool Approximately(float a, float b)
-        {
-            return Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
-        }
 
         /// <summary>Smoothly moves current towards target (critically damped spring).</summary>
         public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed = Infinity)

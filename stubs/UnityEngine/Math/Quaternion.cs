@@ -141,22 +141,6 @@ namespace UnityEngine
             return q.normalized;
         }
 
-        /// <summary>Rotation turning fromDirection onto toDirection.</summary>
-        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
-        {
-            Vector3 a = fromDirection.normalized, b = toDirection.normalized;
-            float d = Vector3.Dot(a, b);
-            if (d < -0.999999f)
-            {
-                Vector3 axis = Vector3.Cross(Vector3.right, a);
-                if (axis.sqrMagnitude < 1E-06f)
-                    axis = Vector3.Cross(Vector3.up, a);
-                return AngleAxis(180f, axis);
-            }
-            Vector3 c = Vector3.Cross(a, b);
-            return new Quaternion(c.x, c.y, c.z, 1f + d).normalized;
-        }
-
         /// <summary>Inverse rotation.</summary>
         public static Quaternion Inverse(Quaternion q)
         {

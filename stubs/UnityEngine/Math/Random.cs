@@ -6,13 +6,7 @@ namespace UnityEngine
     /// </summary>
     public static class Random
     {
-        private static System.Random _random = new System.Random();
-
-        /// <summary>Seeds the generator.</summary>
-        public static void InitState(int seed)
-        {
-            _random = new System.Random(seed);
-        }
+        private static readonly System.Random _random = new System.Random();
 
         /// <summary>A number in 0..1 (both inclusive).</summary>
         public static float value => (float)_random.NextDouble();
@@ -37,20 +31,6 @@ namespace UnityEngine
                 while (true)
                 {
                     Vector3 p = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                    if (p.sqrMagnitude <= 1f)
-                        return p;
-                }
-            }
-        }
-
-        /// <summary>A point inside the unit circle.</summary>
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                while (true)
-                {
-                    Vector2 p = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
                     if (p.sqrMagnitude <= 1f)
                         return p;
                 }

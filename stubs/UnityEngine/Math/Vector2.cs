@@ -30,13 +30,6 @@ namespace UnityEngine
         public static Vector2 one => new Vector2(1f, 1f);
         /// <summary>(0, 1).</summary>
         public static Vector2 up => new Vector2(0f, 1f);
-        /// <summary>(0, -1).</summary>
-        public static Vector2 down => new Vector2(0f, -1f);
-        /// <summary>(-1, 0).</summary>
-        public static Vector2 left => new Vector2(-1f, 0f);
-        /// <summary>(1, 0).</summary>
-        public static Vector2 right => new Vector2(1f, 0f);
-
         /// <summary>Length of the vector.</summary>
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
         /// <summary>Squared length of the vector.</summary>
@@ -56,22 +49,6 @@ namespace UnityEngine
         {
             t = Mathf.Clamp01(t);
             return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-        }
-
-        /// <summary>Distance between two points.</summary>
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-
-        /// <summary>Dot product.</summary>
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-
-        /// <summary>Moves current towards target by at most maxDistanceDelta.</summary>
-        public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDistanceDelta)
-        {
-            Vector2 delta = target - current;
-            float dist = delta.magnitude;
-            if (dist <= maxDistanceDelta || dist == 0f)
-                return target;
-            return current + delta / dist * maxDistanceDelta;
         }
 
         /// <summary>Adds two vectors.</summary>

@@ -89,16 +89,6 @@ namespace UnityEngine
         public Vector3 normalized => Normalize(this);
 
         /// <summary>
-        /// Sets the components.
-        /// </summary>
-        public void Set(float newX, float newY, float newZ)
-        {
-            x = newX;
-            y = newY;
-            z = newZ;
-        }
-
-        /// <summary>
         /// Makes this vector length 1 (or zero when too small).
         /// </summary>
         public void Normalize()
@@ -140,13 +130,6 @@ namespace UnityEngine
             return (float)Math.Acos(dot) * Mathf.Rad2Deg;
         }
 
-        /// <summary>Signed angle in degrees around an axis.</summary>
-        public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
-        {
-            float angle = Angle(from, to);
-            return Dot(axis, Cross(from, to)) < 0f ? -angle : angle;
-        }
-
         /// <summary>Linear interpolation, t clamped to 0..1.</summary>
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
 
@@ -175,9 +158,6 @@ namespace UnityEngine
 
         /// <summary>Projects a vector onto the plane with the given normal.</summary>
         public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal) => vector - Project(vector, planeNormal);
-
-        /// <summary>Reflects a vector off the plane with the given normal.</summary>
-        public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal) => inDirection - 2f * Dot(inNormal, inDirection) * inNormal;
 
         /// <summary>Vector with length clamped to maxLength.</summary>
         public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)

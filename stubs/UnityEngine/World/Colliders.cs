@@ -128,6 +128,21 @@ namespace UnityEngine
             return !float.IsPositiveInfinity(distance);
         }
 
+        /// <summary>World segment and radius of a capsule given in local space.</summary>
+        internal void CapsuleSegment(Vector3 center, float radius, float height, int direction, out Vector3 a, out Vector3 b, out float worldRadius)
+        {
+            Vector3 s = Abs(transform.lossyScale);
+            int i = Mathf.Clamp(direction, 0, 2);
+            worldRadius = Math.Abs(radius) * Math.Max(s[(i + 1) % 3], s[(i + 2) % 3]);
+            float half = Math.Max(0f, Math.Abs(height) * s[i] * 0.5f - worldRadius);
+            Vector3 axis = Vector3.zero;
+            axis[i] = 1f;
+            Vector3 c = WorldPoint(center);
+            Vector3 offset = transform.rotation * axis * half;
+            a = c - offset;
+            b = c + offset;
+        }
+
         /// <summary>Scales a local offset and rotates it into the world around the transform.</summary>
         internal Vector3 WorldPoint(Vector3 local)
         {
@@ -252,16 +267,25 @@ namespace UnityEngine
 
         internal override void GetSegment(out Vector3 a, out Vector3 b, out float worldRadius)
         {
-            Vector3 s = Abs(transform.lossyScale);
-            int i = Mathf.Clamp(direction, 0, 2);
-            worldRadius = Math.Abs(radius) * Math.Max(s[(i + 1) % 3], s[(i + 2) % 3]);
-            float half = Math.Max(0f, Math.Abs(height) * s[i] * 0.5f - worldRadius);
-            Vector3 axis = Vector3.zero;
-            axis[i] = 1f;
-            Vector3 c = WorldPoint(center);
-            Vector3 offset = transform.rotation * axis * half;
-            a = c - offset;
-            b = c + offset;
+            CapsuleSegment(center, radius, height, direction, out a, out b, out worldRadius);
+        }
+    }
+
+    /// <summary>
+    /// A character's upright capsule; it counts as a body for trigger events. The game moves the transform itself.
+    /// </summary>
+    public class CharacterController : Collider
+    {
+        /// <summary>Centre in local space.</summary>
+        public Vector3 center { get; set; }
+        /// <summary>Radius in local space.</summary>
+        public float radius { get; set; } = 0.5f;
+        /// <summary>Full height including the round ends.</summary>
+        public float height { get; set; } = 2f;
+
+        internal override void GetSegment(out Vector3 a, out Vector3 b, out float worldRadius)
+        {
+            CapsuleSegment(center, radius, height, 1, out a, out b, out worldRadius);
         }
     }
 

@@ -145,7 +145,7 @@ namespace UnityEngine
 
         /// <summary>
         /// Sends OnTriggerEnter(Collider) to both objects when a trigger starts to overlap another collider and
-        /// one of the two has a Rigidbody.
+        /// one of the two has a Rigidbody or is a CharacterController.
         /// </summary>
         private static void CheckTriggers()
         {
@@ -164,7 +164,8 @@ namespace UnityEngine
                     if (i == j || (other.isTrigger && j < i) || other.gameObject == trigger.gameObject)
                         continue;
                     Rigidbody otherBody = other.AttachedRigidbody;
-                    if ((triggerBody == null && otherBody == null) || triggerBody == otherBody || !Overlap(trigger, other))
+                    bool moving = triggerBody != null || otherBody != null || trigger is CharacterController || other is CharacterController;
+                    if (!moving || (triggerBody != null && triggerBody == otherBody) || !Overlap(trigger, other))
                         continue;
                     now.Add((trigger, other));
                     if (!_touching.Contains((trigger, other)))
