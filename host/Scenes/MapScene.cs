@@ -55,7 +55,9 @@ namespace Host
             Box("Crate", new Vector3(8f, 0.75f, 0f), new Vector3(2f, 1.5f, 2f));
 
             // A strip of hazard along the west wall: walking into it kills at once.
+            // On Unity's "Ignore Raycast" layer (2), so movement and shot rays pass into it.
             var killZone = Root("KillZone");
+            killZone.layer = 2;
             killZone.transform.position = new Vector3(-18f, 1f, 0f);
             killZone.AddComponent<NetworkObject>();
             var trigger = killZone.AddComponent<BoxCollider>();

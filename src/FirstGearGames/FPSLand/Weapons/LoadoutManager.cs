@@ -153,10 +153,8 @@ namespace FirstGearGames.FPSLand.Weapons
             }
             for (int i = 0; i < weaponHandler.Weapons.Length; i++)
             {
-                // The starting weapons are combined as flags, so HasFlag tests whether this
-                // weapon's bit is in the set. Each match gets a full reserve from
-                // ReturnReserveSize.
-                if (loadoutStartingWeapons.HasFlag(weaponHandler.Weapons[i].WeaponName))
+                // Each of the loadout's weapons gets a full reserve from ReturnReserveSize.
+                if (IsInLoadout(weaponHandler.Weapons[i].WeaponName))
                 {
                     WeaponReserveData addData = new WeaponReserveData(weaponHandler.Weapons[i].WeaponName, weaponHandler.Weapons[i].ReturnReserveSize(), true);
                     int amountAdded = weaponHandler.AddToWeaponReserve(addData);
@@ -269,7 +267,7 @@ namespace FirstGearGames.FPSLand.Weapons
             Debug.Log($"[LoadoutManager] Starting weapons flags: {loadoutStartingWeapons}");
             for (int i = 0; i < weaponHandler.Weapons.Length; i++)
             {
-                if (loadoutStartingWeapons.HasFlag(weaponHandler.Weapons[i].WeaponName))
+                if (IsInLoadout(weaponHandler.Weapons[i].WeaponName))
                 {
                     WeaponReserveData addData = new WeaponReserveData(weaponHandler.Weapons[i].WeaponName, weaponHandler.Weapons[i].ReturnReserveSize(), true);
                     weaponHandler.AddToWeaponReserve(addData);
@@ -440,6 +438,14 @@ namespace FirstGearGames.FPSLand.Weapons
         public WeaponNames GetStartingWeaponsForLoadout()
         {
             return currentLoadout.GetStartingWeapons();
+        }
+        /// <summary>
+        /// True when the weapon is one of the loadout's three. WeaponNames are not bit flags, so
+        /// HasFlag on the combined value also matched weapons outside the loadout.
+        /// </summary>
+        private bool IsInLoadout(WeaponNames weapon)
+        {
+            return (weapon == currentLoadout.primaryWeapon || weapon == currentLoadout.secondaryWeapon || weapon == currentLoadout.meleeWeapon);
         }
         #endregion
         #region Cloud Save

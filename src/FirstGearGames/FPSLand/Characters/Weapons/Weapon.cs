@@ -316,8 +316,12 @@ namespace FirstGearGames.FPSLand.Characters.Weapons
         /// </summary>
         public void SetEquipped(bool equipped)
         {
+            // A reload whose time has passed is applied first; it only lands when read.
             if (!equipped)
+            {
+                UpdateReload();
                 _reloadEndTime = -1f;
+            }
             gameObject.SetActive(equipped);
             if (_firstPersonModel != null)
                 _firstPersonModel.gameObject.SetActive(equipped);
