@@ -36,7 +36,8 @@ namespace Host
             };
             config.gameModes = new[]
             {
-                Mode(GameModeType.FreeForAll, "Free For All", 5, "Everyone against everyone."),
+                // Free-for-all counts points, 10 a kill (5 more for a headshot): 50 is five kills.
+                Mode(GameModeType.FreeForAll, "Free For All", 50, "Everyone against everyone."),
                 Mode(GameModeType.TeamDeathMatch, "Team Deathmatch", 5, "Red against Blue."),
                 Mode(GameModeType.Domination, "Domination", 5, "Hold the territories."),
                 Mode(GameModeType.CaptureTheFlag, "Capture The Flag", 3, "Bring the enemy flag home."),

@@ -241,6 +241,7 @@ namespace Host
         private static void Menu(string args, TextWriter output)
         {
             string name = FirstWord(args, out string item);
+            item = item.Trim().Trim('"');
             var go = Find(name, output, quiet: true);
             IEnumerable<object> targets;
             if (go != null)

@@ -421,10 +421,10 @@ public class MainMenuManager : MonoBehaviour
         SetLoadingText("Signing in as guest...");
         
         bool success = await BootstrapManager.SignInAnonymouslyAsync();
-        // Success needs no handling here; OnSignInSuccess drives the next screen. Failure also
-        // raises OnSignInFailed, so the login screen may be shown twice, and that handler sets the
-        // error text after this returns.
-        if (!success)
+        // Success needs no handling here; OnSignInSuccess drives the next screen. A failure has
+        // already raised OnSignInFailed, which showed the login screen with the reason before this
+        // returns, so the screen is shown here only when no event fired (services not ready).
+        if (!success && !BootstrapManager.ServicesReady)
         {
             ShowLoginScreen();
         }
@@ -447,7 +447,8 @@ public class MainMenuManager : MonoBehaviour
         SetLoadingText($"Signing in as {username}...");
         
         bool success = await BootstrapManager.SignInWithUsernamePasswordAsync(username, password);
-        if (!success)
+        // As for the guest: OnSignInFailed has already shown the reason.
+        if (!success && !BootstrapManager.ServicesReady)
         {
             ShowLoginScreen();
         }
@@ -484,7 +485,8 @@ public class MainMenuManager : MonoBehaviour
         SetLoadingText($"Creating account for {username}...");
         
         bool success = await BootstrapManager.SignUpWithUsernamePasswordAsync(username, password);
-        if (!success)
+        // As for the guest: OnSignInFailed has already shown the reason.
+        if (!success && !BootstrapManager.ServicesReady)
         {
             ShowLoginScreen();
         }

@@ -43,11 +43,12 @@ public class XPLevelCanvas : MonoBehaviour
     {
         int xp = playerStats.GetXP();
         int level = playerStats.GetLevel();
-        int xpToLevelUp = playerStats.GetXPToLevelUp();
+        // The level's total XP (not GetXPToLevelUp, the XP still needed), as the HUD shows it.
+        int xpForLevel = playerStats.GetXPProgress().required;
 
         levelText.text = $"Level {level}";
-        xpText.text = $"{xp} / {xpToLevelUp} XP";
-        xpSlider.maxValue = xpToLevelUp;
+        xpText.text = $"{xp} / {xpForLevel} XP";
+        xpSlider.maxValue = xpForLevel;
         xpSlider.value = xp;
     }
 

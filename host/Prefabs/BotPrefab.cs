@@ -74,7 +74,6 @@ namespace Host
             root.AddComponent<Rigidbody>().isKinematic = true;
             var agent = root.AddComponent<NavMeshAgent>();
             agent.speed = 3.5f;
-            agent.stoppingDistance = 0.5f;
 
             // Body model: the team colour goes on material slot 1 of the "Ch15" renderer.
             var model = Child(root, "Model");

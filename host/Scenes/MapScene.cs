@@ -15,7 +15,8 @@ namespace Host
 {
     /// <summary>
     /// The map scene "Arena": a 40 x 40 walled floor with a crate for cover, four spawn points,
-    /// a kill zone along the west wall, the match's scene network objects and its HUD canvases.
+    /// a kill zone along the west wall, the match's scene network objects, its HUD canvases and
+    /// the in-match loadout UI.
     /// Objects are named after the field they fill and sit inside their panel.
     /// </summary>
     public static class MapScene
@@ -35,7 +36,8 @@ namespace Host
             BuildNetworkObjects();
 
             var canvas = CanvasRoot("HUDCanvas");
-            BuildGameModeCanvas();
+            var weaponSkinUI = MainMenuScene.BuildWeaponSkinUI(canvas, false);
+            BuildGameModeCanvas(weaponSkinUI);
             BuildScoreboard(canvas);
             BuildHitmarker(canvas);
             BuildXPLevelCanvas(canvas);
@@ -114,21 +116,22 @@ namespace Host
             scoring.AddComponent<IndividualScoringManager>();
             var bots = Root("AISpawner");
             bots.AddComponent<NetworkObject>();
-            bots.AddComponent<AISpawner>();
+            Set(bots.AddComponent<AISpawner>(), "_aiSpawnConfigs", Prefabs.BotSpawnSettings());
         }
 
         // ---------- HUD ----------
 
         /// <summary>
         /// The match's GameModeCanvas: HUD texts and inventory slots, then the game-over, loading,
-        /// pause, respawn and kill panels. Its lobby fields stay empty: the Lobby scene has its
-        /// own GameModeCanvas.
+        /// pause (with the in-match loadout button), respawn and kill panels. Its lobby fields
+        /// stay empty: the Lobby scene has its own GameModeCanvas.
         /// </summary>
-        private static void BuildGameModeCanvas()
+        private static void BuildGameModeCanvas(WeaponSkinUI weaponSkinUI)
         {
             var root = CanvasRoot("GameModeCanvas");
             root.AddComponent<CanvasGroup>();
             var canvas = root.AddComponent<GameModeCanvas>();
+            canvas.weaponSkinUI = weaponSkinUI;
 
             var hud = Child(root, "HUD");
             Set(canvas, "_gameStateText", Text(hud, "GameStateText"));
@@ -161,6 +164,7 @@ namespace Host
             Set(canvas, "_resumeButton", Button(pause, "ResumeButton", "Resume"));
             Set(canvas, "_exitToLobbyButton", Button(pause, "ExitToLobbyButton", "Exit to Lobby"));
             Set(canvas, "_quitGameButton", Button(pause, "QuitGameButton", "Quit to Main Menu"));
+            Set(canvas, "_openWeaponCustomizationButton", Button(pause, "OpenWeaponCustomizationButton", "Weapon Loadout"));
 
             var respawn = Panel(root, "RespawnPanel", false);
             Set(canvas, "_respawnPanel", respawn);

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Host;
 using UnityEngine;
-using Unity.Services.Authentication;
 
 namespace Game.Tests
 {
@@ -14,6 +13,9 @@ namespace Game.Tests
     {
         private readonly TextWriter _console = Console.Out;
         private readonly StringWriter _log = new StringWriter();
+        // The runner's context, put back on Dispose: Engine.Frame leaves its frame context on the
+        // thread, and a runner continuation posted there would run inside a later test's frame.
+        private readonly System.Threading.SynchronizationContext _runnerContext = System.Threading.SynchronizationContext.Current;
 
         /// <summary>
         /// Exit code passed to Application.Quit, or null.
@@ -28,8 +30,6 @@ namespace Game.Tests
         private HostSession()
         {
             Console.SetOut(_log);
-            if (AuthenticationService.Instance.IsSignedIn)
-                AuthenticationService.Instance.SignOut();
             World.Fresh();
             Engine.QuitHandler = code => QuitCode = code;
             HostLoop.StartGame();
@@ -55,6 +55,32 @@ namespace Game.Tests
             session.Do("click GuestLoginButton");
             session.WaitForShow("Welcome, Guest");
             return session;
+        }
+
+        /// <summary>
+        /// Starts the host, signs in as a guest and plays into the Lobby, its scripts started.
+        /// </summary>
+        public static HostSession InLobby()
+        {
+            var session = SignedInAsGuest();
+            session.Do("click PlayButton");
+            session.WaitFor(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Lobby");
+            session.WaitForShow("Waiting for players...");
+            session.Wait(0.05);
+            return session;
+        }
+
+        /// <summary>
+        /// Quits and starts the host again on the same data folder (a restart), at the login panel.
+        /// </summary>
+        public void Restart()
+        {
+            // A new process starts signed out.
+            if (Unity.Services.Authentication.AuthenticationService.Instance.IsSignedIn)
+                Unity.Services.Authentication.AuthenticationService.Instance.SignOut();
+            Engine.Reset();
+            HostLoop.StartGame();
+            WaitForShow("Please sign in to access your player profile");
         }
 
         /// <summary>
@@ -119,6 +145,79 @@ namespace Game.Tests
         public void Dispose()
         {
             Console.SetOut(_console);
+            System.Threading.SynchronizationContext.SetSynchronizationContext(_runnerContext);
+        }
+
+        /// <summary>
+        /// Signs in as a guest, plays into the Lobby and hosts a room: the start button is usable.
+        /// </summary>
+        public static HostSession HostingInLobby()
+        {
+            var session = SignedInAsGuest();
+            session.Do("click PlayButton");
+            session.WaitForShow("ShowConnectionPanelButton", 10);
+            session.Do("click ShowConnectionPanelButton", "click HostButton");
+            session.WaitFor(() => FishNet.InstanceFinder.ClientManager?.Started == true, 10);
+            session.WaitForShow("Text \"Start Game\"", 10);
+            return session;
+        }
+
+        /// <summary>
+        /// Hosts in the Lobby, picks the mode (its dropdown text) and the bot count, starts the
+        /// match and waits until the match controller runs it (InGame).
+        /// </summary>
+        public static HostSession InMatch(string mode, int bots = 0)
+        {
+            var session = HostingInLobby();
+            var modes = GameObject.Find("GameModeDropdown").GetComponent<TMPro.TMP_Dropdown>().options;
+            session.Do($"select GameModeDropdown {modes.FindIndex(o => o.text == mode)}", $"slide BotCountSlider {bots}",
+                "click StartGameButton");
+            session.WaitFor(() => Match?._gameState == FirstGearGames.FPSLand.GameModes.GameState.InGame, 20);
+            return session;
+        }
+
+        /// <summary>
+        /// The match controller, or null.
+        /// </summary>
+        public static FirstGearGames.FPSLand.GameModes.NetworkGameManager Match =>
+            UnityEngine.Object.FindObjectOfType<FirstGearGames.FPSLand.GameModes.NetworkGameManager>();
+
+        /// <summary>
+        /// Starts the host and signs up a new account (unlike a guest, the same player again after
+        /// a restart); waits for the main menu.
+        /// </summary>
+        public static HostSession SignedUp(string username, string password)
+        {
+            var session = AtMainMenu();
+            session.LogIn(username, password, "SignUpButton");
+            return session;
+        }
+
+        /// <summary>
+        /// Types the account into the login panel, clicks the button and waits for the main menu
+        /// with the player's cloud data loaded.
+        /// </summary>
+        public void LogIn(string username, string password, string button = "LoginButton")
+        {
+            Do($"type UsernameInput {username}", $"type PasswordInput {password}", $"click {button}");
+            WaitForShow("Matches\"", 10);
+        }
+
+        /// <summary>
+        /// From the signed-in main menu: plays into the Lobby, hosts, picks the mode and the bot
+        /// count, starts the match and waits until it runs (InGame).
+        /// </summary>
+        public void PlayMatch(string mode, int bots = 0)
+        {
+            Do("click PlayButton");
+            WaitForShow("ShowConnectionPanelButton", 10);
+            Do("click ShowConnectionPanelButton", "click HostButton");
+            WaitFor(() => FishNet.InstanceFinder.ClientManager?.Started == true, 10);
+            WaitForShow("Text \"Start Game\"", 10);
+            var modes = GameObject.Find("GameModeDropdown").GetComponent<TMPro.TMP_Dropdown>().options;
+            Do($"select GameModeDropdown {modes.FindIndex(o => o.text == mode)}", $"slide BotCountSlider {bots}",
+                "click StartGameButton");
+            WaitFor(() => Match?._gameState == FirstGearGames.FPSLand.GameModes.GameState.InGame, 20);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using FirstGearGames.FPSLand.GameModes;
+using Unity.Services.Authentication;
 using UnityEngine;
 
 namespace Game.Tests
@@ -18,6 +19,8 @@ namespace Game.Tests
         public static void Fresh()
         {
             Environment.SetEnvironmentVariable("GAME_DATA_DIR", Directory.CreateTempSubdirectory("game-tests-").FullName);
+            if (AuthenticationService.Instance.IsSignedIn)
+                AuthenticationService.Instance.SignOut();
             if (!_started)
             {
                 Engine.Start(typeof(PersistentGameManager).Assembly);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AI (Unity engine navigation): plain NavMesh where every point is walkable.
+// Stand-in for UnityEngine.AI (Unity engine navigation): plain NavMesh where every point is walkable and walls block paths.
 using UnityEngine;
 
 namespace UnityEngine.AI
@@ -55,11 +55,14 @@ namespace UnityEngine.AI
             return true;
         }
 
-        /// <summary>A complete straight path from source to target.</summary>
+        /// <summary>A straight path from source to target: partial when static world geometry
+        /// (a collider on the Default layer, e.g. a wall) stands in the way, as no mesh crosses it.</summary>
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             path.corners = new[] { sourcePosition, targetPosition };
-            path.status = NavMeshPathStatus.PathComplete;
+            Vector3 knee = Vector3.up * 0.5f;
+            bool blocked = Physics.Linecast(sourcePosition + knee, targetPosition + knee, 1);
+            path.status = blocked ? NavMeshPathStatus.PathPartial : NavMeshPathStatus.PathComplete;
             return true;
         }
     }

@@ -17,7 +17,7 @@ namespace UnityEngine
         private static readonly List<Component> _scripts = new List<Component>();
         private static readonly List<Object> _destroyQueue = new List<Object>();
         private static readonly List<KeyValuePair<float, Object>> _timedDestroys = new List<KeyValuePair<float, Object>>();
-        private static readonly FrameSynchronizationContext _context = new FrameSynchronizationContext();
+        private static FrameSynchronizationContext _context = new FrameSynchronizationContext();
         private static bool _started;
         private static float _fixedAccumulator;
         /// <summary>Components whose Awake/OnEnable wait for the scene builder to finish (null when not building).</summary>
@@ -178,7 +178,9 @@ namespace UnityEngine
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
             PlayerPrefs.Unload();
-            _context.Clear();
+            // A new context: awaits of the old world that finish later are never run in this one.
+            _context = new FrameSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(_context);
         }
 
         // ---- registry and lifecycle ----
@@ -358,6 +360,9 @@ namespace UnityEngine
             foreach (Component c in _scripts.ToArray())
             {
                 if (c._started || !c._awoken || !Ready(c))
+                    continue;
+                // Destroyed before its first frame (e.g. a duplicate singleton in Awake): never started.
+                if (_destroyQueue.Contains(c) || _destroyQueue.Contains(c.gameObject))
                     continue;
                 c._started = true;
                 object result = Call(c, c._methods.Start);

@@ -41,12 +41,5 @@ namespace UnityEngine
                 }
             }
         }
-
-        public void Clear()
-        {
-            while (_queue.TryDequeue(out _))
-            {
-            }
-        }
     }
 }

@@ -69,14 +69,14 @@ namespace FirstGearGames.FPSLand.AI
         }
         
         /// <summary>
-        /// Polls every 0.1 seconds for the manual test key, so a T press can be missed when it
-        /// falls between polls, since GetKeyDown is only true on the frame of the press.
+        /// Polls every frame for the manual test key: GetKeyDown is only true on the frame of the
+        /// press, so polling every 0.1 seconds missed a T press that fell between polls.
         /// </summary>
         private System.Collections.IEnumerator MonitorShooting()
         {
             while (true)
             {
-                yield return new WaitForSeconds(0.1f);
+                yield return null;
                 
                 // Skips the key check entirely while there is no shooter, handler or valid weapon,
                 // so pressing T does nothing rather than logging an error.
@@ -155,8 +155,9 @@ namespace FirstGearGames.FPSLand.AI
                     int expectedDamage = Mathf.CeilToInt(hitbox.Multiplier * _weaponHandler.Weapon.Damage);
                     Debug.Log($"  - Expected Damage: {expectedDamage}");
                     
-                    // Test damage application
-                    TestApplyDamage(hitbox, expectedDamage);
+                    // Test damage application with the weapon's damage: Health applies the
+                    // multiplier itself (passing expectedDamage applied it twice, 158 for 63).
+                    TestApplyDamage(hitbox, _weaponHandler.Weapon.Damage);
                 }
                 else
                 {

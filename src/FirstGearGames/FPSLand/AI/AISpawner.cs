@@ -1314,11 +1314,11 @@ namespace FirstGearGames.FPSLand.AI
         {
             yield return new WaitForSeconds(1f);
             
-            int aliveAI = GetAliveAICount();
+            int aliveAI = _spawnedAI.Count;
             int targetCount = _maxBotCountFromLobby;
             
-            // The comparison uses alive bots only. Dead bots waiting to respawn are not counted,
-            // so the next adjustment can spawn extras while those bots are still tracked.
+            // The comparison counts every tracked bot, dead ones waiting to respawn too (counting
+            // alive bots only made an adjustment spawn a whole extra set while some were dead).
             if (aliveAI > targetCount)
             {
                 RemoveExcessAI(aliveAI - targetCount);

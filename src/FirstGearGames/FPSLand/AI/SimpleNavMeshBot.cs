@@ -718,7 +718,7 @@ namespace FirstGearGames.FPSLand.AI
                 _stuckTimer += Time.deltaTime;
                 
                 // _wasStuck makes recovery run once per stuck episode. It is reset only after the
-                // bot moves at least 0.5 m in one frame, or on respawn.
+                // bot moves at least 0.5 m from where the window began, or on respawn.
                 if (_stuckTimer > _stuckDetectionTime && !_wasStuck)
                 {
                     HandleStuckState();
@@ -734,11 +734,10 @@ namespace FirstGearGames.FPSLand.AI
                     if (_debugMode)
                         UnityEngine.Debug.Log($"[AI Bot] {name} unstuck");
                 }
+                // Distance is measured from where the stuck window began, not frame to frame
+                // (a bot walking under 0.5 m per frame was counted as stuck while making progress).
+                _lastPosition = transform.position;
             }
-            
-            // Distance is measured frame to frame, not over the stuck window. A bot crawling below
-            // 0.5 m per frame counts as stuck even while it is making progress.
-            _lastPosition = transform.position;
         }
         
         /// <summary>

@@ -110,13 +110,14 @@ namespace FirstGearGames.FPSLand.Audio
         }
 
         /// <summary>
-        /// A finished track is detected by polling: not playing, not mid-fade and not stopped by
-        /// the user. With looping off, the last track simply ends here.
+        /// A finished track is detected by polling: a track was started (a clip is set), not
+        /// playing, not mid-fade and not stopped by the user. With looping off, the last track
+        /// simply ends here.
         /// </summary>
         private void Update()
         {
             // Check for track end
-            if (!_audioSource.isPlaying && !_isTransitioning && !_isStopped && _musicTracks.Length > 0)
+            if (_audioSource.clip != null && !_audioSource.isPlaying && !_isTransitioning && !_isStopped && _musicTracks.Length > 0)
             {
                 // HasNextTrack is checked only when looping is off, so the playlist stops after
                 // its last entry instead of wrapping.

@@ -24,6 +24,11 @@ namespace FirstGearGames.FPSLand.GameModes
         [Header("Individual Player Scoring (New)")]
         private PlayerScoreCollection _playerScores = new PlayerScoreCollection();
         private List<NetworkConnection> _connectedPlayers = new List<NetworkConnection>();
+        /// <summary>
+        /// The mode of the current GameModeType (nothing created one before): made in
+        /// UpdateGameSettings and given the match's lifecycle calls.
+        /// </summary>
+        private GameModeBase _gameMode;
         
         // Events for real-time score updates
         public static System.Action<PlayerScoreData[]> OnPlayerScoresUpdated;
@@ -41,6 +46,14 @@ namespace FirstGearGames.FPSLand.GameModes
             base.OnStartServer();
             Debug.Log("[NetworkGameManager] Server started - initializing individual scoring system");
             _playerScores.ClearAll();
+        }
+
+        public override void OnStopServer()
+        {
+            base.OnStopServer();
+            _gameMode?.OnModeDeactivated();
+            _gameMode?.Cleanup();
+            _gameMode = null;
         }
         
         public override void OnStartClient()
@@ -68,6 +81,7 @@ namespace FirstGearGames.FPSLand.GameModes
                 _playerScores.UpdatePlayer(newPlayer);
                 
                 Debug.Log($"[NetworkGameManager] Human player registered: {playerName} (ID: {playerID}, Team: {team})");
+                _gameMode?.OnPlayerJoined(conn);
                 BroadcastPlayerScores();
             }
         }
@@ -95,6 +109,7 @@ namespace FirstGearGames.FPSLand.GameModes
                 _playerScores.RemovePlayer(playerID);
                 
                 Debug.Log($"[NetworkGameManager] Player unregistered: {playerID}");
+                _gameMode?.OnPlayerLeft(conn);
                 BroadcastPlayerScores();
             }
         }
@@ -518,10 +533,29 @@ namespace FirstGearGames.FPSLand.GameModes
         {
             _currentGameMode = gameMode;
             _currentMapName = mapName;
+            if (_gameMode == null || _gameMode.GameModeType != gameMode)
+            {
+                _gameMode?.OnModeDeactivated();
+                _gameMode?.Cleanup();
+                _gameMode = CreateGameMode(gameMode);
+                _gameMode.Initialize(this);
+                _gameMode.OnModeActivated();
+            }
             ObserversGameSettingsChanged(gameMode, mapName);
             Debug.Log($"[NetworkGameManager] Game settings updated: {gameMode}, {mapName}");
         }
         
+        private static GameModeBase CreateGameMode(GameModeType gameMode)
+        {
+            switch (gameMode)
+            {
+                case GameModeType.TeamDeathMatch: return new TeamDeathMatchMode();
+                case GameModeType.Domination: return new DominationMode();
+                case GameModeType.CaptureTheFlag: return new CaptureTheFlagMode();
+                default: return new FreeForAllMode();
+            }
+        }
+
         [Server]
         public void StartGameFromPersistent()
         {
@@ -560,6 +594,7 @@ namespace FirstGearGames.FPSLand.GameModes
                 StopCoroutine(_gameTimerCoroutine);
             }
             _gameTimerCoroutine = StartCoroutine(GameTimerCoroutine());
+            _gameMode?.OnGameStarted();
             
             ObserversGameStarted();
             BroadcastPlayerScores();
@@ -576,6 +611,7 @@ namespace FirstGearGames.FPSLand.GameModes
             {
                 yield return new WaitForSeconds(1f);
                 _gameTimer -= 1f;
+                _gameMode?.OnTimerTick(_gameTimer);
                 
                 if (Mathf.FloorToInt(_gameTimer) % 30 == 0)
                 {
@@ -610,6 +646,12 @@ namespace FirstGearGames.FPSLand.GameModes
             // No score changes for team modes - environment deaths don't count for either team
         }
         
+        /// <summary>
+        /// The winner in the one form every reader takes: "Red Team", "Blue Team", "Draw" (the
+        /// mode's DetermineWinner) or the free-for-all leader's name; GameModeCanvas adds
+        /// " Wins!" (this once added it too, so the panel said it twice and career stats never
+        /// matched a winner).
+        /// </summary>
         private string DetermineWinner()
         {
             if (_currentGameMode == GameModeType.FreeForAll)
@@ -617,16 +659,11 @@ namespace FirstGearGames.FPSLand.GameModes
                 PlayerScoreData[] leaderboard = GetFFALeaderboard();
                 if (leaderboard.Length > 0)
                 {
-                    return $"{leaderboard[0].playerName} Wins!";
+                    return leaderboard[0].playerName;
                 }
-                return "Game Over";
+                return "Draw";
             }
-            else
-            {
-                if (_redTeamScore > _blueTeamScore) return "Red Team Wins!";
-                if (_blueTeamScore > _redTeamScore) return "Blue Team Wins!";
-                return "Draw!";
-            }
+            return (_gameMode ?? CreateGameMode(_currentGameMode)).DetermineWinner(_redTeamScore, _blueTeamScore);
         }
         
         [Server]
@@ -641,6 +678,7 @@ namespace FirstGearGames.FPSLand.GameModes
             }
             
             _gameState = GameState.GameOver;
+            _gameMode?.OnGameEnded(winner);
             
             if (PersistentGameManager.Instance != null)
             {
@@ -670,7 +708,7 @@ namespace FirstGearGames.FPSLand.GameModes
                 PlayerScoreData[] leaderboard = GetFFALeaderboard();
                 if (leaderboard.Length > 0 && leaderboard[0].GetFFAPoints() >= scoreLimit)
                 {
-                    winner = $"{leaderboard[0].playerName} Wins!";
+                    winner = DetermineWinner();
                     gameEnded = true;
                 }
             }

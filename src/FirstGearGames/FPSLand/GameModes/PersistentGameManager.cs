@@ -551,11 +551,14 @@ namespace FirstGearGames.FPSLand.GameModes
         
         /// <summary>
         /// Despite the name, there is no countdown. State goes straight to InGame, and the
-        /// controller is told to start one second later.
+        /// controller is told to start one second later. The pre-game period runs from here to
+        /// the end of ActuallyStartGameAfterDelay (OnPreGameStarted/OnPreGameEnded, which
+        /// nothing raised before, so their listeners never ran).
         /// </summary>
         public void StartPreGamePeriod()
         {
             Debug.Log("[PersistentGameManager] Starting pre-game period (immediate start)");
+            OnPreGameStarted?.Invoke();
             
             // Set state to InGame immediately
             SetGameState(GameState.InGame);
@@ -594,6 +597,7 @@ namespace FirstGearGames.FPSLand.GameModes
             
             // Clear pre-game status
             OnPreGameStatusChanged?.Invoke("");
+            OnPreGameEnded?.Invoke();
         }
         
         /// <summary>

@@ -681,6 +681,10 @@ namespace FirstGearGames.FPSLand.UI
 
         private void UpdateNameplateVisibility()
         {
+            // A bot may start before the local character exists; look for its camera again until
+            // found, or the tag would never fade or hide.
+            if (_localPlayerCamera == null)
+                FindLocalPlayerCamera();
             if (_localPlayerCamera == null || _nameplateInstance == null)
                 return;
 

@@ -583,6 +583,9 @@ namespace FirstGearGames.FPSLand.UI
             if (networkManager != null)
             {
                 Debug.Log("[ScoreboardUI] Requesting latest scores from NetworkGameManager");
+                // The host gets no score broadcast (ObserversPlayerScoresUpdated skips the server),
+                // so the final rows are read here; this only logged, and game over showed old rows.
+                RefreshScoreboard(networkManager.PlayerScores);
             }
         }
         

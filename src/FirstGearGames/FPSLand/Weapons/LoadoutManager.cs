@@ -252,12 +252,12 @@ namespace FirstGearGames.FPSLand.Weapons
         }
 
         /// <summary>
-        /// Same rebuild as the post-load refresh, but with a 0.2 s delay. It removes every weapon
-        /// without checking InInventory and does not null-check the handler after the wait.
+        /// Same rebuild as the post-load refresh, at once: a loadout change calls it (before, it was
+        /// a delayed coroutine nothing started, so the inventory kept the old weapons). It removes
+        /// every weapon without checking InInventory.
         /// </summary>
-        private IEnumerator RefreshWeaponsAfterDelay()
+        private void RefreshWeapons()
         {
-            yield return new WaitForSeconds(0.2f);
             Debug.Log("[LoadoutManager] Starting weapon refresh...");
             for (int i = 0; i < weaponHandler.Weapons.Length; i++)
             {
@@ -432,8 +432,8 @@ namespace FirstGearGames.FPSLand.Weapons
             Debug.LogError($"[LoadoutManager] Failed to save to cloud after {maxRetries} attempts");
         }
         /// <summary>
-        /// Delegates to the loadout, which returns the chosen weapons as one flags value used by
-        /// the inventory rebuilds.
+        /// Delegates to the loadout, which returns the chosen weapons as one combined value. It is
+        /// only logged: WeaponNames are not bit flags, so the rebuilds test IsInLoadout.
         /// </summary>
         public WeaponNames GetStartingWeaponsForLoadout()
         {
@@ -509,8 +509,8 @@ namespace FirstGearGames.FPSLand.Weapons
             return success;
         }
         /// <summary>
-        /// Switches only the slot the player is currently holding. Changing another category's
-        /// weapon still switches to the weapon for the held category.
+        /// Rebuilds the inventory to the loadout, then switches to the weapon of the category held
+        /// before. Changing another category's weapon still switches to the held category's.
         /// </summary>
         private void ApplyLoadoutToWeaponHandler()
         {
@@ -520,6 +520,7 @@ namespace FirstGearGames.FPSLand.Weapons
             // secondary, melee order. A weapon in none of them, or no weapon at all, counts as
             // primary.
             WeaponCategory currentCategory = GetCurrentWeaponCategory();
+            RefreshWeapons();
             WeaponNames newWeaponName = currentCategory switch
             {
                 WeaponCategory.Primary => currentLoadout.primaryWeapon,

@@ -186,14 +186,14 @@ namespace FirstGearGames.FPSLand.Weapons
                 weaponLevels[weaponName] = wpData.level;
             }
 
-            // save to cloud using your existing CloudSaveManager
+            // save to cloud using your existing CloudSaveManager. Skins are left out (null keeps
+            // them): they are WeaponSkinManager's, and the cached copy passed here was older than
+            // its save of a skin this same level-up unlocked, so that skin was lost.
             bool success = await CloudSaveManager.I.SaveWithSkins(
                 CloudSaveManager.I.LoadedXP,
                 CloudSaveManager.I.LoadedLevel,
                 weaponXP,
-                weaponLevels,
-                CloudSaveManager.I.LoadedSkinData,
-                CloudSaveManager.I.LoadedEquippedSkins
+                weaponLevels
             );
 
             if (success)

@@ -82,6 +82,10 @@ namespace FirstGearGames.FPSLand.Characters.Motors
         /// </summary>
         private Stamina _stamina;
         /// <summary>
+        /// This character's health; a dead character does not move.
+        /// </summary>
+        private Health _health;
+        /// <summary>
         /// Animation driver, if any.
         /// </summary>
         private AnimatorController _animatorController;
@@ -115,6 +119,7 @@ namespace FirstGearGames.FPSLand.Characters.Motors
         private void Start()
         {
             _stamina = GetComponent<Stamina>();
+            _health = GetComponent<Health>();
             _animatorController = GetComponent<AnimatorController>();
         }
 
@@ -125,7 +130,7 @@ namespace FirstGearGames.FPSLand.Characters.Motors
 
         private void Update()
         {
-            if (!IsOwner)
+            if (!IsOwner || (_health != null && _health.CurrentHealth <= 0))
                 return;
 
             Move(BuildReplicateData(), Time.deltaTime);

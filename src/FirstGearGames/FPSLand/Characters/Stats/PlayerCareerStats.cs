@@ -183,6 +183,10 @@ namespace FirstGearGames.FPSLand.Characters.Stats
             if (weaponHandler != null)
             {
                 weaponHandler.OnWeaponEquipped += OnWeaponEquipped;
+                // The weapon held already was equipped before this subscription; without it a
+                // death was charged to no weapon.
+                if (weaponHandler.Weapon != null)
+                    lastUsedWeapon = weaponHandler.Weapon.WeaponName;
             }
 
             // Game state events
@@ -582,10 +586,13 @@ namespace FirstGearGames.FPSLand.Characters.Stats
                 return false;
 
             var playerTeam = GetComponent<Teams.PlayerTeam>();
-            // A player without a PlayerTeam component never wins, so in team-less modes every
-            // non-draw result is recorded as a loss.
+            // A player without a PlayerTeam component never wins.
             if (playerTeam == null)
                 return false;
+
+            // Without a team (free-for-all) the winner is named by the player's own name.
+            if (playerTeam.CurrentTeam == TeamType.None)
+                return winner == GetComponent<UI.PlayerNameplate>()?.GetPlayerName();
 
             // The winner string must match the team enum name followed by " Team". For example, a
             // team Red wins only on "Red Team". Any other text counts as a loss.

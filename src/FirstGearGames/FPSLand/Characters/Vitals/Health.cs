@@ -358,6 +358,9 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
         /// </summary>
         public void Respawned()
         {
+            // A new life starts with no attacker, so a later death with no one shooting (a kill
+            // zone) is environmental rather than credited to whoever hit the previous life.
+            _lastAttacker = null;
             OnRespawned?.Invoke();
 
             if (IsServer)
@@ -714,13 +717,10 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                         
                         // Server player kill report if available
                         var networkGameManager = FindObjectOfType<FirstGearGames.FPSLand.GameModes.NetworkGameManager>();
-                        // When the network game manager exists it owns team scoring, and the local
-                        // AddTeamScore is used only as a fallback so a kill is never scored twice.
-                        if (networkGameManager != null)
-                        {
-                            networkGameManager.CmdPlayerKilled((int)killerTeam, (int)victimTeam);
-                        }
-                        else if (scoreGain > 0)
+                        // When the network game manager exists it scores the kill from the detailed
+                        // report (ProcessKillReport; a second CmdPlayerKilled here scored it twice),
+                        // and the local AddTeamScore is used only as a fallback without it.
+                        if (networkGameManager == null && scoreGain > 0)
                         {
                             PersistentGameManager.Instance.AddTeamScore(killerTeam, scoreGain);
                         }

@@ -70,6 +70,14 @@ namespace FirstGearGames.FPSLand.Characters.Weapons
         /// </summary>
         private InventoryCanvasEntry[] _inventoryEntries = new InventoryCanvasEntry[0];
         /// <summary>
+        /// Aiming down sights of the held weapon; Mouse1 drives it.
+        /// </summary>
+        private WeaponADS _weaponADS;
+        /// <summary>
+        /// This character's health; a dead character reads no input.
+        /// </summary>
+        private Health _health;
+        /// <summary>
         /// Weapon XP a kill gives; matches WeaponProgression.OnKill.
         /// </summary>
         private const int KILL_WEAPON_XP = 25;
@@ -81,6 +89,8 @@ namespace FirstGearGames.FPSLand.Characters.Weapons
             _animatorController = GetComponent<AnimatorController>();
             _weaponProgression = GetComponent<WeaponProgression>();
             _careerStats = GetComponent<PlayerCareerStats>();
+            _weaponADS = GetComponentInChildren<WeaponADS>(true);
+            _health = GetComponent<Health>();
             if (_cameraTransform == null)
             {
                 Camera childCamera = GetComponentInChildren<Camera>(true);
@@ -104,15 +114,18 @@ namespace FirstGearGames.FPSLand.Characters.Weapons
             // The held weapon may leave the inventory from outside, e.g. a loadout refresh.
             if (_weaponIndex != -1 && !WeaponIndexValid())
                 EquipFirstWeapon();
-            if (base.IsOwner && ReadsInput)
+            if (base.IsOwner && ReadsInput && (_health == null || _health.CurrentHealth > 0))
                 ReadInput();
         }
 
         /// <summary>
-        /// Mouse0 fires (held for automatic weapons), R reloads, Alpha1.. pick inventory slots.
+        /// Mouse0 fires (held for automatic weapons), Mouse1 aims down sights while held, R reloads,
+        /// Alpha1.. pick inventory slots.
         /// </summary>
         private void ReadInput()
         {
+            if (_weaponADS != null)
+                _weaponADS.SetAiming(Input.GetMouseButton(1));
             if (Input.GetKeyDown(KeyCode.R))
                 ReloadWeapon();
 

@@ -2136,8 +2136,8 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
             UnityEngine.Cursor.lockState = CursorLockMode.None;
             UnityEngine.Cursor.visible = true;
             
-            // The winner string is shown as given, e.g. "Red" becomes "Red Wins!".
-            if (_winnerText != null) _winnerText.text = winner + " Wins!";
+            // The winner comes as a name ("Red Team", "Guest", or "Draw"): "Red Team Wins!", "Draw!".
+            if (_winnerText != null) _winnerText.text = winner == "Draw" ? "Draw!" : winner + " Wins!";
             
             StartCoroutine(UpdateFinalScoresDelayed());
             

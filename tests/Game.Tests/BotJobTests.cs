@@ -1,0 +1,298 @@
+using System.Linq;
+using FirstGearGames.FPSLand.AI;
+using FirstGearGames.FPSLand.Characters.Stats;
+using FirstGearGames.FPSLand.Characters.Vitals;
+using FirstGearGames.FPSLand.Characters.Weapons;
+using FirstGearGames.FPSLand.GameModes;
+using FirstGearGames.FPSLand.Managers.Gameplay.Canvases;
+using FirstGearGames.FPSLand.Teams;
+using UnityEngine;
+using UnityEngine.AI;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>
+    /// The bots through the host (issue 12): spawn (J37), behave (J38), difficulty (J39),
+    /// animation (J40) and diagnostics (J42), then the count rule spawning rests on.
+    /// </summary>
+    public class BotJobTests
+    {
+        private const float Step = 1f / 60f;
+
+        [Fact]
+        public void LobbyCountSpawnsNamedTeamedBotsAndLowerCountOrOffRemovesThem()
+        {
+            using var host = HostSession.InMatch("Team Deathmatch", 4);
+            Health[] bots = WaitForBots(host, 4);
+
+            Assert.Equal(new[] { "Red_Bot_1", "Blue_Bot_1", "Red_Bot_2", "Blue_Bot_2" }, bots.Select(b => b.name));
+            Assert.Equal(new[] { TeamType.Red, TeamType.Blue, TeamType.Red, TeamType.Blue }, bots.Select(b => Team(b)));
+            Assert.Equal(new[] { 2000, 2001, 2002, 2003 }, bots.Select(b => b.GetComponent<AIPlayerIdData>().playerId));
+            Assert.True(host.WaitFor(() => HostSession.Match.PlayerScores.Count(s => s.isBot) == 4));
+            Assert.Equal(bots.Select(b => b.name).OrderBy(n => n),
+                HostSession.Match.PlayerScores.Where(s => s.isBot).Select(s => s.playerName).OrderBy(n => n));
+
+            // What the lobby's bot controls call: the newest bots leave first.
+            Lobby(2, true);
+            Run(1.2f);
+            Assert.Equal(new[] { "Red_Bot_1", "Blue_Bot_1" }, Bots().Select(b => b.name));
+            Lobby(2, false);
+            Run(0.1f);
+            Assert.Empty(Bots());
+        }
+
+        [Fact]
+        public void BotChasesAndShootsPlayerThroughHitboxRespawnsAfterDelayAndPausesOutsideMatch()
+        {
+            using var host = HostSession.InMatch("Free For All", 1);
+            GameObject player = Player(host);
+            Health bot = WaitForBots(host, 1)[0];
+            Assert.True(host.WaitFor(() => bot.GetComponent<SimpleNavMeshBot>().enabled, 10));
+            Assert.Contains($"[AISpawner] SERVER: Bot {bot.name} paused successfully", host.Log);
+
+            // The bot at the south end facing north, the player 30 m ahead: in sight, out of range.
+            bot.GetComponent<NavMeshAgent>().Warp(new Vector3(0f, 0f, -16f));
+            bot.transform.rotation = Quaternion.identity;
+            player.transform.SetPositionAndRotation(new Vector3(0f, 0f, 14f), Quaternion.Euler(0f, 180f, 0f));
+            Health health = player.GetComponent<Health>();
+            Weapon gun = bot.GetComponent<WeaponHandler>().Weapon;
+            for (int i = 0; i < 600 && health.CurrentHealth == health.MaximumHealth; i++)
+                Engine.Frame(Step);
+
+            Assert.True(health.CurrentHealth < health.MaximumHealth, "the bot's shots hurt the player");
+            Assert.Same(bot.gameObject, health.LastAttacker);
+            Assert.True(gun.ReturnClipRemaining() < gun.ReturnClipSize());
+            Assert.True(Vector3.Distance(bot.transform.position, player.transform.position) <= 25.5f, "the bot walked into range");
+
+            bot.GetComponentsInChildren<Hitbox>()[0].Hit(player, 10000);
+            int frames = 0;
+            for (; frames < 600 && bot.CurrentHealth <= 0; frames++)
+                Engine.Frame(Step);
+            Assert.InRange(frames * Step, 4.9f, 5.2f);
+            Assert.Equal(bot.MaximumHealth, bot.CurrentHealth);
+            Assert.True(AtSpawnPoint(bot.gameObject));
+
+            HostSession.Match._gameTimer = 0.5f;
+            Run(1f);
+            Assert.Equal(GameState.GameOver, PersistentGameManager.Instance.CurrentState);
+            Assert.False(bot.GetComponent<SimpleNavMeshBot>().enabled);
+            Assert.False(bot.GetComponent<SimpleAIShooter>().enabled);
+        }
+
+        [Fact]
+        public void LobbyDifficultyGivesBotsTheManagersPresets()
+        {
+            using var host = HostSession.HostingInLobby();
+            host.Do("slide BotCountSlider 1", "select BotDifficultyDropdown 0", "click StartGameButton");
+            Assert.True(host.WaitFor(() => HostSession.Match?._gameState == GameState.InGame, 20));
+            string bot = WaitForBots(host, 1)[0].name;
+            Run(0.1f);
+            AssertPreset(host, bot, "0.35", "1.20", "0.70", "2 shots, 0.40", "25.0", "1.20");
+
+            Lobby(1, true, GameModeCanvas.BotDifficulty.Normal);
+            AssertPreset(host, bot, "0.50", "0.80", "1.00", "3 shots, 0.25", "35.0", "0.80");
+            Lobby(1, true, GameModeCanvas.BotDifficulty.Hard);
+            AssertPreset(host, bot, "0.70", "0.50", "1.30", "4 shots, 0.18", "40.0", "0.60");
+            Lobby(1, true, GameModeCanvas.BotDifficulty.Expert);
+            AssertPreset(host, bot, "0.85", "0.30", "1.60", "5 shots, 0.15", "45.0", "0.50");
+        }
+
+        [Fact]
+        public void BridgePassesMovementPitchAndWeaponToAnimator()
+        {
+            using var host = HostSession.InMatch("Free For All", 1);
+            GameObject player = Player(host);
+            Health bot = WaitForBots(host, 1)[0];
+            Assert.True(host.WaitFor(() => bot.GetComponent<SimpleNavMeshBot>().enabled, 10));
+            Freeze(bot);
+            Animator animator = bot.GetComponent<Animator>();
+            NavMeshAgent agent = bot.GetComponent<NavMeshAgent>();
+            agent.updateRotation = false;
+            agent.isStopped = false;
+
+            // Raised 5 m over a player 10 m ahead: the bot looks down at him (26.6 degrees).
+            agent.Warp(new Vector3(0f, 5f, -10f));
+            bot.transform.rotation = Quaternion.identity;
+            player.transform.position = Vector3.zero;
+            Run(1.5f);
+            Assert.Equal(Mathf.Atan2(5f, 10f) * Mathf.Rad2Deg, animator.GetFloat("Pitch"), 0);
+
+            agent.SetDestination(bot.transform.position + Vector3.forward * 10f);
+            Run(1f);
+            Assert.Equal(1f, animator.GetFloat("Forward"), 1);
+            Assert.Equal(0f, animator.GetFloat("Horizontal"), 1);
+
+            agent.SetDestination(bot.transform.position + Vector3.right * 10f);
+            Run(1f);
+            Assert.Equal(1f, animator.GetFloat("Horizontal"), 1);
+            Assert.Equal(0f, animator.GetFloat("Forward"), 1);
+
+            bot.GetComponent<BotAnimationBridge>().SetWeapon(2);
+            Assert.Equal(2, animator.GetInteger("WeaponIndex"));
+        }
+
+        [Fact]
+        public void DebuggerTKeyShotHitsPlayerAndDiagnosticsReportsAndDisablesIt()
+        {
+            using var host = HostSession.InMatch("Free For All", 1);
+            GameObject player = Player(host);
+            Health bot = WaitForBots(host, 1)[0];
+            Assert.True(host.WaitFor(() => bot.GetComponent<SimpleNavMeshBot>().enabled, 10));
+            Freeze(bot);
+            bot.GetComponent<NavMeshAgent>().Warp(new Vector3(0f, 0f, -6f));
+            bot.transform.rotation = Quaternion.identity;
+            bot.transform.Find("AI_FakeCamera").localRotation = Quaternion.identity;
+            player.transform.SetPositionAndRotation(new Vector3(0f, 0f, 4f), Quaternion.identity);
+            Health health = player.GetComponent<Health>();
+
+            host.Do($"add {bot.name} AIShootingDebugger");
+            int before = host.Log.Length;
+            host.Do("press T");
+            string shot = host.Log.Substring(before);
+            Assert.Contains("=== TESTING AI SHOOTING MECHANICS ===", shot);
+            Assert.Contains("✅ RAYCAST HIT", shot);
+            Assert.Contains("✅ DAMAGE SYSTEM WORKING!", shot);
+            int expected = int.Parse(Line(shot, "  - Expected Damage: "));
+            Assert.Equal(expected.ToString(), Line(shot, "Actual damage dealt: "));
+            Assert.Equal(health.MaximumHealth - expected, health.CurrentHealth);
+
+            bot.GetComponent<SimpleAIShooter>().enabled = true;
+            host.Do($"add {bot.name} AIBotDiagnostics");
+            before = host.Log.Length;
+            Run(1.2f);
+            string report = host.Log.Substring(before);
+            Assert.Contains($"=== RUNNING FULL DIAGNOSTICS FOR {bot.name} ===", report);
+            Assert.Contains("✅ Current weapon is valid: M5A1", report);
+            Assert.Contains("  - Hitboxes: 2", report);
+            Assert.Contains("✅ AUTO-FIX: Disabled AIShootingDebugger", report);
+            Assert.Contains($"=== DIAGNOSTICS COMPLETE FOR {bot.name} ===", report);
+            Assert.False(bot.GetComponent<AIShootingDebugger>().enabled);
+            Assert.True(bot.GetComponent<SimpleAIShooter>().enabled && bot.GetComponent<WeaponHandler>().enabled);
+        }
+
+        [Fact]
+        public void ReappliedCountWithDeadBotKeepsCountInsteadOfSpawningSecondSet()
+        {
+            using var host = HostSession.InMatch("Free For All", 3);
+            Health[] bots = WaitForBots(host, 3);
+            GameObject player = Player(host);
+            bots[1].GetComponentsInChildren<Hitbox>()[0].Hit(player, 10000);
+            Engine.Frame(Step);
+
+            Lobby(3, true);
+            Run(1.5f);
+            Assert.Equal(new[] { "FFA_Bot_1", "FFA_Bot_2", "FFA_Bot_3" }, Bots().Select(b => b.name));
+            Assert.Equal(3, Object.FindObjectOfType<AISpawner>().GetSpawnedAI().Count);
+        }
+
+        [Fact]
+        public void ChasingBotWalkingPastStuckTimeIsNotTakenForStuck()
+        {
+            using var host = HostSession.InMatch("Free For All", 1);
+            GameObject player = Player(host);
+            Health bot = WaitForBots(host, 1)[0];
+            Assert.True(host.WaitFor(() => bot.GetComponent<SimpleNavMeshBot>().enabled, 10));
+
+            // The player kept 30 m ahead: in sight, out of shooting range, so the bot keeps walking.
+            Vector3 ahead = new Vector3(1f, 0f, 1f).normalized * 30f;
+            bot.GetComponent<NavMeshAgent>().Warp(new Vector3(-17f, 0f, -17f));
+            bot.transform.rotation = Quaternion.LookRotation(ahead);
+            Vector3 start = bot.transform.position;
+            for (int i = 0; i < 240; i++)
+            {
+                player.transform.position = bot.transform.position + ahead;
+                Engine.Frame(Step);
+            }
+
+            Assert.True(Vector3.Distance(start, bot.transform.position) > 12f, "walked the 4 s");
+            int before = host.Log.Length;
+            host.Do($"menu {bot.name} Bot Status Summary");
+            string status = host.Log.Substring(before);
+            Assert.Contains("Is Stuck: False", status);
+            Assert.Contains($"Current Target: {player.name}", status);
+        }
+
+        // ---------- helpers ----------
+
+        /// <summary>
+        /// The lobby's bot settings as its controls hand them over (PersistentGameManager passes
+        /// them on to the AISpawner).
+        /// </summary>
+        private static void Lobby(int count, bool enabled, GameModeCanvas.BotDifficulty difficulty = GameModeCanvas.BotDifficulty.Normal)
+        {
+            PersistentGameManager.Instance.SetBotSettings(enabled, count, difficulty, true);
+        }
+
+        private static void AssertPreset(HostSession host, string bot, string accuracy, string reaction, string aggression,
+            string burst, string range, string search)
+        {
+            int before = host.Log.Length;
+            host.Do($"menu {bot} Debug AI Shooter Status", $"menu {bot} Bot Status Summary");
+            string status = host.Log.Substring(before);
+            Assert.Contains($"Accuracy: {accuracy} ", status);
+            Assert.Contains($"Reaction Time: {reaction}s", status);
+            Assert.Contains($"Aggression: {aggression}x", status);
+            Assert.Contains($"Burst: {burst}s delay", status);
+            Assert.Contains($"Detection Range: {range}m", status);
+            Assert.Contains($"Search Frequency: {search}s", status);
+        }
+
+        /// <summary>
+        /// The rest of the first line of text that starts with prefix.
+        /// </summary>
+        private static string Line(string text, string prefix)
+        {
+            string line = text.Split('\n').First(l => l.StartsWith(prefix));
+            return line.Substring(prefix.Length).Trim();
+        }
+
+        private static GameObject Player(HostSession host)
+        {
+            Assert.True(host.WaitFor(() => Object.FindObjectsOfType<PlayerCareerStats>().Any(s => s.IsOwner), 10));
+            return Object.FindObjectsOfType<PlayerCareerStats>().Single(s => s.IsOwner).gameObject;
+        }
+
+        /// <summary>
+        /// The live bots in spawn order, once there are count of them.
+        /// </summary>
+        private static Health[] WaitForBots(HostSession host, int count)
+        {
+            Assert.True(host.WaitFor(() => Bots().Length == count, 10), $"{Bots().Length} bots, not {count}");
+            return Bots();
+        }
+
+        private static Health[] Bots()
+        {
+            return Object.FindObjectsOfType<AIPlayerIdData>().OrderBy(b => b.playerId)
+                .Select(b => b.GetComponent<Health>()).ToArray();
+        }
+
+        private static TeamType Team(Health bot)
+        {
+            return bot.GetComponent<PlayerTeam>().CurrentTeam;
+        }
+
+        /// <summary>
+        /// Stops a bot's own walking and shooting so it stays as the test sets it.
+        /// </summary>
+        private static void Freeze(Health bot)
+        {
+            bot.GetComponent<SimpleNavMeshBot>().enabled = false;
+            bot.GetComponent<SimpleAIShooter>().enabled = false;
+        }
+
+        private static bool AtSpawnPoint(GameObject character)
+        {
+            Vector3 at = character.transform.position;
+            return Object.FindObjectsOfType<Transform>().Any(t => t.name.StartsWith("SpawnPoint")
+                && Mathf.Abs(t.position.x - at.x) < 0.1f && Mathf.Abs(t.position.z - at.z) < 0.1f);
+        }
+
+        private static void Run(float seconds)
+        {
+            for (float t = 0f; t < seconds; t += Step)
+                Engine.Frame(Step);
+        }
+    }
+}

@@ -1,0 +1,241 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using FirstGearGames.FPSLand.Audio;
+using FirstGearGames.FPSLand.Characters.Stats;
+using FirstGearGames.FPSLand.UI;
+using FirstGearGames.FPSLand.Weapons;
+using Host;
+using Unity.Services.Authentication;
+using UnityEngine;
+using Xunit;
+using Button = UnityEngine.UI.Button;
+
+namespace Game.Tests
+{
+    /// <summary>
+    /// The main menu's account, stats, loadout, music, button-sound and link jobs (J2-J6, J9-J11),
+    /// through the host's MainMenu scene and commands, then the rules they rest on.
+    /// </summary>
+    public class MainMenuJobTests
+    {
+        private const string Password = "Abcdef1!";
+
+        [Fact]
+        public void GuestSignInShowsProfileAndEnablesLoadoutAndStats()
+        {
+            using var host = HostSession.AtMainMenu();
+            host.Do("click GuestLoginButton");
+            string shown = host.WaitForShow("LoadoutButton [button]");
+
+            string id = AuthenticationService.Instance.PlayerId.Substring(0, 8);
+            Assert.Contains($"PlayerStatsText \"Welcome, Guest ({id}...)\\nLevel 1 | XP: 0\\nCareer: 0 Kills | 0 Matches\"", shown);
+            Assert.Contains("StatsButton [button]", shown);
+            Assert.Contains("Text \"Weapon Loadout\"", shown);
+            Assert.Contains("Text \"Player Statistics\"", shown);
+        }
+
+        [Fact]
+        public void AccountSignUpWrongPasswordStaysThenRightPasswordFindsSavedData()
+        {
+            using var host = AtLoginPanel();
+            SignUp(host, "alice");
+            Complete(host, CloudSaveManager.I.Save(50, 2));
+            host.Do("click SignOutButton");
+
+            SignIn(host, "alice", "Wrong1!x");
+            host.WaitForShow("Sign in failed");
+            host.Wait(0.2);
+            Assert.Contains("LoginStatusText \"Sign in failed: Wrong password\"", host.Show());
+
+            SignIn(host, "alice", Password);
+            Assert.Contains("Welcome, alice\\nLevel 2 | XP: 50", host.WaitForShow("Welcome, alice"));
+        }
+
+        [Fact]
+        public void SignOutShowsLoginPanelAndClearsCachedData()
+        {
+            using var host = HostSession.SignedInAsGuest();
+            Complete(host, CloudSaveManager.I.Save(50, 2));
+
+            host.Do("click SignOutButton");
+
+            Assert.Contains("LoginStatusText \"Signed out successfully\"", host.WaitForShow("Signed out"));
+            Assert.False(CloudSaveManager.I.IsLoaded);
+            Assert.Equal((0, 1), (CloudSaveManager.I.LoadedXP, CloudSaveManager.I.LoadedLevel));
+        }
+
+        [Fact]
+        public void CareerStatsTabsShowSavedStatsAndCloseHidesPanel()
+        {
+            using var host = HostSession.SignedInAsGuest();
+            host.WaitFor(() => CloudSaveManager.I.IsLoaded);
+            Complete(host, CloudSaveManager.I.SaveWithCareerStats(0, 1,
+                careerStats: new OverallStats { totalKills = 12, totalDeaths = 4, totalMatches = 3, totalWins = 2 },
+                careerWeaponStats: new Dictionary<string, WeaponStats> { ["M4A1"] = new WeaponStats { kills = 12, shotsFired = 120, shotsHit = 30 } },
+                careerGameModeStats: new Dictionary<string, GameModeStats> { ["TeamDeathMatch"] = new GameModeStats { matches = 3, wins = 2, losses = 1 } }));
+            Complete(host, CloudSaveManager.I.LoadPlayerData());
+
+            string overview = host.Do("click StatsButton", "show");
+            Assert.Contains("Kills: 12", overview);
+            Assert.Contains("Win Rate: 66.7%", overview);
+            Assert.Contains("Accuracy: 25.0%", host.Do("click WeaponsTabButton", "show"));
+            Assert.Contains("--- TeamDeathMatch ---\\nMatches: 3\\nWins: 2", host.Do("click GameModeTabButton", "show"));
+            Assert.DoesNotContain("StatsPanel", host.Do("click StatsPanel/CloseButton", "show"));
+        }
+
+        [Fact]
+        public void LoadoutWeaponAndSkinChoiceIsSavedAndBackAfterRestart()
+        {
+            using var host = AtLoginPanel();
+            SignUp(host, "bob");
+            // The Arctic skin as a weapon level-up in a match unlocks it.
+            Complete(host, CloudSaveManager.I.SaveWithSkins(0, 1, skinUnlocks: new Dictionary<string, int> { ["M4A1_Arctic"] = 1 }));
+
+            host.Do("click LoadoutButton", "click PrimaryCategoryButton", "click ChangeWeaponButton",
+                "click WeaponButton(Clone)#2", "click EquipWeaponButton", "click BackFromWeaponPreviewButton",
+                "click BackFromWeaponsButton", "click CustomizeSkinsButton", "click SkinButton(Clone)#2",
+                "click EquipSkinButton", "press Escape");
+            Assert.True(host.WaitFor(() => CloudSaveManager.I.LoadedPrimaryWeapon == WeaponNames.M4A1
+                && CloudSaveManager.I.LoadedEquippedSkins.GetValueOrDefault("M4A1") == "M4A1_Arctic"));
+            Assert.DoesNotContain("WeaponSkinUI", host.Show());
+
+            host.Restart();
+            WaitForMenuStart(host);
+            SignIn(host, "bob", Password);
+            host.WaitForShow("Welcome, bob");
+            string shown = host.Do("click LoadoutButton", "show");
+            Assert.Contains("CurrentWeaponNameText \"M4A1 Assault Rifle\"", shown);
+            Assert.Contains("CurrentSkinNameText \"Arctic\"", shown);
+        }
+
+        [Fact]
+        public void MusicPlaysMovesOnTogglesAndKeepsMuteAndTrackAcrossRestart()
+        {
+            using var host = HostSession.AtMainMenu(settle: false);
+            host.WaitFor(() => MusicManager.Instance != null);
+            var music = MusicManager.Instance;
+            music.SetTracks(new[] { Assets.Clip("Short", 0.2f), Assets.Clip("Long", 60f) });
+            Assert.True(host.WaitFor(() => music.CurrentTrack.name == "Long" && music.IsPlaying));
+
+            Assert.Contains("PlayPauseButton [button, icon PlayIcon]", host.Do("click PlayPauseButton", "show"));
+            Assert.False(music.IsPlaying);
+            host.Do("slide VolumeSlider 0.25", "menu MusicManager Toggle Mute");
+            Assert.Contains("PlayPauseButton [button, icon PauseIcon]", host.Do("click PlayPauseButton", "show"));
+            Assert.Equal(0.25f, music.Volume);
+
+            host.Restart();
+            Assert.True(MusicManager.Instance.IsMuted);
+            Assert.Equal(1, MusicManager.Instance.CurrentTrackIndex);
+        }
+
+        [Fact]
+        public void EveryButtonGetsButtonAudioAndHoverAndClickPlayOnSharedSource()
+        {
+            using var host = HostSession.AtMainMenu();
+            var buttons = Object.FindObjectsOfType<Button>(true);
+            Assert.Contains(buttons, b => b.name == "LoadoutButton");
+            Assert.All(buttons, b => Assert.NotNull(b.GetComponent<ButtonAudio>()));
+
+            AudioSource.PlayedOneShots.Clear();
+            host.Do("hover SignUpButton", "click SignUpButton");
+
+            Assert.Equal(new[] { "ButtonHover", "ButtonClick" }, AudioSource.PlayedOneShots.Select(c => c.name));
+            Assert.True(GameObject.Find("ButtonAudioSource").GetComponent<AudioSource>().isPlaying);
+        }
+
+        [Fact]
+        public void CommunityLinkOpensConfiguredUrl()
+        {
+            using var host = HostSession.AtMainMenu();
+            host.Do("click SuperSimpleDiscordLink");
+            Assert.Contains("OpenURL: https://discord.gg/EXAMPLE", host.Log);
+        }
+
+        // ---------- rules the jobs rest on ----------
+
+        [Fact]
+        public void SignUpRefusesEmptyShortAndWeakPasswordsWithTheirMessages()
+        {
+            using var host = AtLoginPanel();
+            Assert.Contains("Please enter username and password", host.Do("type UsernameInput carol", "click SignUpButton", "show"));
+            Assert.Contains("Password must be at least 8 characters", host.Do("type PasswordInput Ab1!", "click SignUpButton", "show"));
+            Assert.Contains("Password must contain: 1 uppercase", host.Do("type PasswordInput Abcdefg1", "click SignUpButton", "show"));
+            Assert.False(AuthenticationService.Instance.IsSignedIn);
+        }
+
+        [Fact]
+        public void SignUpWithTakenUsernameKeepsTheReason()
+        {
+            using var host = AtLoginPanel();
+            SignUp(host, "dave");
+            host.Do("click SignOutButton");
+
+            host.Do("type UsernameInput dave", $"type PasswordInput {Password}", "click SignUpButton");
+            host.WaitForShow("Sign in failed");
+            host.Wait(0.2);
+            Assert.Contains("LoginStatusText \"Sign in failed: Username 'dave' is already taken\"", host.Show());
+        }
+
+        [Fact]
+        public void StatsBeforeDataIsLoadedShowNoDataPanel()
+        {
+            using var host = HostSession.AtMainMenu();
+            string shown = host.Do("menu PlayerStatsUI Debug: Test Open Panel", "show");
+            Assert.Contains("NoDataText \"Player data not loaded.", shown);
+            Assert.DoesNotContain("StatsPanel", shown);
+        }
+
+        [Fact]
+        public void LockedWeaponAndSkinCannotBeEquippedShowRequirementAndStaySilent()
+        {
+            using var host = HostSession.SignedInAsGuest();
+            host.WaitForShow("LoadoutButton [button]");
+            string weapon = host.Do("click LoadoutButton", "click ChangeWeaponButton", "click WeaponButton(Clone)#3", "show");
+            Assert.Contains("PreviewWeaponProgressText \"Level 1/3\\nRequirement: Reach Level 3\"", weapon);
+            AudioSource.PlayedOneShots.Clear();
+            Assert.Contains("refused", host.Do("hover EquipWeaponButton", "click EquipWeaponButton"));
+            Assert.Empty(AudioSource.PlayedOneShots);
+
+            string skin = host.Do("click BackFromWeaponPreviewButton", "click BackFromWeaponsButton",
+                "click CustomizeSkinsButton", "click SkinButton(Clone)#2", "show");
+            Assert.Contains("PreviewUnlockStatusText \"Requires Level 2\"", skin);
+            Assert.Contains("refused", host.Do("click EquipSkinButton"));
+            Assert.Equal(WeaponNames.M5A1, CloudSaveManager.I.LoadedPrimaryWeapon);
+        }
+
+        /// <summary>
+        /// The login panel once the menu's own start has finished: it shows the login screen again
+        /// 0.5 s after the services are ready, which would clear what a quicker test typed.
+        /// </summary>
+        private static HostSession AtLoginPanel()
+        {
+            var host = HostSession.AtMainMenu();
+            WaitForMenuStart(host);
+            return host;
+        }
+
+        private static void WaitForMenuStart(HostSession host)
+        {
+            var started = typeof(MainMenuManager).GetField("_isInitialized", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True(host.WaitFor(() => (bool)started.GetValue(Object.FindObjectOfType<MainMenuManager>())));
+        }
+
+        private static void SignUp(HostSession host, string username)
+        {
+            host.Do($"type UsernameInput {username}", $"type PasswordInput {Password}", "click SignUpButton");
+            host.WaitForShow($"Welcome, {username}");
+        }
+
+        private static void SignIn(HostSession host, string username, string password)
+        {
+            host.Do($"type UsernameInput {username}", $"type PasswordInput {password}", "click LoginButton");
+        }
+
+        private static void Complete(HostSession host, Task<bool> task)
+        {
+            Assert.True(host.WaitFor(() => task.IsCompleted) && task.Result);
+        }
+    }
+}
