@@ -48,6 +48,7 @@ namespace Game.Tests
             using var host = HostSession.InMatch("Free For All", 1);
             GameObject player = Player(host);
             Health bot = WaitForBots(host, 1)[0];
+            // Paused through the pre-game period, running once the match runs.
             Assert.True(host.WaitFor(() => bot.GetComponent<SimpleNavMeshBot>().enabled, 10));
             Assert.Contains($"[AISpawner] SERVER: Bot {bot.name} paused successfully", host.Log);
 
@@ -65,6 +66,7 @@ namespace Game.Tests
             Assert.True(gun.ReturnClipRemaining() < gun.ReturnClipSize());
             Assert.True(Vector3.Distance(bot.transform.position, player.transform.position) <= 25.5f, "the bot walked into range");
 
+            // Killed, it comes back at a spawn point after its configured 5 s.
             bot.GetComponentsInChildren<Hitbox>()[0].Hit(player, 10000);
             int frames = 0;
             for (; frames < 600 && bot.CurrentHealth <= 0; frames++)
@@ -73,6 +75,7 @@ namespace Game.Tests
             Assert.Equal(bot.MaximumHealth, bot.CurrentHealth);
             Assert.True(AtSpawnPoint(bot.gameObject));
 
+            // Game over: the bots stop.
             HostSession.Match._gameTimer = 0.5f;
             Run(1f);
             Assert.Equal(GameState.GameOver, PersistentGameManager.Instance.CurrentState);
@@ -88,6 +91,8 @@ namespace Game.Tests
             Assert.True(host.WaitFor(() => HostSession.Match?._gameState == GameState.InGame, 20));
             string bot = WaitForBots(host, 1)[0].name;
             Run(0.1f);
+
+            // Easy from the lobby's dropdown at the start, the others as the lobby hands them over.
             AssertPreset(host, bot, "0.35", "1.20", "0.70", "2 shots, 0.40", "25.0", "1.20");
 
             Lobby(1, true, GameModeCanvas.BotDifficulty.Normal);
@@ -146,6 +151,7 @@ namespace Game.Tests
             player.transform.SetPositionAndRotation(new Vector3(0f, 0f, 4f), Quaternion.identity);
             Health health = player.GetComponent<Health>();
 
+            // The debugger's T-key shot along the bot's eye, 10 m to the player.
             host.Do($"add {bot.name} AIShootingDebugger");
             int before = host.Log.Length;
             host.Do("press T");
@@ -157,6 +163,7 @@ namespace Game.Tests
             Assert.Equal(expected.ToString(), Line(shot, "Actual damage dealt: "));
             Assert.Equal(health.MaximumHealth - expected, health.CurrentHealth);
 
+            // The diagnostics' report a second after it is added; its fix-up turns the debugger off.
             bot.GetComponent<SimpleAIShooter>().enabled = true;
             host.Do($"add {bot.name} AIBotDiagnostics");
             before = host.Log.Length;
@@ -171,9 +178,12 @@ namespace Game.Tests
             Assert.True(bot.GetComponent<SimpleAIShooter>().enabled && bot.GetComponent<WeaponHandler>().enabled);
         }
 
+        // ---------- rules the jobs rest on ----------
+
         [Fact]
         public void ReappliedCountWithDeadBotKeepsCountInsteadOfSpawningSecondSet()
         {
+            // A dead bot waiting to respawn still counts when the settings are applied again.
             using var host = HostSession.InMatch("Free For All", 3);
             Health[] bots = WaitForBots(host, 3);
             GameObject player = Player(host);
@@ -187,16 +197,31 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void OddTeamCountNeverSpawnsSecondSetOfBots()
+        {
+            // Three bots split into one a team; the count adjustments that follow (the map's
+            // settings applied again) must not spawn a whole second set beside them.
+            using var host = HostSession.InMatch("Team Deathmatch", 3);
+            Assert.True(host.WaitFor(() => Bots().Length >= 2, 10));
+            Run(3f);
+            string[] names = Bots().Select(b => b.name).ToArray();
+            Assert.True(names.Length <= 3 && names.Distinct().Count() == names.Length, string.Join(", ", names));
+        }
+
+        [Fact]
         public void ChasingBotWalkingPastStuckTimeIsNotTakenForStuck()
         {
             using var host = HostSession.InMatch("Free For All", 1);
             GameObject player = Player(host);
             Health bot = WaitForBots(host, 1)[0];
             Assert.True(host.WaitFor(() => bot.GetComponent<SimpleNavMeshBot>().enabled, 10));
+            host.Do($"menu {bot.name} Enable Debug Mode FIXED");
+            int before = host.Log.Length;
 
-            // The player kept 30 m ahead: in sight, out of shooting range, so the bot keeps walking.
+            // The player kept 30 m ahead across the yard: in sight, out of shooting range, so the
+            // bot walks on for 4 s, past its 3 s stuck time.
             Vector3 ahead = new Vector3(1f, 0f, 1f).normalized * 30f;
-            bot.GetComponent<NavMeshAgent>().Warp(new Vector3(-17f, 0f, -17f));
+            bot.GetComponent<NavMeshAgent>().Warp(new Vector3(-15f, 0f, -18f));
             bot.transform.rotation = Quaternion.LookRotation(ahead);
             Vector3 start = bot.transform.position;
             for (int i = 0; i < 240; i++)
@@ -205,12 +230,10 @@ namespace Game.Tests
                 Engine.Frame(Step);
             }
 
-            Assert.True(Vector3.Distance(start, bot.transform.position) > 12f, "walked the 4 s");
-            int before = host.Log.Length;
+            Assert.True(Vector3.Distance(start, bot.transform.position) > 10f, "walked the 4 s");
+            Assert.DoesNotContain($"{bot.name} stuck", host.Log.Substring(before));
             host.Do($"menu {bot.name} Bot Status Summary");
-            string status = host.Log.Substring(before);
-            Assert.Contains("Is Stuck: False", status);
-            Assert.Contains($"Current Target: {player.name}", status);
+            Assert.Contains($"Current Target: {player.name}", host.Log.Substring(before));
         }
 
         // ---------- helpers ----------

@@ -1325,9 +1325,8 @@ namespace FirstGearGames.FPSLand.AI
             }
             else if (aliveAI < targetCount)
             {
-                // The missing count is only checked for being positive. SpawnAdditionalAI then
-                // runs a full game-mode spawn, which computes its own count and does not subtract
-                // bots already spawned.
+                // SpawnAdditionalAI runs a full game-mode spawn, which computes its own count, so
+                // it replaces the bots already there rather than adding a second set beside them.
                 SpawnAdditionalAI(targetCount - aliveAI);
             }
         }
@@ -1339,6 +1338,7 @@ namespace FirstGearGames.FPSLand.AI
             // This assumes PersistentGameManager.Instance exists. It is not null-checked here,
             // unlike in OnPreGameEnded.
             GameModeType currentMode = PersistentGameManager.Instance.CurrentGameMode;
+            DespawnAllAI();
             SpawnAIForGameMode(currentMode);
         }
 
