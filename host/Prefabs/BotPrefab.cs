@@ -80,17 +80,7 @@ namespace Host
             var skin = Child(model, "Ch15_Body").AddComponent<SkinnedMeshRenderer>();
             skin.materials = new[] { Assets.Art<Material>("BotSkin"), Assets.Art<Material>("TeamDefault") };
 
-            // Hitboxes: head (multiplier at Health's headshot threshold) and body.
-            var head = Child(root, "HeadHitbox");
-            head.layer = LayerManager.HitboxLayerNumber;
-            head.transform.localPosition = new Vector3(0f, 1.7f, 0f);
-            head.AddComponent<SphereCollider>().radius = 0.2f;
-            Set(head.AddComponent<Hitbox>(), "_multiplier", 2.5f);
-            var chest = Child(root, "BodyHitbox");
-            chest.layer = LayerManager.HitboxLayerNumber;
-            chest.transform.localPosition = new Vector3(0f, 0.75f, 0f);
-            chest.AddComponent<BoxCollider>().size = new Vector3(0.6f, 1.5f, 0.4f);
-            Set(chest.AddComponent<Hitbox>(), "_multiplier", 1f);
+            var head = AddHitboxes(root);
 
             // The eye SimpleAIShooter and AIShootingDebugger look for by name; the rifle hangs
             // from it, so shots leave where the bot aims.

@@ -99,17 +99,7 @@ namespace Host
             var body = Child(model, "Ch15_Body").AddComponent<SkinnedMeshRenderer>();
             body.materials = new[] { Assets.Art<Material>("CharacterSkin"), Assets.Art<Material>("TeamDefault") };
 
-            // Hitboxes: head (multiplier at Health's headshot threshold) and body.
-            var head = Child(root, "HeadHitbox");
-            head.layer = LayerManager.HitboxLayerNumber;
-            head.transform.localPosition = new Vector3(0f, 1.7f, 0f);
-            head.AddComponent<SphereCollider>().radius = 0.2f;
-            Set(head.AddComponent<Hitbox>(), "_multiplier", 2.5f);
-            var chest = Child(root, "BodyHitbox");
-            chest.layer = LayerManager.HitboxLayerNumber;
-            chest.transform.localPosition = new Vector3(0f, 0.75f, 0f);
-            chest.AddComponent<BoxCollider>().size = new Vector3(0.6f, 1.5f, 0.4f);
-            Set(chest.AddComponent<Hitbox>(), "_multiplier", 1f);
+            AddHitboxes(root);
 
             // First-person camera at eye height; weapons hang from its right hand bone.
             var cameraObject = Child(root, "Camera");
@@ -253,6 +243,25 @@ namespace Host
             var source = _shotAudio.AddComponent<AudioSource>();
             Set(_shotAudio.AddComponent<OneShotAudio>(), "_audioSource", source);
             return _shotAudio;
+        }
+
+        /// <summary>
+        /// Head (multiplier at Health's headshot threshold) and body hitboxes on the hitbox layer;
+        /// returns the head.
+        /// </summary>
+        internal static GameObject AddHitboxes(GameObject root)
+        {
+            var head = Child(root, "HeadHitbox");
+            head.layer = LayerManager.HitboxLayerNumber;
+            head.transform.localPosition = new Vector3(0f, 1.7f, 0f);
+            head.AddComponent<SphereCollider>().radius = 0.2f;
+            Set(head.AddComponent<Hitbox>(), "_multiplier", 2.5f);
+            var chest = Child(root, "BodyHitbox");
+            chest.layer = LayerManager.HitboxLayerNumber;
+            chest.transform.localPosition = new Vector3(0f, 0.75f, 0f);
+            chest.AddComponent<BoxCollider>().size = new Vector3(0.6f, 1.5f, 0.4f);
+            Set(chest.AddComponent<Hitbox>(), "_multiplier", 1f);
+            return head;
         }
     }
 }
