@@ -9,6 +9,7 @@ using FirstGearGames.FPSLand.Teams;
 using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
+using static Game.Tests.World;
 
 namespace Game.Tests
 {
@@ -18,8 +19,6 @@ namespace Game.Tests
     /// </summary>
     public class BotJobTests
     {
-        private const float Step = 1f / 60f;
-
         [Fact]
         public void LobbyCountSpawnsNamedTeamedBotsAndLowerCountOrOffRemovesThem()
         {
@@ -303,19 +302,6 @@ namespace Game.Tests
         {
             bot.GetComponent<SimpleNavMeshBot>().enabled = false;
             bot.GetComponent<SimpleAIShooter>().enabled = false;
-        }
-
-        private static bool AtSpawnPoint(GameObject character)
-        {
-            Vector3 at = character.transform.position;
-            return Object.FindObjectsOfType<Transform>().Any(t => t.name.StartsWith("SpawnPoint")
-                && Mathf.Abs(t.position.x - at.x) < 0.1f && Mathf.Abs(t.position.z - at.z) < 0.1f);
-        }
-
-        private static void Run(float seconds)
-        {
-            for (float t = 0f; t < seconds; t += Step)
-                Engine.Frame(Step);
         }
     }
 }

@@ -7,6 +7,7 @@ using FishNet.Connection;
 using FishNet.Managing;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.World;
 
 namespace Game.Tests
 {
@@ -18,7 +19,6 @@ namespace Game.Tests
     public class CharacterRuleTests
     {
         private const string SceneName = "CharacterRules";
-        private const float Step = 1f / 60f;
 
         private readonly NetworkConnection _owner;
 
@@ -136,13 +136,13 @@ namespace Game.Tests
             Stamina stamina = character.GetComponent<Stamina>();
             Engine.SetKey(KeyCode.W, true);
             Engine.SetKey(KeyCode.LeftShift, true);
-            float sprintSpeed = Speed(character);
+            float sprintSpeed = Speed(character, Step);
 
             for (int i = 0; i < 1000 && stamina.CanSprint(); i++)
                 Engine.Frame(Step);
             Assert.False(stamina.CanSprint());
             Engine.Frame(Step);
-            float tiredSpeed = Speed(character);
+            float tiredSpeed = Speed(character, Step);
             float recharged = stamina.CurrentStamina;
 
             Assert.True(sprintSpeed > tiredSpeed * 1.5f, $"sprint {sprintSpeed}, after {tiredSpeed}");
@@ -235,24 +235,6 @@ namespace Game.Tests
                 Engine.Frame(Step);
             }
             Assert.Equal(target, weapon.ReturnClipRemaining());
-        }
-
-        /// <summary>
-        /// Horizontal speed over one frame.
-        /// </summary>
-        private static float Speed(GameObject character)
-        {
-            Vector3 before = character.transform.position;
-            Engine.Frame(Step);
-            Vector3 moved = character.transform.position - before;
-            moved.y = 0f;
-            return moved.magnitude / Step;
-        }
-
-        private static void Run(float seconds)
-        {
-            for (float t = 0f; t < seconds; t += Step)
-                Engine.Frame(Step);
         }
 
         /// <summary>

@@ -15,6 +15,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.World;
 
 namespace Game.Tests
 {
@@ -25,8 +26,6 @@ namespace Game.Tests
     /// </summary>
     public class CombatJobTests
     {
-        private const float Step = 1f / 60f;
-
         [Fact]
         public void KeysMoveSprintDrainsStaminaAndMouseTurns()
         {
@@ -350,31 +349,6 @@ namespace Game.Tests
         {
             return Object.FindObjectsOfType<InventoryCanvasEntry>()
                 .OrderByDescending(e => e.GetComponentInChildren<Image>().color.a).First().WeaponCategory;
-        }
-
-        private static bool AtSpawnPoint(GameObject player)
-        {
-            Vector3 at = player.transform.position;
-            return Object.FindObjectsOfType<Transform>().Any(t => t.name.StartsWith("SpawnPoint")
-                && Mathf.Abs(t.position.x - at.x) < 0.1f && Mathf.Abs(t.position.z - at.z) < 0.1f);
-        }
-
-        /// <summary>
-        /// Horizontal speed over the given seconds of stepped frames.
-        /// </summary>
-        private static float Speed(GameObject character, float seconds)
-        {
-            Vector3 before = character.transform.position;
-            Run(seconds);
-            Vector3 moved = character.transform.position - before;
-            moved.y = 0f;
-            return moved.magnitude / seconds;
-        }
-
-        private static void Run(float seconds)
-        {
-            for (float t = 0f; t < seconds; t += Step)
-                Engine.Frame(Step);
         }
     }
 }

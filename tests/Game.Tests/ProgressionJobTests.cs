@@ -6,6 +6,7 @@ using FirstGearGames.FPSLand.Weapons;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Game.Tests.World;
 
 namespace Game.Tests
 {
@@ -17,8 +18,6 @@ namespace Game.Tests
     public class ProgressionJobTests
     {
         private const string Password = "Passw0rd!";
-        private const float Step = 1f / 60f;
-
         [Fact]
         public void KillsRaiseXpAndLevelOnCanvasAndHudAndKeepThemAfterRestart()
         {

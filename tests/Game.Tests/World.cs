@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using FirstGearGames.FPSLand.GameModes;
 using Unity.Services.Authentication;
 using UnityEngine;
@@ -11,6 +12,11 @@ namespace Game.Tests
     /// </summary>
     public static class World
     {
+        /// <summary>
+        /// One stepped frame's length.
+        /// </summary>
+        public const float Step = 1f / 60f;
+
         private static bool _started;
 
         /// <summary>
@@ -27,6 +33,37 @@ namespace Game.Tests
                 _started = true;
             }
             Engine.Reset();
+        }
+
+        /// <summary>
+        /// Steps frames, without sleeping, for the given seconds.
+        /// </summary>
+        public static void Run(float seconds)
+        {
+            for (float t = 0f; t < seconds; t += Step)
+                Engine.Frame(Step);
+        }
+
+        /// <summary>
+        /// Horizontal speed over the given seconds of stepped frames.
+        /// </summary>
+        public static float Speed(GameObject character, float seconds)
+        {
+            Vector3 before = character.transform.position;
+            Run(seconds);
+            Vector3 moved = character.transform.position - before;
+            moved.y = 0f;
+            return moved.magnitude / seconds;
+        }
+
+        /// <summary>
+        /// True when the character stands on one of the map's spawn points.
+        /// </summary>
+        public static bool AtSpawnPoint(GameObject character)
+        {
+            Vector3 at = character.transform.position;
+            return UnityEngine.Object.FindObjectsOfType<Transform>().Any(t => t.name.StartsWith("SpawnPoint")
+                && Mathf.Abs(t.position.x - at.x) < 0.1f && Mathf.Abs(t.position.z - at.z) < 0.1f);
         }
     }
 }
