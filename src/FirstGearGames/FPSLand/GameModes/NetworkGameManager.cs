@@ -51,9 +51,7 @@ namespace FirstGearGames.FPSLand.GameModes
         public override void OnStopServer()
         {
             base.OnStopServer();
-            _gameMode?.OnModeDeactivated();
-            _gameMode?.Cleanup();
-            _gameMode = null;
+            EndGameMode();
         }
         
         public override void OnStartClient()
@@ -535,8 +533,7 @@ namespace FirstGearGames.FPSLand.GameModes
             _currentMapName = mapName;
             if (_gameMode == null || _gameMode.GameModeType != gameMode)
             {
-                _gameMode?.OnModeDeactivated();
-                _gameMode?.Cleanup();
+                EndGameMode();
                 _gameMode = CreateGameMode(gameMode);
                 _gameMode.Initialize(this);
                 _gameMode.OnModeActivated();
@@ -545,6 +542,13 @@ namespace FirstGearGames.FPSLand.GameModes
             Debug.Log($"[NetworkGameManager] Game settings updated: {gameMode}, {mapName}");
         }
         
+        private void EndGameMode()
+        {
+            _gameMode?.OnModeDeactivated();
+            _gameMode?.Cleanup();
+            _gameMode = null;
+        }
+
         private static GameModeBase CreateGameMode(GameModeType gameMode)
         {
             switch (gameMode)

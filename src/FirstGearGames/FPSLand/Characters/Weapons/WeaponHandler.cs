@@ -129,10 +129,13 @@ namespace FirstGearGames.FPSLand.Characters.Weapons
             if (Input.GetKeyDown(KeyCode.R))
                 ReloadWeapon();
 
-            List<int> slots = ReturnInventorySlots();
-            for (int i = 0; i < slots.Count && i < 9; i++)
+            // Slots are listed only on a number key's frame, not every frame.
+            for (int i = 0; i < 9; i++)
             {
-                if (Input.GetKeyDown(KeyCode.Alpha1 + i))
+                if (!Input.GetKeyDown(KeyCode.Alpha1 + i))
+                    continue;
+                List<int> slots = ReturnInventorySlots();
+                if (i < slots.Count)
                     EquipWeapon(slots[i]);
             }
 
