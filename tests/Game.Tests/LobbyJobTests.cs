@@ -17,7 +17,7 @@ namespace Game.Tests
     /// The Lobby's network jobs: host a room (J12), join (J13), leave (J17), the disconnect watchdog
     /// (J18) and ping (J19), through the host's Lobby scene and commands, on 127.0.0.1 only.
     /// </summary>
-    public class LobbyJobTests : IDisposable
+    public class LobbyJobTests
     {
         /// <summary>
         /// The port the game hosts and joins on.
@@ -155,18 +155,6 @@ namespace Game.Tests
             {
                 listener.Stop();
             }
-        }
-
-        /// <summary>
-        /// Closes the test's networking and port now. The watchdog goes first: a connection stopped
-        /// under it starts an async disconnect check, and one started while the next test's world is
-        /// set up is async work xunit waits for after that test, on a context no frame pumps then.
-        /// </summary>
-        public void Dispose()
-        {
-            if (NetworkDisconnectHandler.Instance != null)
-                UnityEngine.Object.DestroyImmediate(NetworkDisconnectHandler.Instance.gameObject);
-            Engine.Reset();
         }
 
         private static void HostRoom(HostSession host)
