@@ -175,10 +175,12 @@ namespace Game.Tests
             Assert.Contains("KillerNameText \"Environmental Hazard\"", host.Show());
         }
 
-        [Fact]
-        public void TeamModeGivesRedAndBlueWithMaterialsAndNoFriendlyFire()
+        [Theory]
+        [InlineData("Team Deathmatch")]
+        [InlineData("Domination")]
+        public void TeamModeGivesRedAndBlueWithMaterialsAndNoFriendlyFire(string mode)
         {
-            using var host = HostSession.InMatch("Team Deathmatch", 2);
+            using var host = HostSession.InMatch(mode, 2);
             GameObject player = Player(host);
             Assert.True(host.WaitFor(() => Bots().Length == 2 && Team(player) != TeamType.None));
 

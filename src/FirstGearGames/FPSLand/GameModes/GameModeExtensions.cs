@@ -12,12 +12,12 @@ namespace FirstGearGames.FPSLand.GameModes
         /// </summary>
         public static bool IsTeamBased(this GameModeType gameMode)
         {
-            // Modes not listed here count as free-for-all, so GetPlayerTeam gives them
-            // TeamType.None and GetKillScore gives them 0.
+            // Team Deathmatch, Capture the Flag and Domination are team modes; any other mode counts
+            // as free-for-all, so GetPlayerTeam gives it TeamType.None and GetKillScore gives it 0.
             return gameMode switch
             {
                 GameModeType.FreeForAll => false,
-                GameModeType.TeamDeathMatch or GameModeType.CaptureTheFlag => true,
+                GameModeType.TeamDeathMatch or GameModeType.CaptureTheFlag or GameModeType.Domination => true,
                 _ => false
             };
         }
@@ -48,7 +48,7 @@ namespace FirstGearGames.FPSLand.GameModes
             return gameMode switch
             {
                 GameModeType.FreeForAll => 1,
-                GameModeType.TeamDeathMatch or GameModeType.CaptureTheFlag
+                GameModeType.TeamDeathMatch or GameModeType.CaptureTheFlag or GameModeType.Domination
                     => (killerTeam != victimTeam && killerTeam != TeamType.None && victimTeam != TeamType.None) ? 1 : 0,
                 _ => 0
             };
