@@ -183,8 +183,7 @@ namespace Game.Tests
             UnityEngine.Object.FindObjectOfType<FirstGearGames.FPSLand.GameModes.NetworkGameManager>();
 
         /// <summary>
-        /// Starts the host and signs up a new account (unlike a guest, the same player again after
-        /// a restart); waits for the main menu.
+        /// Starts the host and signs up a new account; waits for the main menu.
         /// </summary>
         public static HostSession SignedUp(string username, string password)
         {

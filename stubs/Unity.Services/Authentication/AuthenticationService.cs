@@ -1,4 +1,4 @@
-// Stand-in for Unity.Services.Authentication (Unity Gaming Services): plain sign-in; accounts kept in a file in the data folder.
+// Stand-in for Unity.Services.Authentication (Unity Gaming Services): plain sign-in; accounts and the cached session kept in files in the data folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,19 +36,25 @@ namespace Unity.Services.Authentication
         public PlayerInfo PlayerInfo { get; private set; }
 
         private const string AccountsFile = "accounts.json";
+        private const string SessionFile = "session.json";
 
         private AuthenticationService()
         {
         }
 
         /// <summary>
-        /// Signs in as a new anonymous player with a new id.
+        /// Signs the cached session's player back in; a new anonymous player when there is none.
         /// </summary>
         public async Task SignInAnonymouslyAsync()
         {
             await Task.Yield();
             RequireSignedOut();
-            SignIn(NewPlayerId(), null);
+            lock (ServicesStorage.Sync)
+            {
+                string path = ServicesStorage.PathOf(SessionFile);
+                Account session = File.Exists(path) ? JsonConvert.DeserializeObject<Account>(File.ReadAllText(path)) : null;
+                SignIn(session?.PlayerId ?? NewPlayerId(), session?.Username);
+            }
         }
 
         /// <summary>
@@ -111,10 +117,14 @@ namespace Unity.Services.Authentication
         }
 
         /// <summary>
-        /// Signs the player out.
+        /// Signs the player out; the cached session is forgotten only when clearCredentials is set.
         /// </summary>
         public void SignOut(bool clearCredentials = false)
         {
+            if (clearCredentials)
+            {
+                File.Delete(ServicesStorage.PathOf(SessionFile));
+            }
             IsSignedIn = false;
             PlayerId = null;
             PlayerInfo = null;
@@ -125,6 +135,7 @@ namespace Unity.Services.Authentication
             PlayerId = playerId;
             PlayerInfo = new PlayerInfo(username);
             IsSignedIn = true;
+            File.WriteAllText(ServicesStorage.PathOf(SessionFile), JsonConvert.SerializeObject(new { PlayerId = playerId, Username = username }));
         }
 
         private void RequireSignedOut()

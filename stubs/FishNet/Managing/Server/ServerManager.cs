@@ -59,7 +59,7 @@ namespace FishNet.Managing.Server
             SetState(LocalConnectionState.Starting);
             try
             {
-                _listener = new TcpListener(IPAddress.Loopback, port);
+                _listener = new TcpListener(IPAddress.Any, port);
                 _listener.Start();
             }
             catch (SocketException e)
