@@ -65,7 +65,7 @@ namespace Host
         private static GameObject BuildBot()
         {
             var root = Prefab("Bot");
-            root.layer = LayerManager.CharacterLayerNumber;
+            root.layer = LayerManager.CHARACTER_LAYER_NUMBER;
             root.AddComponent<NetworkObject>();
             var body = root.AddComponent<CapsuleCollider>();
             body.center = new Vector3(0f, 1f, 0f);

@@ -86,7 +86,7 @@ namespace Host
             var layers = GlobalManager.LayerManager;
             var root = Prefab("Character");
             root.tag = "Player";
-            root.layer = LayerManager.CharacterLayerNumber;
+            root.layer = LayerManager.CHARACTER_LAYER_NUMBER;
             root.AddComponent<NetworkObject>();
             var controller = root.AddComponent<CharacterController>();
             controller.center = new Vector3(0f, 1f, 0f);
@@ -252,12 +252,12 @@ namespace Host
         internal static GameObject AddHitboxes(GameObject root)
         {
             var head = Child(root, "HeadHitbox");
-            head.layer = LayerManager.HitboxLayerNumber;
+            head.layer = LayerManager.HITBOX_LAYER_NUMBER;
             head.transform.localPosition = new Vector3(0f, 1.7f, 0f);
             head.AddComponent<SphereCollider>().radius = 0.2f;
             Set(head.AddComponent<Hitbox>(), "_multiplier", 2.5f);
             var chest = Child(root, "BodyHitbox");
-            chest.layer = LayerManager.HitboxLayerNumber;
+            chest.layer = LayerManager.HITBOX_LAYER_NUMBER;
             chest.transform.localPosition = new Vector3(0f, 0.75f, 0f);
             chest.AddComponent<BoxCollider>().size = new Vector3(0.6f, 1.5f, 0.4f);
             Set(chest.AddComponent<Hitbox>(), "_multiplier", 1f);

@@ -1,4 +1,4 @@
-// Namespaces that first-commit files import but that hold nothing else: one internal placeholder
+// Namespaces that the game's files import but that hold nothing else: one internal placeholder
 // each, so the imports resolve.
 
 namespace FirstGearGames.FPSLand.Players

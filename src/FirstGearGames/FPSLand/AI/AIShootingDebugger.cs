@@ -69,8 +69,8 @@ namespace FirstGearGames.FPSLand.AI
         }
         
         /// <summary>
-        /// Polls every frame for the manual test key: GetKeyDown is only true on the frame of the
-        /// press, so polling every 0.1 seconds missed a T press that fell between polls.
+        /// Polls every frame for the manual test key, since GetKeyDown is only true on the frame
+        /// of the press.
         /// </summary>
         private System.Collections.IEnumerator MonitorShooting()
         {
@@ -156,7 +156,7 @@ namespace FirstGearGames.FPSLand.AI
                     Debug.Log($"  - Expected Damage: {expectedDamage}");
                     
                     // Test damage application with the weapon's damage: Health applies the
-                    // multiplier itself (passing expectedDamage applied it twice, 158 for 63).
+                    // hitbox multiplier itself.
                     TestApplyDamage(hitbox, _weaponHandler.Weapon.Damage);
                 }
                 else

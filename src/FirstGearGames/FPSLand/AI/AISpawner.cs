@@ -1317,8 +1317,7 @@ namespace FirstGearGames.FPSLand.AI
             int aliveAI = _spawnedAI.Count;
             int targetCount = _maxBotCountFromLobby;
             
-            // The comparison counts every tracked bot, dead ones waiting to respawn too (counting
-            // alive bots only made an adjustment spawn a whole extra set while some were dead).
+            // The comparison counts every tracked bot, dead ones waiting to respawn too.
             if (aliveAI > targetCount)
             {
                 RemoveExcessAI(aliveAI - targetCount);

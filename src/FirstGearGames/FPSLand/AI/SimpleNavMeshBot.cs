@@ -734,8 +734,8 @@ namespace FirstGearGames.FPSLand.AI
                     if (_debugMode)
                         UnityEngine.Debug.Log($"[AI Bot] {name} unstuck");
                 }
-                // Distance is measured from where the stuck window began, not frame to frame
-                // (a bot walking under 0.5 m per frame was counted as stuck while making progress).
+                // Distance is measured from where the stuck window began, not frame to frame, so
+                // a bot walking under 0.5 m per frame is not counted as stuck.
                 _lastPosition = transform.position;
             }
         }

@@ -25,8 +25,8 @@ namespace FirstGearGames.FPSLand.GameModes
         private PlayerScoreCollection _playerScores = new PlayerScoreCollection();
         private List<NetworkConnection> _connectedPlayers = new List<NetworkConnection>();
         /// <summary>
-        /// The mode of the current GameModeType (nothing created one before): made in
-        /// UpdateGameSettings and given the match's lifecycle calls.
+        /// The mode of the current GameModeType: made in UpdateGameSettings and given the match's
+        /// lifecycle calls.
         /// </summary>
         private GameModeBase _gameMode;
         
@@ -652,9 +652,8 @@ namespace FirstGearGames.FPSLand.GameModes
         
         /// <summary>
         /// The winner in the one form every reader takes: "Red Team", "Blue Team", "Draw" (the
-        /// mode's DetermineWinner) or the free-for-all leader's name; GameModeCanvas adds
-        /// " Wins!" (this once added it too, so the panel said it twice and career stats never
-        /// matched a winner).
+        /// mode's DetermineWinner) or the free-for-all leader's name, with nothing added;
+        /// GameModeCanvas adds " Wins!".
         /// </summary>
         private string DetermineWinner()
         {

@@ -552,8 +552,7 @@ namespace FirstGearGames.FPSLand.GameModes
         /// <summary>
         /// Despite the name, there is no countdown. State goes straight to InGame, and the
         /// controller is told to start one second later. The pre-game period runs from here to
-        /// the end of ActuallyStartGameAfterDelay (OnPreGameStarted/OnPreGameEnded, which
-        /// nothing raised before, so their listeners never ran).
+        /// the end of ActuallyStartGameAfterDelay, which raise OnPreGameStarted and OnPreGameEnded.
         /// </summary>
         public void StartPreGamePeriod()
         {

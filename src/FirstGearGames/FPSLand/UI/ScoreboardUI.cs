@@ -584,7 +584,7 @@ namespace FirstGearGames.FPSLand.UI
             {
                 Debug.Log("[ScoreboardUI] Requesting latest scores from NetworkGameManager");
                 // The host gets no score broadcast (ObserversPlayerScoresUpdated skips the server),
-                // so the final rows are read here; this only logged, and game over showed old rows.
+                // so the final rows are read here.
                 RefreshScoreboard(networkManager.PlayerScores);
             }
         }

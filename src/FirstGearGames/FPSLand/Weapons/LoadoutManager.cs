@@ -252,8 +252,7 @@ namespace FirstGearGames.FPSLand.Weapons
         }
 
         /// <summary>
-        /// Same rebuild as the post-load refresh, at once: a loadout change calls it (before, it was
-        /// a delayed coroutine nothing started, so the inventory kept the old weapons). It removes
+        /// Same rebuild as the post-load refresh, at once: a loadout change calls it. It removes
         /// every weapon without checking InInventory.
         /// </summary>
         private void RefreshWeapons()
@@ -441,7 +440,7 @@ namespace FirstGearGames.FPSLand.Weapons
         }
         /// <summary>
         /// True when the weapon is one of the loadout's three. WeaponNames are not bit flags, so
-        /// HasFlag on the combined value also matched weapons outside the loadout.
+        /// the combined value cannot answer this.
         /// </summary>
         private bool IsInLoadout(WeaponNames weapon)
         {

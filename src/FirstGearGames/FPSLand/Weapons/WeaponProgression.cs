@@ -187,8 +187,7 @@ namespace FirstGearGames.FPSLand.Weapons
             }
 
             // save to cloud using your existing CloudSaveManager. Skins are left out (null keeps
-            // them): they are WeaponSkinManager's, and the cached copy passed here was older than
-            // its save of a skin this same level-up unlocked, so that skin was lost.
+            // them): WeaponSkinManager saves them itself, also a skin this same level-up unlocks.
             bool success = await CloudSaveManager.I.SaveWithSkins(
                 CloudSaveManager.I.LoadedXP,
                 CloudSaveManager.I.LoadedLevel,

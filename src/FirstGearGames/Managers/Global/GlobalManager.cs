@@ -20,7 +20,7 @@ namespace FirstGearGames.Managers.Global
         public static LayerManager LayerManager => _layerManager ??= new LayerManager();
 
         /// <summary>
-        /// Names the game's layers at load, as the project settings would.
+        /// Names the game's layers at load.
         /// </summary>
         [RuntimeInitializeOnLoadMethod]
         private static void InitializeOnce()
@@ -38,11 +38,11 @@ namespace FirstGearGames.Managers.Global
         /// <summary>
         /// Layer number of character bodies.
         /// </summary>
-        public const int CharacterLayerNumber = 10;
+        public const int CHARACTER_LAYER_NUMBER = 10;
         /// <summary>
         /// Layer number of hitboxes.
         /// </summary>
-        public const int HitboxLayerNumber = 11;
+        public const int HITBOX_LAYER_NUMBER = 11;
 
         /// <summary>
         /// Layer of the world's static geometry.
@@ -51,11 +51,11 @@ namespace FirstGearGames.Managers.Global
         /// <summary>
         /// Layer of character bodies.
         /// </summary>
-        public readonly LayerMask CharacterLayer = 1 << CharacterLayerNumber;
+        public readonly LayerMask CharacterLayer = 1 << CHARACTER_LAYER_NUMBER;
         /// <summary>
         /// Layer of hitboxes that take shots.
         /// </summary>
-        public readonly LayerMask HitboxLayer = 1 << HitboxLayerNumber;
+        public readonly LayerMask HitboxLayer = 1 << HITBOX_LAYER_NUMBER;
         /// <summary>
         /// Layers that stop movement, sight and shots.
         /// </summary>
@@ -66,8 +66,8 @@ namespace FirstGearGames.Managers.Global
         /// </summary>
         public LayerManager()
         {
-            LayerMask.SetLayerName(CharacterLayerNumber, "Character");
-            LayerMask.SetLayerName(HitboxLayerNumber, "Hitbox");
+            LayerMask.SetLayerName(CHARACTER_LAYER_NUMBER, "Character");
+            LayerMask.SetLayerName(HITBOX_LAYER_NUMBER, "Hitbox");
         }
     }
 }

@@ -17,13 +17,13 @@ namespace FirstGearGames.FPSLand.Characters.Motors
         #endregion
 
         #region Const.
-        private const string WeaponIndexParameter = "WeaponIndex";
-        private const string HorizontalParameter = "Horizontal";
-        private const string ForwardParameter = "Forward";
-        private const string PitchParameter = "Pitch";
-        private const string JumpParameter = "Jump";
-        private const string ReloadParameter = "Reload";
-        private const string AttackParameter = "Attack";
+        private const string WEAPON_INDEX_PARAMETER = "WeaponIndex";
+        private const string HORIZONTAL_PARAMETER = "Horizontal";
+        private const string FORWARD_PARAMETER = "Forward";
+        private const string PITCH_PARAMETER = "Pitch";
+        private const string JUMP_PARAMETER = "Jump";
+        private const string RELOAD_PARAMETER = "Reload";
+        private const string ATTACK_PARAMETER = "Attack";
         #endregion
 
         private void Awake()
@@ -40,7 +40,7 @@ namespace FirstGearGames.FPSLand.Characters.Motors
         public void SetWeaponIndex(int index)
         {
             if (_animator != null)
-                _animator.SetInteger(WeaponIndexParameter, index);
+                _animator.SetInteger(WEAPON_INDEX_PARAMETER, index);
         }
 
         /// <summary>
@@ -50,8 +50,8 @@ namespace FirstGearGames.FPSLand.Characters.Motors
         {
             if (_animator == null)
                 return;
-            _animator.SetFloat(HorizontalParameter, direction.x);
-            _animator.SetFloat(ForwardParameter, direction.z);
+            _animator.SetFloat(HORIZONTAL_PARAMETER, direction.x);
+            _animator.SetFloat(FORWARD_PARAMETER, direction.z);
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace FirstGearGames.FPSLand.Characters.Motors
         public void SetPitch(float pitch)
         {
             if (_animator != null)
-                _animator.SetFloat(PitchParameter, pitch);
+                _animator.SetFloat(PITCH_PARAMETER, pitch);
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace FirstGearGames.FPSLand.Characters.Motors
         public void Jump()
         {
             if (_animator != null)
-                _animator.SetTrigger(JumpParameter);
+                _animator.SetTrigger(JUMP_PARAMETER);
         }
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace FirstGearGames.FPSLand.Characters.Motors
         public void Reload()
         {
             if (_animator != null)
-                _animator.SetTrigger(ReloadParameter);
+                _animator.SetTrigger(RELOAD_PARAMETER);
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace FirstGearGames.FPSLand.Characters.Motors
         public void Attack()
         {
             if (_animator != null)
-                _animator.SetTrigger(AttackParameter);
+                _animator.SetTrigger(ATTACK_PARAMETER);
         }
     }
 }

@@ -114,7 +114,7 @@ namespace FirstGearGames.FPSLand.Characters.Motors
         /// <summary>
         /// Height above the feet from which ground and walls are looked for.
         /// </summary>
-        private const float CastHeight = 0.5f;
+        private const float CAST_HEIGHT = 0.5f;
 
         private void Start()
         {
@@ -184,7 +184,7 @@ namespace FirstGearGames.FPSLand.Characters.Motors
             //Horizontal movement stops short of anything that blocks movement.
             Vector3 step = data.WorldDirection * (speed * delta);
             LayerMask blocking = GlobalManager.LayerManager.MovementBlockingLayers;
-            Vector3 castOrigin = transform.position + Vector3.up * CastHeight;
+            Vector3 castOrigin = transform.position + Vector3.up * CAST_HEIGHT;
             if (step != Vector3.zero && Physics.Raycast(castOrigin, step.normalized, out RaycastHit _, step.magnitude + _radius, blocking))
                 step = Vector3.zero;
 
@@ -199,7 +199,7 @@ namespace FirstGearGames.FPSLand.Characters.Motors
 
             //Falls until ground is met below the feet.
             step.y = _verticalVelocity * delta;
-            if (_verticalVelocity <= 0f && Physics.Raycast(castOrigin + new Vector3(step.x, 0f, step.z), Vector3.down, out RaycastHit ground, CastHeight - step.y, blocking))
+            if (_verticalVelocity <= 0f && Physics.Raycast(castOrigin + new Vector3(step.x, 0f, step.z), Vector3.down, out RaycastHit ground, CAST_HEIGHT - step.y, blocking))
             {
                 step.y = ground.point.y - transform.position.y;
                 _verticalVelocity = 0f;

@@ -183,8 +183,8 @@ namespace FirstGearGames.FPSLand.Characters.Stats
             if (weaponHandler != null)
             {
                 weaponHandler.OnWeaponEquipped += OnWeaponEquipped;
-                // The weapon held already was equipped before this subscription; without it a
-                // death was charged to no weapon.
+                // The weapon held already was equipped before this subscription, so it is taken
+                // as the last used weapon here.
                 if (weaponHandler.Weapon != null)
                     lastUsedWeapon = weaponHandler.Weapon.WeaponName;
             }

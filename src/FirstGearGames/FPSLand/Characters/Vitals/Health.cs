@@ -718,8 +718,8 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                         // Server player kill report if available
                         var networkGameManager = FindObjectOfType<FirstGearGames.FPSLand.GameModes.NetworkGameManager>();
                         // When the network game manager exists it scores the kill from the detailed
-                        // report (ProcessKillReport; a second CmdPlayerKilled here scored it twice),
-                        // and the local AddTeamScore is used only as a fallback without it.
+                        // report (ProcessKillReport), and the local AddTeamScore is used only as a
+                        // fallback without it.
                         if (networkGameManager == null && scoreGain > 0)
                         {
                             PersistentGameManager.Instance.AddTeamScore(killerTeam, scoreGain);
