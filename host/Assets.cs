@@ -16,24 +16,6 @@ namespace Host
         private static readonly Dictionary<string, ScriptableObject> _assets = new Dictionary<string, ScriptableObject>();
 
         /// <summary>
-        /// Weapons with unlock entries and skins, with their loadout category (the grenade is no
-        /// loadout slot).
-        /// </summary>
-        private static readonly (WeaponNames weapon, WeaponCategory category, int level)[] _weapons =
-        {
-            (WeaponNames.M5A1, WeaponCategory.Primary, 0),
-            (WeaponNames.M4A1, WeaponCategory.Primary, 1),
-            (WeaponNames.UZI, WeaponCategory.Primary, 3),
-            (WeaponNames.AK47, WeaponCategory.Primary, 5),
-            (WeaponNames.Intervention, WeaponCategory.Primary, 8),
-            (WeaponNames.Glock19, WeaponCategory.Secondary, 0),
-            (WeaponNames.Glock, WeaponCategory.Secondary, 1),
-            (WeaponNames.DesertEagle, WeaponCategory.Secondary, 4),
-            (WeaponNames.Knife, WeaponCategory.Melee, 0),
-            (WeaponNames.Scythe, WeaponCategory.Melee, 6),
-        };
-
-        /// <summary>
         /// A blank audio clip of the given length in seconds.
         /// </summary>
         public static AudioClip Clip(string name, float seconds = 1f)
@@ -81,8 +63,10 @@ namespace Host
         public static WeaponSkinDatabase SkinDatabase => Asset<WeaponSkinDatabase>("WeaponSkinDatabase", db =>
         {
             var skins = new List<WeaponSkinData>();
-            foreach (var (weapon, _, level) in _weapons)
+            foreach (var spec in Prefabs.Weapons)
             {
+                WeaponNames weapon = spec.Name;
+                int level = spec.UnlockLevel;
                 skins.Add(Skin(weapon, "Default", SkinRarity.Common, 1, true, Color.white));
                 skins.Add(Skin(weapon, "Arctic", SkinRarity.Rare, 2, false, new Color(0.3f, 0.6f, 1f)));
                 if (level == 0)
@@ -98,13 +82,15 @@ namespace Host
         public static WeaponUnlockDatabase UnlockDatabase => Asset<WeaponUnlockDatabase>("WeaponUnlockDatabase", db =>
         {
             var unlocks = new List<WeaponUnlockData>();
-            foreach (var (weapon, category, level) in _weapons)
+            foreach (var spec in Prefabs.Weapons)
             {
+                WeaponNames weapon = spec.Name;
+                int level = spec.UnlockLevel;
                 var unlock = ScriptableObject.CreateInstance<WeaponUnlockData>();
                 unlock.name = weapon + "Unlock";
                 unlock.weaponName = weapon;
                 unlock.displayName = weapon.ToString();
-                unlock.category = category;
+                unlock.category = spec.Category;
                 unlock.weaponIcon = Art<Sprite>(weapon + "Icon");
                 unlock.isDefaultWeapon = level == 0;
                 unlock.unlockType = level == 0 ? UnlockType.Default : UnlockType.PlayerLevel;

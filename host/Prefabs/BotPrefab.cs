@@ -88,7 +88,7 @@ namespace Host
             eye.transform.localPosition = new Vector3(0f, 1.7f, 0.3f);
             var hand = Child(eye, "WeaponHolder");
             hand.transform.localPosition = new Vector3(0.25f, -0.25f, 0.4f);
-            BuildWeapon(hand, System.Array.Find(_weapons, w => w.Name == BotWeapon));
+            BuildWeapon(hand, System.Array.Find(Weapons, w => w.Name == BotWeapon));
 
             var anchor = Child(root, "NameplateAnchor");
             anchor.transform.localPosition = new Vector3(0f, 2.2f, 0f);

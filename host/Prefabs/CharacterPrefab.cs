@@ -26,12 +26,14 @@ namespace Host
         private static GameObject _shotAudio;
 
         /// <summary>
-        /// One weapon the loadouts can name: its slot and numbers.
+        /// One weapon the loadouts can name: its slot, the player level that unlocks it (0 for a
+        /// starting weapon) and its numbers.
         /// </summary>
-        private struct WeaponSpec
+        internal struct WeaponSpec
         {
             public WeaponNames Name;
             public WeaponCategory Category;
+            public int UnlockLevel;
             public int Damage;
             public float FireRate;
             public bool Automatic;
@@ -43,29 +45,31 @@ namespace Host
         }
 
         /// <summary>
-        /// Every weapon a loadout can name (the unlock database's weapons), primaries first.
+        /// Every weapon a loadout can name, primaries first; the unlock and skin databases list
+        /// the same weapons.
         /// </summary>
-        private static readonly WeaponSpec[] _weapons =
+        internal static readonly WeaponSpec[] Weapons =
         {
-            Gun(WeaponNames.M5A1, WeaponCategory.Primary, 25, 0.1f, true, 30, 90, 2f),
-            Gun(WeaponNames.M4A1, WeaponCategory.Primary, 25, 0.09f, true, 30, 90, 2f),
-            Gun(WeaponNames.UZI, WeaponCategory.Primary, 18, 0.06f, true, 32, 128, 1.5f),
-            Gun(WeaponNames.AK47, WeaponCategory.Primary, 34, 0.11f, true, 30, 90, 2.2f),
-            Gun(WeaponNames.Intervention, WeaponCategory.Primary, 100, 1.2f, false, 5, 20, 3f, 300f, true),
-            Gun(WeaponNames.Glock19, WeaponCategory.Secondary, 20, 0.15f, false, 15, 45, 1.5f),
-            Gun(WeaponNames.Glock, WeaponCategory.Secondary, 20, 0.12f, false, 17, 51, 1.5f),
-            Gun(WeaponNames.DesertEagle, WeaponCategory.Secondary, 50, 0.3f, false, 7, 21, 1.8f),
-            Gun(WeaponNames.Knife, WeaponCategory.Melee, 50, 0.5f, false, 0, 0, -1f, 2f),
-            Gun(WeaponNames.Scythe, WeaponCategory.Melee, 70, 0.8f, false, 0, 0, -1f, 2.5f),
+            Gun(WeaponNames.M5A1, WeaponCategory.Primary, 0, 25, 0.1f, true, 30, 90, 2f),
+            Gun(WeaponNames.M4A1, WeaponCategory.Primary, 1, 25, 0.09f, true, 30, 90, 2f),
+            Gun(WeaponNames.UZI, WeaponCategory.Primary, 3, 18, 0.06f, true, 32, 128, 1.5f),
+            Gun(WeaponNames.AK47, WeaponCategory.Primary, 5, 34, 0.11f, true, 30, 90, 2.2f),
+            Gun(WeaponNames.Intervention, WeaponCategory.Primary, 8, 100, 1.2f, false, 5, 20, 3f, 300f, true),
+            Gun(WeaponNames.Glock19, WeaponCategory.Secondary, 0, 20, 0.15f, false, 15, 45, 1.5f),
+            Gun(WeaponNames.Glock, WeaponCategory.Secondary, 1, 20, 0.12f, false, 17, 51, 1.5f),
+            Gun(WeaponNames.DesertEagle, WeaponCategory.Secondary, 4, 50, 0.3f, false, 7, 21, 1.8f),
+            Gun(WeaponNames.Knife, WeaponCategory.Melee, 0, 50, 0.5f, false, 0, 0, -1f, 2f),
+            Gun(WeaponNames.Scythe, WeaponCategory.Melee, 6, 70, 0.8f, false, 0, 0, -1f, 2.5f),
         };
 
-        private static WeaponSpec Gun(WeaponNames name, WeaponCategory category, int damage, float fireRate, bool automatic,
-            int clipSize, int reserveSize, float reloadDuration, float range = 100f, bool scoped = false)
+        private static WeaponSpec Gun(WeaponNames name, WeaponCategory category, int unlockLevel, int damage, float fireRate,
+            bool automatic, int clipSize, int reserveSize, float reloadDuration, float range = 100f, bool scoped = false)
         {
             return new WeaponSpec
             {
-                Name = name, Category = category, Damage = damage, FireRate = fireRate, Automatic = automatic,
-                ClipSize = clipSize, ReserveSize = reserveSize, ReloadDuration = reloadDuration, Range = range, Scoped = scoped,
+                Name = name, Category = category, UnlockLevel = unlockLevel, Damage = damage, FireRate = fireRate,
+                Automatic = automatic, ClipSize = clipSize, ReserveSize = reserveSize, ReloadDuration = reloadDuration,
+                Range = range, Scoped = scoped,
             };
         }
 
@@ -110,7 +114,7 @@ namespace Host
             hand.transform.localPosition = new Vector3(0.25f, -0.25f, 0.4f);
             var adsObject = Child(hand, "WeaponADS");
             var arms = Child(adsObject, "Arms").AddComponent<MeshRenderer>();
-            foreach (var spec in _weapons)
+            foreach (var spec in Weapons)
                 BuildWeapon(adsObject, spec);
 
             root.AddComponent<Health>();
@@ -188,7 +192,7 @@ namespace Host
         private static List<WeaponNames> Names(WeaponCategory category)
         {
             var names = new List<WeaponNames>();
-            foreach (var spec in _weapons)
+            foreach (var spec in Weapons)
             {
                 if (spec.Category == category)
                     names.Add(spec.Name);
