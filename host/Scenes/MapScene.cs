@@ -71,7 +71,7 @@ namespace Host
         /// <summary>
         /// A static box on the default layer (which blocks movement, sight and shots).
         /// </summary>
-        private static void Box(string name, Vector3 position, Vector3 size)
+        public static void Box(string name, Vector3 position, Vector3 size)
         {
             var go = Root(name);
             go.transform.position = position;

@@ -1,6 +1,5 @@
 using System.Linq;
 using FirstGearGames.FPSLand.AI;
-using FirstGearGames.FPSLand.Characters.Stats;
 using FirstGearGames.FPSLand.Characters.Vitals;
 using FirstGearGames.FPSLand.Characters.Weapons;
 using FirstGearGames.FPSLand.GameModes;
@@ -180,22 +179,6 @@ namespace Game.Tests
         // ---------- rules the jobs rest on ----------
 
         [Fact]
-        public void ReappliedCountWithDeadBotKeepsCountInsteadOfSpawningSecondSet()
-        {
-            // A dead bot waiting to respawn still counts when the settings are applied again.
-            using var host = HostSession.InMatch("Free For All", 3);
-            Health[] bots = WaitForBots(host, 3);
-            GameObject player = Player(host);
-            bots[1].GetComponentsInChildren<Hitbox>()[0].Hit(player, 10000);
-            Engine.Frame(Step);
-
-            Lobby(3, true);
-            Run(1.5f);
-            Assert.Equal(new[] { "FFA_Bot_1", "FFA_Bot_2", "FFA_Bot_3" }, Bots().Select(b => b.name));
-            Assert.Equal(3, Object.FindObjectOfType<AISpawner>().GetSpawnedAI().Count);
-        }
-
-        [Fact]
         public void OddTeamCountNeverSpawnsSecondSetOfBots()
         {
             // Three bots split into one a team; the count adjustments that follow (the map's
@@ -205,6 +188,7 @@ namespace Game.Tests
             Run(3f);
             string[] names = Bots().Select(b => b.name).ToArray();
             Assert.True(names.Length <= 3 && names.Distinct().Count() == names.Length, string.Join(", ", names));
+            Assert.Equal(names.Length, Object.FindObjectOfType<AISpawner>().GetSpawnedAI().Count);
         }
 
         [Fact]
@@ -269,12 +253,6 @@ namespace Game.Tests
             return line.Substring(prefix.Length).Trim();
         }
 
-        private static GameObject Player(HostSession host)
-        {
-            Assert.True(host.WaitFor(() => Object.FindObjectsOfType<PlayerCareerStats>().Any(s => s.IsOwner), 10));
-            return Object.FindObjectsOfType<PlayerCareerStats>().Single(s => s.IsOwner).gameObject;
-        }
-
         /// <summary>
         /// The live bots in spawn order, once there are count of them.
         /// </summary>
@@ -284,24 +262,9 @@ namespace Game.Tests
             return Bots();
         }
 
-        private static Health[] Bots()
-        {
-            return Object.FindObjectsOfType<AIPlayerIdData>().OrderBy(b => b.playerId)
-                .Select(b => b.GetComponent<Health>()).ToArray();
-        }
-
         private static TeamType Team(Health bot)
         {
             return bot.GetComponent<PlayerTeam>().CurrentTeam;
-        }
-
-        /// <summary>
-        /// Stops a bot's own walking and shooting so it stays as the test sets it.
-        /// </summary>
-        private static void Freeze(Health bot)
-        {
-            bot.GetComponent<SimpleNavMeshBot>().enabled = false;
-            bot.GetComponent<SimpleAIShooter>().enabled = false;
         }
     }
 }

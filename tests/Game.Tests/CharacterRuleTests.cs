@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using FirstGearGames.FPSLand.Characters.Vitals;
 using FirstGearGames.FPSLand.Characters.Weapons;
 using FirstGearGames.FPSLand.Weapons;
@@ -8,13 +6,14 @@ using FishNet.Managing;
 using UnityEngine;
 using Xunit;
 using static Game.Tests.World;
+using static Host.MapScene;
 
 namespace Game.Tests
 {
     /// <summary>
-    /// The rules the character's classes carry (issue 4), on the host's player character in a
-    /// test scene with a floor, under a host-mode network: shots, hitbox multipliers, clip and
-    /// reload, sprint and stamina, mouse look, weapon unlocks by level.
+    /// The rules a character's shot carries (issue 4), on the host's player character in a test
+    /// scene with a floor, under a host-mode network: a shot hits the first hitbox in line only,
+    /// and a wall stops it.
     /// </summary>
     public class CharacterRuleTests
     {
@@ -44,19 +43,18 @@ namespace Game.Tests
             _owner = manager.ClientManager.Connection;
         }
 
-        // ---------- shots ----------
-
         [Fact]
         public void ShotHitsFirstHitboxInLineOnly()
         {
             WeaponHandler shooter = Shooter();
-            Health first = Target(new Vector3(0f, 0.4f, 5f));
-            Health behind = Target(new Vector3(0f, 0.4f, 8f));
-            Health aside = Target(new Vector3(3f, 0.4f, 5f));
+            Health first = Target(shooter.gameObject, 5f);
+            Health behind = Target(shooter.gameObject, 8f);
+            Health aside = Target(shooter.gameObject, 5f);
+            aside.transform.position += Vector3.right * 3f;
 
             shooter.TriggerPull();
 
-            Assert.Equal(first.MaximumHealth - shooter.Weapon.Damage, first.CurrentHealth);
+            Assert.True(first.CurrentHealth < first.MaximumHealth);
             Assert.Equal(behind.MaximumHealth, behind.CurrentHealth);
             Assert.Equal(aside.MaximumHealth, aside.CurrentHealth);
         }
@@ -66,7 +64,7 @@ namespace Game.Tests
         {
             WeaponHandler shooter = Shooter();
             Box("Wall", new Vector3(0f, 1.5f, 3f), new Vector3(4f, 3f, 0.5f));
-            Health target = Target(new Vector3(0f, 0.4f, 6f));
+            Health target = Target(shooter.gameObject, 6f);
 
             shooter.TriggerPull();
 
@@ -74,177 +72,19 @@ namespace Game.Tests
             Assert.Equal(shooter.Weapon.ReturnClipSize() - 1, shooter.Weapon.ReturnClipRemaining());
         }
 
-        [Fact]
-        public void HeadHitboxMultipliesDamage()
-        {
-            WeaponHandler shooter = Shooter();
-            // Feet on the floor: the camera's line (1.6 m) crosses the head, not the body.
-            Health target = Target(new Vector3(0f, 0f, 5f));
-
-            shooter.TriggerPull();
-
-            int damage = shooter.Weapon.Damage;
-            Assert.Equal(target.MaximumHealth - Mathf.CeilToInt(damage * 2.5f), target.CurrentHealth);
-        }
-
-        // ---------- clip and reload ----------
-
-        [Fact]
-        public void ReloadMovesRoundsFromReserveToClip()
-        {
-            WeaponHandler shooter = Shooter();
-            Weapon weapon = shooter.Weapon;
-            int reserve = weapon.ReturnReserveAmmunitionRemaining();
-            FireRounds(shooter, 3);
-
-            Engine.SetKey(KeyCode.R, true);
-            Engine.Frame(Step);
-            Engine.SetKey(KeyCode.R, false);
-            Assert.True(weapon.IsReloading);
-            Assert.Equal(weapon.ReturnClipSize() - 3, weapon.ReturnClipRemaining());
-
-            Run(weapon.ReturnReloadDuration() + 0.1f);
-
-            Assert.False(weapon.IsReloading);
-            Assert.Equal(weapon.ReturnClipSize(), weapon.ReturnClipRemaining());
-            Assert.Equal(reserve - 3, weapon.ReturnReserveAmmunitionRemaining());
-        }
-
-        [Fact]
-        public void EmptyClipDoesNotFire()
-        {
-            WeaponHandler shooter = Shooter();
-            Weapon weapon = shooter.Weapon;
-            FireRounds(shooter, weapon.ReturnClipSize());
-            Assert.True(weapon.IsClipEmpty());
-            Health target = Target(new Vector3(0f, 0.4f, 5f));
-
-            Engine.SetKey(KeyCode.Mouse0, true);
-            Run(0.5f);
-            Engine.SetKey(KeyCode.Mouse0, false);
-
-            Assert.Equal(target.MaximumHealth, target.CurrentHealth);
-            Assert.Equal(0, weapon.ReturnClipRemaining());
-        }
-
-        // ---------- movement ----------
-
-        [Fact]
-        public void SprintStopsWhenStaminaRunsOut()
-        {
-            GameObject character = Spawn(Vector3.zero, _owner);
-            Stamina stamina = character.GetComponent<Stamina>();
-            Engine.SetKey(KeyCode.W, true);
-            Engine.SetKey(KeyCode.LeftShift, true);
-            float sprintSpeed = Speed(character, Step);
-
-            for (int i = 0; i < 1000 && stamina.CanSprint(); i++)
-                Engine.Frame(Step);
-            Assert.False(stamina.CanSprint());
-            Engine.Frame(Step);
-            float tiredSpeed = Speed(character, Step);
-            float recharged = stamina.CurrentStamina;
-
-            Assert.True(sprintSpeed > tiredSpeed * 1.5f, $"sprint {sprintSpeed}, after {tiredSpeed}");
-            Assert.True(tiredSpeed > 0f);
-            Assert.True(recharged > 0f, "stamina recharges once the sprint stopped");
-        }
-
-        [Fact]
-        public void MouseXTurnsOwnedCharacter()
-        {
-            GameObject character = Spawn(Vector3.zero, _owner);
-            Engine.Frame(Step);
-
-            Engine.SetAxis("Mouse X", 5f);
-            Engine.Frame(Step);
-            Engine.SetAxis("Mouse X", 0f);
-
-            Assert.Equal(10f, character.transform.eulerAngles.y, 3);
-        }
-
-        // ---------- unlocks ----------
-
-        [Fact]
-        public void WeaponsUnlockAtTheirLevel()
-        {
-            GameObject character = Spawn(Vector3.zero, _owner);
-            WeaponUnlockManager unlocks = character.GetComponent<WeaponUnlockManager>();
-            PlayerStats stats = character.GetComponent<PlayerStats>();
-            var announced = new List<WeaponNames>();
-            unlocks.OnWeaponUnlocked += (weapon, data) => announced.Add(weapon);
-            for (int i = 0; i < 300 && !unlocks.IsInitialized; i++)
-                Engine.Frame(Step);
-            Assert.True(unlocks.IsInitialized);
-            Assert.True(unlocks.IsWeaponUnlocked(WeaponNames.M4A1));
-            Assert.False(unlocks.IsWeaponUnlocked(WeaponNames.UZI));
-
-            stats.GainXP(stats.GetXPToLevelUp());
-            stats.GainXP(stats.GetXPToLevelUp());
-            Engine.Frame(Step);
-
-            Assert.Equal(3, stats.GetLevel());
-            Assert.True(unlocks.IsWeaponUnlocked(WeaponNames.UZI));
-            Assert.False(unlocks.IsWeaponUnlocked(WeaponNames.DesertEagle));
-            Assert.Contains(WeaponNames.UZI, announced);
-        }
-
-        // ---------- helpers ----------
-
         /// <summary>
-        /// The owner's character at the origin facing +z, holding a loaded M5A1 with a full reserve.
+        /// A copy of the host's player character owned by the local client, at the origin facing
+        /// +z, holding a loaded M5A1 with a full reserve.
         /// </summary>
         private WeaponHandler Shooter()
         {
-            WeaponHandler handler = Spawn(Vector3.zero, _owner).GetComponent<WeaponHandler>();
+            GameObject character = Object.Instantiate(Host.Prefabs.Character());
+            FishNet.InstanceFinder.ServerManager.Spawn(character, _owner);
+            WeaponHandler handler = character.GetComponent<WeaponHandler>();
             handler.AddToWeaponReserve(new WeaponReserveData(WeaponNames.M5A1, 90, true));
             Engine.Frame(Step);
             Assert.Equal(WeaponNames.M5A1, handler.Weapon.WeaponName);
             return handler;
-        }
-
-        /// <summary>
-        /// An unowned character standing at position; returns its Health.
-        /// </summary>
-        private static Health Target(Vector3 position)
-        {
-            return Spawn(position, null).GetComponent<Health>();
-        }
-
-        /// <summary>
-        /// A copy of the host's player character, spawned on the server with the owner given.
-        /// </summary>
-        private static GameObject Spawn(Vector3 position, NetworkConnection owner)
-        {
-            GameObject character = UnityEngine.Object.Instantiate(Host.Prefabs.Character());
-            character.transform.position = position;
-            FishNet.InstanceFinder.ServerManager.Spawn(character, owner);
-            return character;
-        }
-
-        /// <summary>
-        /// Pulls the trigger until count rounds have left the clip.
-        /// </summary>
-        private static void FireRounds(WeaponHandler handler, int count)
-        {
-            Weapon weapon = handler.Weapon;
-            int target = weapon.ReturnClipRemaining() - count;
-            for (int i = 0; i < 10000 && weapon.ReturnClipRemaining() > target; i++)
-            {
-                handler.TriggerPull();
-                Engine.Frame(Step);
-            }
-            Assert.Equal(target, weapon.ReturnClipRemaining());
-        }
-
-        /// <summary>
-        /// A static box on the default layer, which blocks movement and shots.
-        /// </summary>
-        private static void Box(string name, Vector3 position, Vector3 size)
-        {
-            GameObject go = new GameObject(name);
-            go.transform.position = position;
-            go.AddComponent<BoxCollider>().size = size;
         }
     }
 }

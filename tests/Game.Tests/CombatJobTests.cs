@@ -1,9 +1,7 @@
 using System.Linq;
 using System.Text.RegularExpressions;
-using FirstGearGames.FPSLand.AI;
 using FirstGearGames.FPSLand.Audios;
 using FirstGearGames.FPSLand.Characters.Motors;
-using FirstGearGames.FPSLand.Characters.Stats;
 using FirstGearGames.FPSLand.Characters.Vitals;
 using FirstGearGames.FPSLand.Characters.Weapons;
 using FirstGearGames.FPSLand.GameModes;
@@ -45,9 +43,9 @@ namespace Game.Tests
             Engine.Frame(Step);
             Assert.Contains("[Motor] Out of stamina; sprint stopped.", host.Log);
             float tired = stamina.CurrentStamina;
-            host.Do("release LeftShift", "release W");
             Run(1f);
-            Assert.True(stamina.CurrentStamina > tired + 0.5f, "stamina recharges after the sprint");
+            host.Do("release LeftShift", "release W");
+            Assert.True(stamina.CurrentStamina > tired + 0.5f, "with Shift still held the sprint stays stopped and stamina recharges");
 
             float yaw = player.transform.eulerAngles.y;
             host.Do("axis Mouse X 5", "axis Mouse X 0");
@@ -79,10 +77,15 @@ namespace Game.Tests
             host.Do("hold Mouse0");
             for (int i = 0; i < 600 && !gun.IsClipEmpty(); i++)
                 Engine.Frame(Step);
+            target.transform.position += Vector3.up * 50f;
+            int health = target.CurrentHealth;
+            Run(0.3f);
             host.Do("release Mouse0");
             Assert.True(gun.IsClipEmpty());
+            Assert.Equal(health, target.CurrentHealth);
             int reserve = gun.ReturnReserveAmmunitionRemaining();
             host.Do("press R");
+            Assert.True(gun.IsReloading);
             Run(gun.ReturnReloadDuration() + 0.2f);
             Assert.Equal(gun.ReturnClipSize(), gun.ReturnClipRemaining());
             Assert.Equal(reserve - gun.ReturnClipSize(), gun.ReturnReserveAmmunitionRemaining());
@@ -295,46 +298,11 @@ namespace Game.Tests
         // ---------- helpers ----------
 
         /// <summary>
-        /// The host player's character, once spawned.
-        /// </summary>
-        private static GameObject Player(HostSession host)
-        {
-            Assert.True(host.WaitFor(() => Object.FindObjectsOfType<PlayerCareerStats>().Any(s => s.IsOwner), 10));
-            return Object.FindObjectsOfType<PlayerCareerStats>().Single(s => s.IsOwner).gameObject;
-        }
-
-        /// <summary>
         /// The match's one bot.
         /// </summary>
         private static Health Bot()
         {
             return Bots().Single();
-        }
-
-        private static Health[] Bots()
-        {
-            return Object.FindObjectsOfType<AIPlayerIdData>().Select(b => b.GetComponent<Health>()).ToArray();
-        }
-
-        /// <summary>
-        /// Stops a bot's walking and shooting so it stays where the test puts it.
-        /// </summary>
-        private static void Freeze(Health bot)
-        {
-            bot.GetComponent<SimpleNavMeshBot>().enabled = false;
-            bot.GetComponent<SimpleAIShooter>().enabled = false;
-        }
-
-        /// <summary>
-        /// An unowned copy of the player character standing distance ahead of the player.
-        /// </summary>
-        private static Health Target(GameObject player, float distance)
-        {
-            GameObject target = Object.Instantiate(Host.Prefabs.Character());
-            target.transform.position = player.transform.position + player.transform.forward * distance;
-            FishNet.InstanceFinder.ServerManager.Spawn(target, null);
-            Engine.Frame(Step);
-            return target.GetComponent<Health>();
         }
 
         private static TeamType Team(GameObject character)

@@ -8,6 +8,7 @@ using FirstGearGames.FPSLand.Teams;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Game.Tests.World;
 using Object = UnityEngine.Object;
 
 namespace Game.Tests
@@ -54,9 +55,7 @@ namespace Game.Tests
             Assert.NotEqual(Timer(first), Timer(host.Show()));
             Assert.Matches(@"^\d\d:\d\d$", Timer(first));
 
-            Vector3 at = Player().transform.position;
-            Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name.StartsWith("SpawnPoint")
-                && Mathf.Abs(t.position.x - at.x) < 0.1f && Mathf.Abs(t.position.z - at.z) < 0.1f);
+            Assert.True(AtSpawnPoint(Player(host)));
         }
 
         [Fact]
@@ -69,7 +68,7 @@ namespace Game.Tests
             Assert.Equal(GameState.GameOver, PersistentGameManager.Instance.CurrentState);
             Assert.Contains("WinnerText \"Draw!\"", shown);
             Assert.Contains("refused", host.Do("click GameOverExitButton"));
-            Assert.Equal(1, Player().GetComponent<PlayerCareerStats>().GetCareerGameModeStats(GameModeType.TeamDeathMatch).draws);
+            Assert.Equal(1, Player(host).GetComponent<PlayerCareerStats>().GetCareerGameModeStats(GameModeType.TeamDeathMatch).draws);
 
             for (int i = 0; i < 16; i++)
                 Engine.Frame(1f);
@@ -83,7 +82,7 @@ namespace Game.Tests
         {
             using var host = HostSession.InMatch("Free For All", 5);
             Assert.True(host.WaitFor(() => Bots().Length == 5, 10));
-            GameObject player = Player();
+            GameObject player = Player(host);
 
             Kill(Bots()[0], player, head: true);
             var score = HostSession.Match.PlayerScores.Single(s => !s.isBot);
@@ -107,7 +106,7 @@ namespace Game.Tests
         {
             using var host = HostSession.InMatch("Team Deathmatch", 2);
             Assert.True(host.WaitFor(() => Bots().Length == 2, 10));
-            GameObject player = Player();
+            GameObject player = Player(host);
             TeamType team = player.GetComponent<PlayerTeam>().CurrentTeam;
             Health[] enemies = Bots().Where(b => b.GetComponent<PlayerTeam>().CurrentTeam != team).ToArray();
 
@@ -170,23 +169,6 @@ namespace Game.Tests
         }
 
         /// <summary>
-        /// The host player's character.
-        /// </summary>
-        private static GameObject Player()
-        {
-            return Object.FindObjectsOfType<PlayerCareerStats>().Single(s => s.IsOwner).gameObject;
-        }
-
-        /// <summary>
-        /// The live bots, in spawn order.
-        /// </summary>
-        private static Health[] Bots()
-        {
-            return Object.FindObjectsOfType<AIPlayerIdData>().OrderBy(b => b.playerId)
-                .Select(b => b.GetComponent<Health>()).ToArray();
-        }
-
-        /// <summary>
         /// A killing hit from the attacker, through the victim's body or head hitbox.
         /// </summary>
         private static void Kill(Health victim, GameObject attacker, bool head = false)
@@ -194,7 +176,7 @@ namespace Game.Tests
             var hitboxes = victim.GetComponentsInChildren<Hitbox>();
             Hitbox hitbox = head ? hitboxes.OrderBy(h => h.Multiplier).Last() : hitboxes.OrderBy(h => h.Multiplier).First();
             hitbox.Hit(attacker, 10000);
-            Engine.Frame(1f / 60f);
+            Engine.Frame(Step);
         }
     }
 }

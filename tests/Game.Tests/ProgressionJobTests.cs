@@ -23,12 +23,12 @@ namespace Game.Tests
         {
             using var host = HostSession.SignedUp("xpplayer", Password);
             host.PlayMatch("Free For All");
-            GameObject player = Player(host);
+            GameObject player = SavingPlayer(host);
 
             // A free-for-all kill gives 75 XP, halved for an unowned victim (38); level 2 needs 100,
             // level 3 150 more.
             for (int i = 0; i < 3; i++)
-                ShootDead(host, player, Target(player));
+                ShootDead(host, player, Target(player, 4f));
 
             string shown = host.WaitForShow("LevelText \"Level 2\"");
             Assert.Contains("XpText \"14 / 150 XP\"", shown);
@@ -47,7 +47,7 @@ namespace Game.Tests
         {
             using var host = HostSession.SignedUp("weaponxp", Password);
             host.PlayMatch("Free For All");
-            GameObject player = Player(host);
+            GameObject player = SavingPlayer(host);
             var progression = player.GetComponent<WeaponProgression>();
             var skins = player.GetComponent<WeaponSkinManager>();
             WeaponSkinData arctic = Skin(WeaponNames.M5A1, "Arctic");
@@ -55,9 +55,9 @@ namespace Game.Tests
 
             // Weapon XP: 1 a shot, damage / 10 a hit, 25 a kill (19 for an unowned victim); two
             // head shots kill (2 + 2 x 6 + 19); level 2 at 50.
-            ShootDead(host, player, Target(player));
+            ShootDead(host, player, Target(player, 4f));
             Assert.Equal((1, 33), (progression.GetWeaponLevel(WeaponNames.M5A1), progression.GetWeaponXP(WeaponNames.M5A1)));
-            ShootDead(host, player, Target(player));
+            ShootDead(host, player, Target(player, 4f));
             Assert.Equal(2, progression.GetWeaponLevel(WeaponNames.M5A1));
             Assert.True(skins.IsSkinUnlocked(arctic));
             Assert.False(skins.IsSkinUnlocked(Skin(WeaponNames.M5A1, "Gold")));
@@ -80,7 +80,7 @@ namespace Game.Tests
         public void InMatchLoadoutAndLevelUnlocksGiveExactlyLoadoutWeapons()
         {
             using var host = HostSession.InMatch("Free For All");
-            GameObject player = Player(host);
+            GameObject player = SavingPlayer(host);
             var unlocks = player.GetComponent<WeaponUnlockManager>();
             Assert.True(host.WaitFor(() => unlocks.IsInitialized, 5));
 
@@ -110,7 +110,7 @@ namespace Game.Tests
         {
             using var host = HostSession.SignedUp("skinner", Password);
             host.PlayMatch("Free For All");
-            GameObject player = Player(host);
+            GameObject player = SavingPlayer(host);
             Assert.Contains("DebugUnlockAllSkins", host.Do("menu Character(Clone) Debug: Unlock All Skins"));
 
             host.Do("press Escape", "click OpenWeaponCustomizationButton", "click CustomizeSkinsButton",
@@ -136,10 +136,10 @@ namespace Game.Tests
         {
             using var host = HostSession.SignedUp("veteran", Password);
             host.PlayMatch("Free For All");
-            GameObject player = Player(host);
+            GameObject player = SavingPlayer(host);
             var career = player.GetComponent<PlayerCareerStats>();
 
-            ShootDead(host, player, Target(player));
+            ShootDead(host, player, Target(player, 4f));
             int shots = career.GetCareerWeaponStats(WeaponNames.M5A1).shotsFired;
             player.transform.position = GameObject.Find("KillZone").transform.position;
             Assert.True(host.WaitFor(() => player.GetComponent<Health>().CurrentHealth <= 0, 3));
@@ -172,24 +172,13 @@ namespace Game.Tests
         /// <summary>
         /// The host player's character, once its stats are loaded and saving is on.
         /// </summary>
-        private static GameObject Player(HostSession host)
+        private static GameObject SavingPlayer(HostSession host)
         {
-            Assert.True(host.WaitFor(() => Object.FindObjectsOfType<PlayerStats>().Any(s => s.IsOwner && s.IsInitialized), 10));
+            GameObject player = Player(host);
+            Assert.True(host.WaitFor(() => player.GetComponent<PlayerStats>().IsInitialized, 10));
             // PlayerStats saves only from 2 s after it is initialised.
             host.Wait(2.2);
-            return Object.FindObjectsOfType<PlayerStats>().Single(s => s.IsOwner).gameObject;
-        }
-
-        /// <summary>
-        /// An unowned copy of the player character (a human victim) ahead of the player.
-        /// </summary>
-        private static Health Target(GameObject player)
-        {
-            GameObject target = Object.Instantiate(Host.Prefabs.Character());
-            target.transform.position = player.transform.position + player.transform.forward * 4f;
-            FishNet.InstanceFinder.ServerManager.Spawn(target, null);
-            Engine.Frame(Step);
-            return target.GetComponent<Health>();
+            return player;
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System.Linq;
 using FirstGearGames.FPSLand.Characters.Motors;
 using FirstGearGames.FPSLand.GameModes;
 using FirstGearGames.FPSLand.Weapons;
@@ -21,8 +22,15 @@ namespace Game.Tests
         [Fact]
         public void GeneratedSerializersRoundTripGameTypes()
         {
-            var scores = new[] { new PlayerScoreData(3, "Ann", TeamType.Blue, true), new PlayerScoreData(-1, null, TeamType.None, false) };
-            scores[0].AddKill(true, 40f);
+            var scores = new[]
+            {
+                new PlayerScoreData(3, "Ann", TeamType.Blue, true)
+                {
+                    kills = 5, deaths = 2, assists = 3, score = 7, headshots = 1, damageDealt = 40.5f, damageTaken = 12.25f,
+                    currentStreak = 4, bestStreak = 6,
+                },
+                new PlayerScoreData(-1, null, TeamType.None, false),
+            };
             var input = new Motor.ReplicateData { WorldDirection = new Vector3(1f, 0f, -1f), LocalDirection = Vector3.forward, Rotation = 90.5f, ActionCodes = (ActionCodes)3 };
             var reserve = new WeaponReserveData(WeaponNames.AK47, 120, true);
 
@@ -33,7 +41,8 @@ namespace Game.Tests
             var reader = new Reader(writer.GetArraySegment());
 
             PlayerScoreData[] readScores = reader.Read<PlayerScoreData[]>();
-            Assert.Equal(scores, readScores);
+            // PlayerScoreData's Equals compares playerId only; its fields (all public) are compared here.
+            Assert.Equal(scores.Select(s => JsonUtility.ToJson(s)), readScores.Select(s => JsonUtility.ToJson(s)));
             Assert.Null(readScores[1].playerName);
             Assert.True(GeneratedComparer<Motor.ReplicateData>.Compare(input, reader.Read<Motor.ReplicateData>()));
             WeaponReserveData readReserve = reader.Read<WeaponReserveData>();

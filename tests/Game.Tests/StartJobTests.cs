@@ -1,6 +1,4 @@
 using FirstGearGames.FPSLand.Audio;
-using Host;
-using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -44,14 +42,14 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void MenuRunsContextItemsAndAddAddsComponents()
+        public void MenuItemTogglesMusicMute()
         {
             using var host = HostSession.AtMainMenu();
-            Assert.Contains("ran MusicManager", host.Do("menu MusicManager Debug Audio State"));
-            Assert.Contains("no item", host.Do("menu MusicManager Nope"));
+            Assert.False(MusicManager.Instance.IsMuted);
 
-            host.Do("add MusicManager ButtonAudio");
-            Assert.NotNull(GameObject.Find("MusicManager").GetComponent<FirstGearGames.FPSLand.UI.ButtonAudio>());
+            host.Do("menu MusicManager Toggle Mute");
+
+            Assert.True(MusicManager.Instance.IsMuted);
         }
     }
 }

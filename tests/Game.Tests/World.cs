@@ -1,9 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using FirstGearGames.FPSLand.AI;
+using FirstGearGames.FPSLand.Characters.Stats;
+using FirstGearGames.FPSLand.Characters.Vitals;
 using FirstGearGames.FPSLand.GameModes;
 using Unity.Services.Authentication;
 using UnityEngine;
+using Xunit;
 
 namespace Game.Tests
 {
@@ -64,6 +68,46 @@ namespace Game.Tests
             Vector3 at = character.transform.position;
             return UnityEngine.Object.FindObjectsOfType<Transform>().Any(t => t.name.StartsWith("SpawnPoint")
                 && Mathf.Abs(t.position.x - at.x) < 0.1f && Mathf.Abs(t.position.z - at.z) < 0.1f);
+        }
+
+        /// <summary>
+        /// The host player's character, once spawned.
+        /// </summary>
+        public static GameObject Player(HostSession host)
+        {
+            Assert.True(host.WaitFor(() => UnityEngine.Object.FindObjectsOfType<PlayerCareerStats>().Any(s => s.IsOwner), 10));
+            return UnityEngine.Object.FindObjectsOfType<PlayerCareerStats>().Single(s => s.IsOwner).gameObject;
+        }
+
+        /// <summary>
+        /// The live bots, in spawn order.
+        /// </summary>
+        public static Health[] Bots()
+        {
+            return UnityEngine.Object.FindObjectsOfType<AIPlayerIdData>().OrderBy(b => b.playerId)
+                .Select(b => b.GetComponent<Health>()).ToArray();
+        }
+
+        /// <summary>
+        /// An unowned copy of the player character, spawned on the server standing distance
+        /// ahead of the given character.
+        /// </summary>
+        public static Health Target(GameObject player, float distance)
+        {
+            GameObject target = UnityEngine.Object.Instantiate(Host.Prefabs.Character());
+            target.transform.position = player.transform.position + player.transform.forward * distance;
+            FishNet.InstanceFinder.ServerManager.Spawn(target, null);
+            Engine.Frame(Step);
+            return target.GetComponent<Health>();
+        }
+
+        /// <summary>
+        /// Stops a bot's own walking and shooting so it stays where the test puts it.
+        /// </summary>
+        public static void Freeze(Health bot)
+        {
+            bot.GetComponent<SimpleNavMeshBot>().enabled = false;
+            bot.GetComponent<SimpleAIShooter>().enabled = false;
         }
     }
 }
