@@ -54,7 +54,8 @@ namespace Game.Tests
 
             shooter.TriggerPull();
 
-            Assert.True(first.CurrentHealth < first.MaximumHealth);
+            // Feet on the floor: the camera's line crosses the head.
+            Assert.Equal(first.MaximumHealth - Mathf.CeilToInt(shooter.Weapon.Damage * 2.5f), first.CurrentHealth);
             Assert.Equal(behind.MaximumHealth, behind.CurrentHealth);
             Assert.Equal(aside.MaximumHealth, aside.CurrentHealth);
         }
