@@ -1,6 +1,5 @@
 // Stand-in for FishNet (networking): static access to the NetworkManager and its managers.
 using FishNet.Managing;
-using FishNet.Managing.Client;
 using FishNet.Managing.Server;
 using FishNet.Managing.Timing;
 
@@ -19,10 +18,6 @@ namespace FishNet
         /// The server manager, or null.
         /// </summary>
         public static ServerManager ServerManager => NetworkManager == null ? null : NetworkManager.ServerManager;
-        /// <summary>
-        /// The client manager, or null.
-        /// </summary>
-        public static ClientManager ClientManager => NetworkManager == null ? null : NetworkManager.ClientManager;
         /// <summary>
         /// The time manager, or null.
         /// </summary>

@@ -24,22 +24,6 @@ namespace GameKit.Utilities.ObjectPooling
         private static GameObject _pooler;
 
         /// <summary>
-        /// Returns a stored instance of prefab, or a new one.
-        /// </summary>
-        public static GameObject Retrieve(GameObject prefab)
-        {
-            return Retrieve(prefab, prefab.transform.position, prefab.transform.rotation, null);
-        }
-
-        /// <summary>
-        /// Returns a stored instance of prefab under parent, or a new one.
-        /// </summary>
-        public static GameObject Retrieve(GameObject prefab, Transform parent)
-        {
-            return Retrieve(prefab, prefab.transform.position, prefab.transform.rotation, parent);
-        }
-
-        /// <summary>
         /// Returns a stored instance of prefab at position and rotation (under parent if given), or a new one.
         /// </summary>
         public static GameObject Retrieve(GameObject prefab, Vector3 position, Quaternion rotation, Transform parent = null)
@@ -63,14 +47,6 @@ namespace GameKit.Utilities.ObjectPooling
             GameObject instance = Object.Instantiate(prefab, position, rotation, parent);
             _prefabs.AddOrUpdate(instance, prefab);
             return instance;
-        }
-
-        /// <summary>
-        /// Returns a stored or new instance of prefab and its component T.
-        /// </summary>
-        public static T Retrieve<T>(GameObject prefab, Vector3 position, Quaternion rotation, Transform parent = null) where T : Component
-        {
-            return Retrieve(prefab, position, rotation, parent).GetComponent<T>();
         }
 
         /// <summary>

@@ -13,14 +13,7 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Top = 258,
-        TopRight = 260,
-        Left = 513,
-        Center = 514,
-        Right = 516,
-        BottomLeft = 1025,
-        Bottom = 1026,
-        BottomRight = 1028
+        Center = 514
     }
 
     /// <summary>
@@ -29,10 +22,7 @@ namespace TMPro
     [Flags]
     public enum FontStyles
     {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        Underline = 4
+        Bold = 1
     }
 
     /// <summary>
@@ -90,15 +80,6 @@ namespace TMPro
     public class TMP_InputField : Selectable
     {
         /// <summary>
-        /// What the field accepts and how it shows it.
-        /// </summary>
-        public enum ContentType
-        {
-            Standard = 0,
-            Password = 7
-        }
-
-        /// <summary>
         /// Event fired with the field's text.
         /// </summary>
         [Serializable]
@@ -106,35 +87,14 @@ namespace TMPro
         {
         }
 
-        /// <summary>
-        /// Event fired with the field's text when editing ends.
-        /// </summary>
-        [Serializable]
-        public class SubmitEvent : UnityEvent<string>
-        {
-        }
-
         [SerializeField]
         private string _text = "";
-        [SerializeField]
-        private ContentType _contentType;
         private OnChangeEvent _onValueChanged;
-        private SubmitEvent _onEndEdit;
 
         /// <summary>
         /// Fired when the text changes.
         /// </summary>
         public OnChangeEvent onValueChanged { get => _onValueChanged ??= new OnChangeEvent(); set => _onValueChanged = value; }
-
-        /// <summary>
-        /// Fired when editing ends (the host calls it after typing).
-        /// </summary>
-        public SubmitEvent onEndEdit { get => _onEndEdit ??= new SubmitEvent(); set => _onEndEdit = value; }
-
-        /// <summary>
-        /// What the field accepts; Password hides the text on screen.
-        /// </summary>
-        public ContentType contentType { get => _contentType; set => _contentType = value; }
 
         /// <summary>
         /// The field's text; setting a different text fires onValueChanged.
@@ -150,14 +110,6 @@ namespace TMPro
                 _text = newText;
                 onValueChanged.Invoke(_text);
             }
-        }
-
-        /// <summary>
-        /// Sets the text without firing onValueChanged.
-        /// </summary>
-        public void SetTextWithoutNotify(string input)
-        {
-            _text = input ?? "";
         }
     }
 
@@ -205,8 +157,6 @@ namespace TMPro
         }
 
         [SerializeField]
-        private TMP_Text _captionText;
-        [SerializeField]
         private List<OptionData> _options = new List<OptionData>();
         [SerializeField]
         private int _value;
@@ -218,27 +168,14 @@ namespace TMPro
         public DropdownEvent onValueChanged { get => _onValueChanged ??= new DropdownEvent(); set => _onValueChanged = value; }
 
         /// <summary>
-        /// Text that shows the selected option's caption (may be null).
-        /// </summary>
-        public TMP_Text captionText { get => _captionText; set { _captionText = value; RefreshShownValue(); } }
-
-        /// <summary>
         /// The options.
         /// </summary>
-        public List<OptionData> options { get => _options; set { _options = value ?? new List<OptionData>(); RefreshShownValue(); } }
+        public List<OptionData> options { get => _options; set => _options = value ?? new List<OptionData>(); }
 
         /// <summary>
         /// Selected index; setting another index fires onValueChanged (ignored while there are no options).
         /// </summary>
-        public int value { get => _value; set => SetValue(value, true); }
-
-        /// <summary>
-        /// Selects an index without firing onValueChanged.
-        /// </summary>
-        public void SetValueWithoutNotify(int input)
-        {
-            SetValue(input, false);
-        }
+        public int value { get => _value; set => SetValue(value); }
 
         /// <summary>
         /// Adds options with these captions.
@@ -247,16 +184,6 @@ namespace TMPro
         {
             foreach (string option in optionList)
                 _options.Add(new OptionData(option));
-            RefreshShownValue();
-        }
-
-        /// <summary>
-        /// Adds these options.
-        /// </summary>
-        public void AddOptions(List<OptionData> optionList)
-        {
-            _options.AddRange(optionList);
-            RefreshShownValue();
         }
 
         /// <summary>
@@ -266,19 +193,9 @@ namespace TMPro
         {
             _options.Clear();
             _value = 0;
-            RefreshShownValue();
         }
 
-        /// <summary>
-        /// Writes the selected option's caption to captionText.
-        /// </summary>
-        public void RefreshShownValue()
-        {
-            if (_captionText != null)
-                _captionText.text = _value >= 0 && _value < _options.Count ? _options[_value].text : "";
-        }
-
-        private void SetValue(int input, bool sendCallback)
+        private void SetValue(int input)
         {
             if (_options.Count == 0)
                 return;
@@ -286,9 +203,7 @@ namespace TMPro
             if (newValue == _value)
                 return;
             _value = newValue;
-            RefreshShownValue();
-            if (sendCallback)
-                onValueChanged.Invoke(_value);
+            onValueChanged.Invoke(_value);
         }
     }
 }

@@ -52,7 +52,7 @@ namespace Game.Tests
             Assert.Contains($"[AISpawner] SERVER: Bot {bot.name} paused successfully", host.Log);
 
             // The bot at the south end facing north, the player 30 m ahead: in sight, out of range.
-            bot.GetComponent<NavMeshAgent>().Warp(new Vector3(0f, 0f, -16f));
+            Warp(bot.GetComponent<NavMeshAgent>(), new Vector3(0f, 0f, -16f));
             bot.transform.rotation = Quaternion.identity;
             player.transform.SetPositionAndRotation(new Vector3(0f, 0f, 14f), Quaternion.Euler(0f, 180f, 0f));
             Health health = player.GetComponent<Health>();
@@ -116,7 +116,7 @@ namespace Game.Tests
             agent.isStopped = false;
 
             // Raised 5 m over a player 10 m ahead: the bot looks down at him (26.6 degrees).
-            agent.Warp(new Vector3(0f, 5f, -10f));
+            Warp(agent, new Vector3(0f, 5f, -10f));
             bot.transform.rotation = Quaternion.identity;
             player.transform.position = Vector3.zero;
             Run(1.5f);
@@ -127,7 +127,7 @@ namespace Game.Tests
             Assert.Equal(1f, animator.GetFloat("Forward"), 1);
             Assert.Equal(0f, animator.GetFloat("Horizontal"), 1);
 
-            agent.SetDestination(bot.transform.position + Vector3.right * 10f);
+            agent.SetDestination(bot.transform.position + new Vector3(10f, 0f, 0f));
             Run(1f);
             Assert.Equal(1f, animator.GetFloat("Horizontal"), 1);
             Assert.Equal(0f, animator.GetFloat("Forward"), 1);
@@ -144,7 +144,7 @@ namespace Game.Tests
             Health bot = WaitForBots(host, 1)[0];
             Assert.True(host.WaitFor(() => bot.GetComponent<SimpleNavMeshBot>().enabled, 10));
             Freeze(bot);
-            bot.GetComponent<NavMeshAgent>().Warp(new Vector3(0f, 0f, -6f));
+            Warp(bot.GetComponent<NavMeshAgent>(), new Vector3(0f, 0f, -6f));
             bot.transform.rotation = Quaternion.identity;
             bot.transform.Find("AI_FakeCamera").localRotation = Quaternion.identity;
             player.transform.SetPositionAndRotation(new Vector3(0f, 0f, 4f), Quaternion.identity);
@@ -220,7 +220,7 @@ namespace Game.Tests
             // The player kept 30 m ahead across the yard: in sight, out of shooting range, so the
             // bot walks on for 4 s, past its 3 s stuck time.
             Vector3 ahead = new Vector3(1f, 0f, 1f).normalized * 30f;
-            bot.GetComponent<NavMeshAgent>().Warp(new Vector3(-15f, 0f, -18f));
+            Warp(bot.GetComponent<NavMeshAgent>(), new Vector3(-15f, 0f, -18f));
             bot.transform.rotation = Quaternion.LookRotation(ahead);
             Vector3 start = bot.transform.position;
             for (int i = 0; i < 240; i++)

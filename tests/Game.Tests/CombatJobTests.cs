@@ -225,7 +225,7 @@ namespace Game.Tests
             GameObject player = Player(host);
             Health bot = Bot();
             Freeze(bot);
-            Image marker = GameObject.Find("HitmarkerImage").GetComponent<Image>();
+            Image marker = Named("HitmarkerImage").GetComponent<Image>();
 
             int played = AudioSource.PlayedOneShots.Count;
             bot.transform.position = player.transform.position + player.transform.forward * 4f;

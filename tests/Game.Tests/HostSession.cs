@@ -157,7 +157,7 @@ namespace Game.Tests
             session.Do("click PlayButton");
             session.WaitForShow("ShowConnectionPanelButton", 10);
             session.Do("click ShowConnectionPanelButton", "click HostButton");
-            session.WaitFor(() => FishNet.InstanceFinder.ClientManager?.Started == true, 10);
+            session.WaitFor(() => FishNet.InstanceFinder.NetworkManager?.ClientManager?.Started == true, 10);
             session.WaitForShow("Text \"Start Game\"", 10);
             return session;
         }
@@ -169,7 +169,7 @@ namespace Game.Tests
         public static HostSession InMatch(string mode, int bots = 0)
         {
             var session = HostingInLobby();
-            var modes = GameObject.Find("GameModeDropdown").GetComponent<TMPro.TMP_Dropdown>().options;
+            var modes = World.Named("GameModeDropdown").GetComponent<TMPro.TMP_Dropdown>().options;
             session.Do($"select GameModeDropdown {modes.FindIndex(o => o.text == mode)}", $"slide BotCountSlider {bots}",
                 "click StartGameButton");
             session.WaitFor(() => Match?._gameState == FirstGearGames.FPSLand.GameModes.GameState.InGame, 20);
@@ -212,9 +212,9 @@ namespace Game.Tests
             Do("click PlayButton");
             WaitForShow("ShowConnectionPanelButton", 10);
             Do("click ShowConnectionPanelButton", "click HostButton");
-            WaitFor(() => FishNet.InstanceFinder.ClientManager?.Started == true, 10);
+            WaitFor(() => FishNet.InstanceFinder.NetworkManager?.ClientManager?.Started == true, 10);
             WaitForShow("Text \"Start Game\"", 10);
-            var modes = GameObject.Find("GameModeDropdown").GetComponent<TMPro.TMP_Dropdown>().options;
+            var modes = World.Named("GameModeDropdown").GetComponent<TMPro.TMP_Dropdown>().options;
             Do($"select GameModeDropdown {modes.FindIndex(o => o.text == mode)}", $"slide BotCountSlider {bots}",
                 "click StartGameButton");
             WaitFor(() => Match?._gameState == FirstGearGames.FPSLand.GameModes.GameState.InGame, 20);

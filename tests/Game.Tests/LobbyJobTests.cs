@@ -39,7 +39,7 @@ namespace Game.Tests
             Assert.True(InstanceFinder.NetworkManager.IsServer && InstanceFinder.NetworkManager.IsClient);
             ClientInstance player = Assert.Single(UnityEngine.Object.FindObjectsOfType<ClientInstance>());
             Assert.True(player.IsOwner);
-            Assert.Equal(InstanceFinder.ClientManager.Connection.ClientId, player.OwnerId);
+            Assert.Equal(InstanceFinder.NetworkManager.ClientManager.Connection.ClientId, player.Owner.ClientId);
         }
 
         [Fact]
@@ -80,7 +80,7 @@ namespace Game.Tests
                 shown = host.Show();
                 Assert.Contains("StatusText \"Disconnected\"", shown);
                 Assert.Contains("RoomCodeDisplay \"Room Code: ------\"", shown);
-                Assert.False(InstanceFinder.ClientManager.Started);
+                Assert.False(InstanceFinder.NetworkManager.ClientManager.Started);
             }
             finally
             {
@@ -122,7 +122,7 @@ namespace Game.Tests
             // The host's network goes down, taking its client connection with it. (A client stop
             // alone does not count: the game keeps a host whose server still runs.)
             InstanceFinder.ServerManager.StopConnection(true);
-            Assert.False(InstanceFinder.ClientManager.Started);
+            Assert.False(InstanceFinder.NetworkManager.ClientManager.Started);
             Assert.True(host.WaitFor(() => SceneManager.GetActiveScene().name == "Lobby", 10));
             host.Wait(0.1);
             NetworkDisconnectHandler handler = Assert.Single(UnityEngine.Object.FindObjectsOfType<NetworkDisconnectHandler>());
@@ -133,7 +133,7 @@ namespace Game.Tests
         public void PingShowsMillisecondsInItsColourBand()
         {
             using var host = HostSession.InLobby();
-            var ping = GameObject.Find("PingText").GetComponent<TextMeshProUGUI>();
+            var ping = World.Named("PingText").GetComponent<TextMeshProUGUI>();
             Assert.Equal("0ms", ping.text);
             Assert.Equal(Color.white, ping.color);
 

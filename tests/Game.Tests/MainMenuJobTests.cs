@@ -142,7 +142,7 @@ namespace Game.Tests
             host.Do("hover SignUpButton", "click SignUpButton");
 
             Assert.Equal(new[] { "ButtonHover", "ButtonClick" }, AudioSource.PlayedOneShots.Select(c => c.name));
-            Assert.True(GameObject.Find("ButtonAudioSource").GetComponent<AudioSource>().isPlaying);
+            Assert.True(World.Named("ButtonAudioSource").GetComponent<AudioSource>().isPlaying);
         }
 
         [Fact]

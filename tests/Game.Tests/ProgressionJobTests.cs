@@ -122,7 +122,7 @@ namespace Game.Tests
             Renderer[] renderers = held.GetFirstPersonModel().GetComponentsInChildren<Renderer>(true)
                 .Concat(held.GetThirdPersonModel().GetComponentsInChildren<Renderer>(true)).ToArray();
             Assert.Equal(2, renderers.Length);
-            Assert.All(renderers, r => Assert.Same(arctic, r.sharedMaterial));
+            Assert.All(renderers, r => Assert.Equal(arctic.name + " (Instance)", r.material.name));
             Assert.True(host.WaitFor(() => host.Log.Contains("Cloud save successful - preserved player stats"), 3));
 
             host.Restart();
@@ -141,7 +141,7 @@ namespace Game.Tests
 
             ShootDead(host, player, Target(player));
             int shots = career.GetCareerWeaponStats(WeaponNames.M5A1).shotsFired;
-            player.transform.position = GameObject.Find("KillZone").transform.position;
+            player.transform.position = Named("KillZone").transform.position;
             Assert.True(host.WaitFor(() => player.GetComponent<Health>().CurrentHealth <= 0, 3));
 
             HostSession.Match._gameTimer = 1f;

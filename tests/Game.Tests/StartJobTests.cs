@@ -1,6 +1,5 @@
 using FirstGearGames.FPSLand.Audio;
 using Host;
-using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -51,7 +50,7 @@ namespace Game.Tests
             Assert.Contains("no item", host.Do("menu MusicManager Nope"));
 
             host.Do("add MusicManager ButtonAudio");
-            Assert.NotNull(GameObject.Find("MusicManager").GetComponent<FirstGearGames.FPSLand.UI.ButtonAudio>());
+            Assert.NotNull(World.Named("MusicManager").GetComponent<FirstGearGames.FPSLand.UI.ButtonAudio>());
         }
     }
 }

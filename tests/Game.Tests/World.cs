@@ -65,5 +65,23 @@ namespace Game.Tests
             return UnityEngine.Object.FindObjectsOfType<Transform>().Any(t => t.name.StartsWith("SpawnPoint")
                 && Mathf.Abs(t.position.x - at.x) < 0.1f && Mathf.Abs(t.position.z - at.z) < 0.1f);
         }
+
+        /// <summary>
+        /// The object of that name or path, found as the host's commands find it.
+        /// </summary>
+        public static GameObject Named(string name)
+        {
+            return Host.HostCommands.Find(name, TextWriter.Null, true);
+        }
+
+        /// <summary>
+        /// Moves a navigation agent's object at once and drops its path.
+        /// </summary>
+        public static void Warp(UnityEngine.AI.NavMeshAgent agent, Vector3 position)
+        {
+            agent.ResetPath();
+            agent.velocity = Vector3.zero;
+            agent.transform.position = position;
+        }
     }
 }

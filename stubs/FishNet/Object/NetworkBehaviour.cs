@@ -1,7 +1,6 @@
 // Stand-in for FishNet (networking): base class of networked scripts, with the network callbacks.
 using FishNet.Connection;
 using FishNet.Managing;
-using FishNet.Managing.Timing;
 using UnityEngine;
 
 namespace FishNet.Object
@@ -43,17 +42,9 @@ namespace FishNet.Object
             }
         }
         /// <summary>
-        /// The NetworkManager's TimeManager.
-        /// </summary>
-        public TimeManager TimeManager => NetworkManager == null ? null : NetworkManager.TimeManager;
-        /// <summary>
         /// Owner of the object; never null (ClientId -1 when unowned).
         /// </summary>
         public NetworkConnection Owner => NetworkObject == null ? NetworkConnection.Empty : NetworkObject.Owner;
-        /// <summary>
-        /// ClientId of the owner; -1 when unowned.
-        /// </summary>
-        public int OwnerId => Owner.ClientId;
         /// <summary>
         /// True when the local client owns the object.
         /// </summary>
@@ -66,10 +57,6 @@ namespace FishNet.Object
         /// True while the object is started on the local client.
         /// </summary>
         public bool IsClient => NetworkObject != null && NetworkObject.IsClient;
-        /// <summary>
-        /// True while the object is spawned.
-        /// </summary>
-        public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
 
         /// <summary>
         /// Unity's Awake; overrides call the NetworkInitialize hooks as FishNet's weaving would.

@@ -9,8 +9,7 @@ namespace FishNet.Serializing
     public enum AutoPackType : byte
     {
         Unpacked = 0,
-        Packed = 1,
-        PackedLess = 2
+        Packed = 1
     }
 
     /// <summary>

@@ -68,7 +68,7 @@ namespace Unity.Services.CloudSave
                 {
                     if (stored.TryGetValue(key, out JToken value))
                     {
-                        result[key] = new Item(key, value);
+                        result[key] = new Item(value);
                     }
                 }
             }

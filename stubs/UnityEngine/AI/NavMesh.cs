@@ -23,19 +23,13 @@ namespace UnityEngine.AI
     {
         /// <summary>The point found on the mesh.</summary>
         public Vector3 position { get; set; }
-        /// <summary>True when a point was found.</summary>
-        public bool hit { get; set; }
-        /// <summary>Distance from the sampled point.</summary>
-        public float distance { get; set; }
     }
 
     /// <summary>
-    /// A path: its corners and status.
+    /// A path: its status.
     /// </summary>
     public sealed class NavMeshPath
     {
-        /// <summary>Corner points from start to end.</summary>
-        public Vector3[] corners { get; internal set; } = new Vector3[0];
         /// <summary>Whether the path is complete.</summary>
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
     }
@@ -51,7 +45,7 @@ namespace UnityEngine.AI
         /// <summary>Returns the sampled point itself.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, hit = true, distance = 0f };
+            hit = new NavMeshHit { position = sourcePosition };
             return true;
         }
 
@@ -59,7 +53,6 @@ namespace UnityEngine.AI
         /// (a collider on the Default layer, e.g. a wall) stands in the way, as no mesh crosses it.</summary>
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
-            path.corners = new[] { sourcePosition, targetPosition };
             Vector3 knee = Vector3.up * 0.5f;
             bool blocked = Physics.Linecast(sourcePosition + knee, targetPosition + knee, 1);
             path.status = blocked ? NavMeshPathStatus.PathPartial : NavMeshPathStatus.PathComplete;

@@ -25,20 +25,8 @@ namespace UnityEngine.AI
         public Vector3 velocity { get; set; }
         /// <summary>Paths are computed at once, so never pending.</summary>
         public bool pathPending => false;
-        /// <summary>Every point is on the mesh.</summary>
-        public bool isOnNavMesh => true;
         /// <summary>True while the agent has a destination to walk to.</summary>
         public bool hasPath => _hasPath;
-
-        /// <summary>The current destination (the position when there is none).</summary>
-        public Vector3 destination
-        {
-            get => _hasPath ? _destination : transform.position;
-            set => SetDestination(value);
-        }
-
-        /// <summary>Distance left to the destination (0 without a path).</summary>
-        public float remainingDistance => _hasPath ? Vector3.Distance(transform.position, _destination) : 0f;
 
         /// <summary>Sets the destination; fails (with Unity's error) when the agent is not active.</summary>
         public bool SetDestination(Vector3 target)
@@ -63,15 +51,6 @@ namespace UnityEngine.AI
         public void ResetPath()
         {
             _hasPath = false;
-        }
-
-        /// <summary>Moves the agent to a position at once and drops its path.</summary>
-        public bool Warp(Vector3 newPosition)
-        {
-            transform.position = newPosition;
-            _hasPath = false;
-            velocity = Vector3.zero;
-            return true;
         }
 
         private void Update()

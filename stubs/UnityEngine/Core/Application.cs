@@ -22,9 +22,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Always true while the game runs.</summary>
-        public static bool isPlaying => true;
-
         /// <summary>Prints "OpenURL: url" (no browser here).</summary>
         public static void OpenURL(string url)
         {

@@ -103,48 +103,21 @@ namespace UnityEngine
     {
         /// <summary>Required type.</summary>
         public Type m_Type0;
-        /// <summary>Second required type.</summary>
-        public Type m_Type1;
 
         /// <summary>Requires one type.</summary>
         public RequireComponent(Type requiredComponent)
         {
             m_Type0 = requiredComponent;
         }
-
-        /// <summary>Requires two types.</summary>
-        public RequireComponent(Type requiredComponent, Type requiredComponent2)
-        {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
-        }
-    }
-
-    /// <summary>When a runtime-initialize method runs.</summary>
-    public enum RuntimeInitializeLoadType
-    {
-        /// <summary>After the first scene is loaded.</summary>
-        AfterSceneLoad = 0,
-        /// <summary>Before the first scene is loaded.</summary>
-        BeforeSceneLoad = 1
     }
 
     /// <summary>A static method run once at start (Engine.Start runs them).</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        /// <summary>When it runs.</summary>
-        public RuntimeInitializeLoadType loadType { get; }
-
         /// <summary>Runs after scene load.</summary>
         public RuntimeInitializeOnLoadMethodAttribute()
         {
-        }
-
-        /// <summary>Runs at the given time.</summary>
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType)
-        {
-            this.loadType = loadType;
         }
     }
 }

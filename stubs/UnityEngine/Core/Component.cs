@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine (Unity engine): Component, Behaviour and MonoBehaviour.
-using System;
 using System.Collections;
 
 namespace UnityEngine
@@ -19,13 +18,6 @@ namespace UnityEngine
         public GameObject gameObject => _gameObject;
         /// <summary>The object's Transform.</summary>
         public Transform transform => _gameObject?._transform;
-
-        /// <summary>The object's tag.</summary>
-        public string tag
-        {
-            get { return _gameObject.tag; }
-            set { _gameObject.tag = value; }
-        }
 
         internal override string GetName()
         {
@@ -54,12 +46,6 @@ namespace UnityEngine
             return _gameObject.GetComponent<T>();
         }
 
-        /// <summary>Same as gameObject.GetComponent.</summary>
-        public Component GetComponent(Type type)
-        {
-            return _gameObject.GetComponent(type);
-        }
-
         /// <summary>Same as gameObject.GetComponents.</summary>
         public T[] GetComponents<T>()
         {
@@ -72,12 +58,6 @@ namespace UnityEngine
             return _gameObject.GetComponentInChildren<T>(includeInactive);
         }
 
-        /// <summary>Same as gameObject.GetComponentInChildren.</summary>
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            return _gameObject.GetComponentInChildren(type, includeInactive);
-        }
-
         /// <summary>Same as gameObject.GetComponentsInChildren.</summary>
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -88,12 +68,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive = false)
         {
             return _gameObject.GetComponentInParent<T>(includeInactive);
-        }
-
-        /// <summary>Same as gameObject.GetComponentInParent.</summary>
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-        {
-            return _gameObject.GetComponentInParent(type, includeInactive);
         }
 
         /// <summary>True when the object's tag is the given one.</summary>
@@ -151,14 +125,6 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Stops the coroutine running the given enumerator.
-        /// </summary>
-        public void StopCoroutine(IEnumerator routine)
-        {
-            Coroutines.Stop(this, routine);
-        }
-
-        /// <summary>
         /// Stops every coroutine of this behaviour.
         /// </summary>
         public void StopAllCoroutines()
@@ -187,23 +153,7 @@ namespace UnityEngine
         /// </summary>
         public void CancelInvoke()
         {
-            Invokes.Cancel(this, null);
-        }
-
-        /// <summary>
-        /// Cancels pending Invokes of the named method.
-        /// </summary>
-        public void CancelInvoke(string methodName)
-        {
-            Invokes.Cancel(this, methodName);
-        }
-
-        /// <summary>
-        /// True when an Invoke of the named method is pending.
-        /// </summary>
-        public bool IsInvoking(string methodName)
-        {
-            return Invokes.IsInvoking(this, methodName);
+            Invokes.Cancel(this);
         }
     }
 }

@@ -35,98 +35,11 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// A yield that waits while keepWaiting is true.
-    /// </summary>
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        /// <summary>True while the coroutine should stay suspended.</summary>
-        public abstract bool keepWaiting { get; }
-
-        /// <summary>Not used.</summary>
-        public object Current => null;
-
-        /// <summary>Returns keepWaiting.</summary>
-        public bool MoveNext()
-        {
-            return keepWaiting;
-        }
-
-        /// <summary>Does nothing.</summary>
-        public virtual void Reset()
-        {
-        }
-    }
-
-    /// <summary>
-    /// Waits the given seconds of unscaled time.
-    /// </summary>
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float _seconds;
-        private float _until = -1f;
-
-        /// <summary>Creates the wait.</summary>
-        public WaitForSecondsRealtime(float time)
-        {
-            _seconds = time;
-        }
-
-        /// <summary>True until the time has passed.</summary>
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (_until < 0f)
-                    _until = Time.realtimeSinceStartup + _seconds;
-                if (Time.realtimeSinceStartup < _until)
-                    return true;
-                _until = -1f;
-                return false;
-            }
-        }
-    }
-
-    /// <summary>
-    /// Waits until the predicate is true.
-    /// </summary>
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-
-        /// <summary>Creates the wait.</summary>
-        public WaitUntil(Func<bool> predicate)
-        {
-            _predicate = predicate;
-        }
-
-        /// <summary>True while the predicate is false.</summary>
-        public override bool keepWaiting => !_predicate();
-    }
-
-    /// <summary>
-    /// Waits while the predicate is true.
-    /// </summary>
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-
-        /// <summary>Creates the wait.</summary>
-        public WaitWhile(Func<bool> predicate)
-        {
-            _predicate = predicate;
-        }
-
-        /// <summary>True while the predicate is true.</summary>
-        public override bool keepWaiting => _predicate();
-    }
-
-    /// <summary>
     /// Handle of a running coroutine; yield it to wait for the coroutine to finish.
     /// </summary>
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour _owner;
-        internal IEnumerator _root;
         internal readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         internal bool _done;
         internal object _wait;
@@ -150,7 +63,7 @@ namespace UnityEngine
                 Debug.LogError($"Coroutine couldn't be started because the the game object '{owner.name}' is inactive!");
                 return null;
             }
-            Coroutine co = new Coroutine { _owner = owner, _root = routine };
+            Coroutine co = new Coroutine { _owner = owner };
             co._stack.Push(routine);
             _all.Add(co);
             Step(co);
@@ -161,13 +74,6 @@ namespace UnityEngine
         {
             if (co != null && co._owner == owner)
                 co._done = true;
-        }
-
-        public static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in _all)
-                if (co._owner == owner && co._root == routine)
-                    co._done = true;
         }
 
         public static void StopAll(MonoBehaviour owner)
@@ -210,8 +116,6 @@ namespace UnityEngine
             {
                 case WaitForSeconds _:
                     return Time.time >= co._until;
-                case IEnumerator custom:
-                    return !custom.MoveNext();
                 case Coroutine other:
                     return other._done;
                 case AsyncOperation op:
@@ -249,13 +153,6 @@ namespace UnityEngine
                     continue;
                 }
                 object current = top.Current;
-                if (current is CustomYieldInstruction custom)
-                {
-                    if (!custom.keepWaiting)
-                        continue;
-                    co._wait = custom;
-                    return;
-                }
                 if (current is IEnumerator nested)
                 {
                     co._stack.Push(nested);
@@ -277,7 +174,6 @@ namespace UnityEngine
         private sealed class Entry
         {
             public MonoBehaviour Target;
-            public string Name;
             public MethodInfo Method;
             public float Due;
             public float Rate;
@@ -293,17 +189,12 @@ namespace UnityEngine
                 Debug.LogError($"Trying to Invoke method: {target.GetType().Name}.{name} couldn't be called.");
                 return;
             }
-            _entries.Add(new Entry { Target = target, Name = name, Method = m, Due = Time.time + time, Rate = rate });
+            _entries.Add(new Entry { Target = target, Method = m, Due = Time.time + time, Rate = rate });
         }
 
-        public static void Cancel(MonoBehaviour target, string name)
+        public static void Cancel(MonoBehaviour target)
         {
-            _entries.RemoveAll(e => ReferenceEquals(e.Target, target) && (name == null || e.Name == name));
-        }
-
-        public static bool IsInvoking(MonoBehaviour target, string name)
-        {
-            return _entries.Exists(e => ReferenceEquals(e.Target, target) && e.Name == name);
+            _entries.RemoveAll(e => ReferenceEquals(e.Target, target));
         }
 
         public static void Clear()

@@ -17,34 +17,16 @@ namespace UnityEngine
             Console.Out.WriteLine(message);
         }
 
-        /// <summary>Prints a message.</summary>
-        public static void Log(object message, Object context)
-        {
-            Log(message);
-        }
-
         /// <summary>Prints a warning.</summary>
         public static void LogWarning(object message)
         {
             Console.Out.WriteLine("Warning: " + message);
         }
 
-        /// <summary>Prints a warning.</summary>
-        public static void LogWarning(object message, Object context)
-        {
-            LogWarning(message);
-        }
-
         /// <summary>Prints an error to stderr.</summary>
         public static void LogError(object message)
         {
             Console.Error.WriteLine("Error: " + message);
-        }
-
-        /// <summary>Prints an error to stderr.</summary>
-        public static void LogError(object message, Object context)
-        {
-            LogError(message);
         }
 
         /// <summary>Prints an exception to stderr.</summary>
@@ -60,22 +42,7 @@ namespace UnityEngine
         }
 
         /// <summary>Editor line drawing: nothing here.</summary>
-        public static void DrawRay(Vector3 start, Vector3 dir)
-        {
-        }
-
-        /// <summary>Editor line drawing: nothing here.</summary>
         public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f)
-        {
-        }
-
-        /// <summary>Editor line drawing: nothing here.</summary>
-        public static void DrawLine(Vector3 start, Vector3 end)
-        {
-        }
-
-        /// <summary>Editor line drawing: nothing here.</summary>
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f)
         {
         }
     }

@@ -30,7 +30,7 @@ namespace UnityEngine
         /// <summary>Raised each frame after LateUpdate (FishNet's SyncVar check hooks here).</summary>
         public static event Action AfterLateUpdate;
 
-        internal static SceneData DontDestroyScene { get; private set; } = new SceneData("DontDestroyOnLoad", -1);
+        internal static SceneData DontDestroyScene { get; private set; } = new SceneData("DontDestroyOnLoad");
         internal static SceneData SceneForNewObjects => _buildingScene ?? SceneManager.ActiveData;
 
         /// <summary>
@@ -169,7 +169,7 @@ namespace UnityEngine
             _deferred = null;
             _buildingScene = null;
             _fixedAccumulator = 0f;
-            DontDestroyScene = new SceneData("DontDestroyOnLoad", -1);
+            DontDestroyScene = new SceneData("DontDestroyOnLoad");
             Coroutines.Clear();
             Invokes.Clear();
             SceneManager.ResetScenes();
@@ -502,7 +502,7 @@ namespace UnityEngine
             if (c is MonoBehaviour mb)
             {
                 Coroutines.StopAll(mb);
-                Invokes.Cancel(mb, null);
+                Invokes.Cancel(mb);
             }
         }
     }

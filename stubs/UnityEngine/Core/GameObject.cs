@@ -26,26 +26,10 @@ namespace UnityEngine
         public int layer { get; set; }
 
         /// <summary>
-        /// Creates an empty object named "New Game Object" in the active scene.
-        /// </summary>
-        public GameObject() : this("New Game Object")
-        {
-        }
-
-        /// <summary>
         /// Creates an empty object in the active scene.
         /// </summary>
         public GameObject(string name) : this(name, true)
         {
-        }
-
-        /// <summary>
-        /// Creates an object with the given components.
-        /// </summary>
-        public GameObject(string name, params Type[] components) : this(name, true)
-        {
-            foreach (Type t in components)
-                AddComponent(t);
         }
 
         internal GameObject(string name, bool register)
@@ -60,10 +44,6 @@ namespace UnityEngine
 
         /// <summary>The object's Transform (a RectTransform on UI objects).</summary>
         public Transform transform => _transform;
-        /// <summary>This object.</summary>
-        public GameObject gameObject => this;
-        /// <summary>Own active flag.</summary>
-        public bool activeSelf => _activeSelf;
         /// <summary>Active itself and all its parents.</summary>
         public bool activeInHierarchy
         {
@@ -117,9 +97,8 @@ namespace UnityEngine
             }
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type needed in new[] { req.m_Type0, req.m_Type1 })
-                    if (needed != null && GetComponent(needed) == null)
-                        AddComponent(needed);
+                if (req.m_Type0 != null && GetComponent(req.m_Type0) == null)
+                    AddComponent(req.m_Type0);
             }
             Component c = (Component)Activator.CreateInstance(type, true);
             c._gameObject = this;
@@ -188,14 +167,6 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// First component of the type on this object or its children.
-        /// </summary>
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            return InChildren<Component>(includeInactive).FirstOrDefault(type.IsInstanceOfType);
-        }
-
-        /// <summary>
         /// Every component of the type on this object and its children.
         /// </summary>
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -209,14 +180,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive = false)
         {
             return InParents<T>(includeInactive).FirstOrDefault();
-        }
-
-        /// <summary>
-        /// First component of the type on this object or its parents.
-        /// </summary>
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-        {
-            return InParents<Component>(includeInactive).FirstOrDefault(type.IsInstanceOfType);
         }
 
         private IEnumerable<T> InChildren<T>(bool includeInactive)
@@ -247,35 +210,6 @@ namespace UnityEngine
         public bool CompareTag(string tag)
         {
             return this.tag == tag;
-        }
-
-        /// <summary>
-        /// Finds an active object by name (or by path "A/B").
-        /// </summary>
-        public static GameObject Find(string name)
-        {
-            if (name.Contains('/'))
-            {
-                string[] parts = name.TrimStart('/').Split('/', 2);
-                foreach (GameObject root in Engine.RootObjects())
-                {
-                    if (root.name != parts[0] || !root.activeInHierarchy)
-                        continue;
-                    Transform found = root.transform.Find(parts[1]);
-                    if (found != null && found.gameObject.activeInHierarchy)
-                        return found.gameObject;
-                }
-                return null;
-            }
-            return Engine.LiveObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
-        }
-
-        /// <summary>
-        /// First active object with the tag.
-        /// </summary>
-        public static GameObject FindWithTag(string tag)
-        {
-            return FindGameObjectsWithTag(tag).FirstOrDefault();
         }
 
         /// <summary>

@@ -10,9 +10,7 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> _pendingDown = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> _pendingUp = new HashSet<KeyCode>();
         private static HashSet<KeyCode> _down = new HashSet<KeyCode>();
-        private static HashSet<KeyCode> _up = new HashSet<KeyCode>();
         private static readonly Dictionary<string, float> _axes = new Dictionary<string, float>();
 
         /// <summary>True while the key is held.</summary>
@@ -27,12 +25,6 @@ namespace UnityEngine
             return _down.Contains(key);
         }
 
-        /// <summary>True in the frame the key went up.</summary>
-        public static bool GetKeyUp(KeyCode key)
-        {
-            return _up.Contains(key);
-        }
-
         /// <summary>True while mouse button 0, 1 or 2 is held.</summary>
         public static bool GetMouseButton(int button)
         {
@@ -45,30 +37,18 @@ namespace UnityEngine
             return GetKeyDown(KeyCode.Mouse0 + button);
         }
 
-        /// <summary>True in the frame the mouse button went up.</summary>
-        public static bool GetMouseButtonUp(int button)
-        {
-            return GetKeyUp(KeyCode.Mouse0 + button);
-        }
-
         /// <summary>Axis value set by the host (0 when never set).</summary>
         public static float GetAxis(string axisName)
         {
             return _axes.TryGetValue(axisName, out float v) ? v : 0f;
         }
 
-        /// <summary>Axis value without smoothing.</summary>
-        public static float GetAxisRaw(string axisName)
-        {
-            return GetAxis(axisName);
-        }
-
         internal static void SetKey(KeyCode key, bool down)
         {
             if (down && _held.Add(key))
                 _pendingDown.Add(key);
-            else if (!down && _held.Remove(key))
-                _pendingUp.Add(key);
+            else if (!down)
+                _held.Remove(key);
         }
 
         internal static void SetAxis(string name, float value)
@@ -79,18 +59,14 @@ namespace UnityEngine
         internal static void BeginFrame()
         {
             _down = new HashSet<KeyCode>(_pendingDown);
-            _up = new HashSet<KeyCode>(_pendingUp);
             _pendingDown.Clear();
-            _pendingUp.Clear();
         }
 
         internal static void Reset()
         {
             _held.Clear();
             _pendingDown.Clear();
-            _pendingUp.Clear();
             _down.Clear();
-            _up.Clear();
             _axes.Clear();
         }
     }
@@ -132,9 +108,7 @@ namespace UnityEngine
         /// <summary>Free.</summary>
         None = 0,
         /// <summary>Locked to the window centre.</summary>
-        Locked = 1,
-        /// <summary>Kept inside the window.</summary>
-        Confined = 2
+        Locked = 1
     }
 
     /// <summary>

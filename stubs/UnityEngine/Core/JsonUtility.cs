@@ -68,11 +68,5 @@ namespace UnityEngine
         {
             return JsonConvert.DeserializeObject<T>(json, Settings);
         }
-
-        /// <summary>JSON to a new object of the type.</summary>
-        public static object FromJson(string json, Type type)
-        {
-            return JsonConvert.DeserializeObject(json, type, Settings);
-        }
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine (Unity engine): the base Object with Unity's null rule, Destroy, Instantiate and Find.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -40,11 +39,6 @@ namespace UnityEngine
             return _destroyed ? "null" : $"{name} ({GetType().FullName})";
         }
 
-        internal Object ShallowCopy()
-        {
-            return (Object)MemberwiseClone();
-        }
-
         /// <summary>
         /// Destroys the object at the end of the frame, or after t seconds.
         /// </summary>
@@ -78,14 +72,6 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Copies an object (a GameObject with its children and components).
-        /// </summary>
-        public static Object Instantiate(Object original)
-        {
-            return Cloner.Clone(original, null, false, null, null);
-        }
-
-        /// <summary>
         /// Copies an object.
         /// </summary>
         public static T Instantiate<T>(T original) where T : Object
@@ -99,14 +85,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             return (T)Cloner.Clone(original, parent, false, null, null);
-        }
-
-        /// <summary>
-        /// Copies an object under a parent, keeping the world pose when worldPositionStays.
-        /// </summary>
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
         }
 
         /// <summary>
@@ -142,22 +120,6 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// First live object of the type.
-        /// </summary>
-        public static Object FindObjectOfType(Type type, bool includeInactive = false)
-        {
-            return Engine.FindObjects(type, includeInactive).FirstOrDefault();
-        }
-
-        /// <summary>
-        /// Every live object of the type.
-        /// </summary>
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive = false)
-        {
-            return Engine.FindObjects(type, includeInactive).ToArray();
-        }
-
-        /// <summary>
         /// Unity's equality: destroyed objects equal null.
         /// </summary>
         public static bool operator ==(Object a, Object b)
@@ -175,14 +137,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b)
         {
             return !(a == b);
-        }
-
-        /// <summary>
-        /// True when the object exists and is not destroyed.
-        /// </summary>
-        public static implicit operator bool(Object o)
-        {
-            return !(o is null) && !o._destroyed;
         }
 
         /// <inheritdoc/>

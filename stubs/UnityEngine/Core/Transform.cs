@@ -96,12 +96,6 @@ namespace UnityEngine
             set { rotation = Quaternion.LookRotation(value); }
         }
 
-        /// <summary>World right (red axis).</summary>
-        public Vector3 right => rotation * Vector3.right;
-
-        /// <summary>World up (green axis).</summary>
-        public Vector3 up => rotation * Vector3.up;
-
         /// <summary>Matrix from local to world space.</summary>
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
 
@@ -235,45 +229,11 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Turns the forward axis toward a world point.
-        /// </summary>
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 dir = worldPosition - position;
-            if (dir.sqrMagnitude > 0f)
-                rotation = Quaternion.LookRotation(dir, Vector3.up);
-        }
-
-        /// <summary>
-        /// Turns the forward axis toward a target.
-        /// </summary>
-        public void LookAt(Transform target)
-        {
-            LookAt(target.position);
-        }
-
-        /// <summary>
         /// Rotates by Euler angles in local space.
         /// </summary>
         public void Rotate(float xAngle, float yAngle, float zAngle)
         {
             _localRotation = _localRotation * Quaternion.Euler(xAngle, yAngle, zAngle);
-        }
-
-        /// <summary>
-        /// Rotates by Euler angles in local space.
-        /// </summary>
-        public void Rotate(Vector3 eulers)
-        {
-            Rotate(eulers.x, eulers.y, eulers.z);
-        }
-
-        /// <summary>
-        /// Moves along local axes.
-        /// </summary>
-        public void Translate(Vector3 translation)
-        {
-            position += TransformDirection(translation);
         }
 
         /// <summary>

@@ -55,9 +55,6 @@ namespace UnityEngine
             Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time));
         }
 
-        /// <summary>Number of keys.</summary>
-        public int length => keys.Length;
-
         /// <summary>A straight line between two keys.</summary>
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {

@@ -68,8 +68,5 @@ namespace UnityEngine
             get => _direction;
             set => _direction = value.normalized;
         }
-
-        /// <summary>The point distance along the ray.</summary>
-        public Vector3 GetPoint(float distance) => origin + _direction * distance;
     }
 }

@@ -39,8 +39,6 @@ namespace UnityEngine
 
         /// <summary>(1, 1, 1, 1).</summary>
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        /// <summary>(0, 0, 0, 1).</summary>
-        public static Color black => new Color(0f, 0f, 0f, 1f);
         /// <summary>(1, 0, 0, 1).</summary>
         public static Color red => new Color(1f, 0f, 0f, 1f);
         /// <summary>(0, 1, 0, 1).</summary>
@@ -62,16 +60,6 @@ namespace UnityEngine
             t = Mathf.Clamp01(t);
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
-
-        /// <summary>Approximate equality.</summary>
-        public static bool operator ==(Color a, Color b)
-        {
-            float dr = a.r - b.r, dg = a.g - b.g, db = a.b - b.b, da = a.a - b.a;
-            return dr * dr + dg * dg + db * db + da * da < 9.99999944E-11f;
-        }
-
-        /// <summary>Approximate inequality.</summary>
-        public static bool operator !=(Color a, Color b) => !(a == b);
 
         /// <summary>Exact equality.</summary>
         public bool Equals(Color other) => r == other.r && g == other.g && b == other.b && a == other.a;

@@ -34,30 +34,5 @@ namespace UnityEngine
         {
             _names[layer] = name;
         }
-
-        /// <summary>Layer index of a name, -1 when unknown.</summary>
-        public static int NameToLayer(string layerName)
-        {
-            return string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(_names, layerName);
-        }
-
-        /// <summary>Name of a layer, empty when unnamed.</summary>
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < 32 ? _names[layer] ?? "" : "";
-        }
-
-        /// <summary>Mask of the named layers (unknown names skipped).</summary>
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string name in layerNames)
-            {
-                int layer = NameToLayer(name);
-                if (layer != -1)
-                    mask |= 1 << layer;
-            }
-            return mask;
-        }
     }
 }

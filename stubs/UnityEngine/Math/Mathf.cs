@@ -27,8 +27,6 @@ namespace UnityEngine
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         /// <summary>Absolute value.</summary>
         public static float Abs(float f) => Math.Abs(f);
-        /// <summary>Absolute value.</summary>
-        public static int Abs(int value) => Math.Abs(value);
         /// <summary>Power.</summary>
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         /// <summary>Sign: 1 for zero or positive, -1 for negative.</summary>
@@ -53,8 +51,6 @@ namespace UnityEngine
         }
         /// <summary>Rounds down.</summary>
         public static float Floor(float f) => (float)Math.Floor(f);
-        /// <summary>Rounds to nearest (halves to even, as Unity).</summary>
-        public static float Round(float f) => (float)Math.Round(f);
         /// <summary>Rounds down to int.</summary>
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         /// <summary>Rounds up to int.</summary>
@@ -91,13 +87,7 @@ namespace UnityEngine
         /// <summary>Loops t in 0..length.</summary>
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
 
-        /// <summary>Smoothly moves current towards target (critically damped spring).</summary>
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed = Infinity)
-        {
-            return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-        }
-
-        /// <summary>Smoothly moves current towards target with a time step.</summary>
+        /// <summary>Smoothly moves current towards target (critically damped spring) with a time step.</summary>
         public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
         {
             smoothTime = Math.Max(0.0001f, smoothTime);

@@ -88,15 +88,6 @@ namespace UnityEngine
         /// <summary>Rotation by Euler angles in degrees.</summary>
         public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
-        /// <summary>Rotation of angle degrees around axis.</summary>
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
-        {
-            Vector3 n = axis.normalized;
-            float half = angle * Mathf.Deg2Rad * 0.5f;
-            float s = (float)Math.Sin(half);
-            return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(half));
-        }
-
         /// <summary>Rotation looking along forward with world up.</summary>
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
@@ -179,14 +170,6 @@ namespace UnityEngine
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb).normalized;
         }
 
-        /// <summary>Normalised linear interpolation, t clamped to 0..1.</summary>
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            if (Dot(a, b) < 0f)
-                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-            return LerpUnclamped(a, b, Mathf.Clamp01(t));
-        }
-
         private static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
         {
             return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
@@ -216,12 +199,6 @@ namespace UnityEngine
             Vector3 t = 2f * Vector3.Cross(u, v);
             return v + q.w * t + Vector3.Cross(u, t);
         }
-
-        /// <summary>True when the rotations are (nearly) the same.</summary>
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-
-        /// <summary>True when the rotations differ.</summary>
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
         /// <summary>Exact equality.</summary>
         public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;

@@ -30,19 +30,6 @@ namespace UnityEngine
         public static Vector2 one => new Vector2(1f, 1f);
         /// <summary>(0, 1).</summary>
         public static Vector2 up => new Vector2(0f, 1f);
-        /// <summary>Length of the vector.</summary>
-        public float magnitude => (float)Math.Sqrt(x * x + y * y);
-        /// <summary>Squared length of the vector.</summary>
-        public float sqrMagnitude => x * x + y * y;
-        /// <summary>This vector with length 1, or zero when too small.</summary>
-        public Vector2 normalized
-        {
-            get
-            {
-                float mag = magnitude;
-                return mag > 1E-05f ? this / mag : zero;
-            }
-        }
 
         /// <summary>Linear interpolation, t clamped to 0..1.</summary>
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
@@ -53,26 +40,8 @@ namespace UnityEngine
 
         /// <summary>Adds two vectors.</summary>
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        /// <summary>Subtracts two vectors.</summary>
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        /// <summary>Negates a vector.</summary>
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         /// <summary>Multiplies by a number.</summary>
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        /// <summary>Multiplies by a number.</summary>
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-        /// <summary>Divides by a number.</summary>
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-
-        /// <summary>Approximate equality (squared distance under 1e-10, as Unity).</summary>
-        public static bool operator ==(Vector2 a, Vector2 b)
-        {
-            float dx = a.x - b.x, dy = a.y - b.y;
-            return dx * dx + dy * dy < 9.99999944E-11f;
-        }
-
-        /// <summary>Approximate inequality.</summary>
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
 
         /// <summary>Exact equality.</summary>
         public bool Equals(Vector2 other) => x == other.x && y == other.y;

@@ -27,16 +27,6 @@ namespace UnityEngine
             this.z = z;
         }
 
-        /// <summary>
-        /// Creates a vector with z zero.
-        /// </summary>
-        public Vector3(float x, float y)
-        {
-            this.x = x;
-            this.y = y;
-            z = 0f;
-        }
-
         /// <summary>(0, 0, 0).</summary>
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         /// <summary>(1, 1, 1).</summary>
@@ -47,12 +37,6 @@ namespace UnityEngine
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         /// <summary>(0, 0, 1).</summary>
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        /// <summary>(0, 0, -1).</summary>
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
-        /// <summary>(-1, 0, 0).</summary>
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
-        /// <summary>(1, 0, 0).</summary>
-        public static Vector3 right => new Vector3(1f, 0f, 0f);
 
         /// <summary>
         /// Component by index 0..2.
@@ -139,26 +123,6 @@ namespace UnityEngine
             return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
         }
 
-        /// <summary>Moves current towards target by at most maxDistanceDelta.</summary>
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            Vector3 delta = target - current;
-            float dist = delta.magnitude;
-            if (dist <= maxDistanceDelta || dist == 0f)
-                return target;
-            return current + delta / dist * maxDistanceDelta;
-        }
-
-        /// <summary>Projects a vector onto another.</summary>
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-        {
-            float sqr = Dot(onNormal, onNormal);
-            return sqr < Mathf.Epsilon ? zero : onNormal * (Dot(vector, onNormal) / sqr);
-        }
-
-        /// <summary>Projects a vector onto the plane with the given normal.</summary>
-        public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal) => vector - Project(vector, planeNormal);
-
         /// <summary>Vector with length clamped to maxLength.</summary>
         public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
         {
@@ -176,12 +140,6 @@ namespace UnityEngine
         public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
         {
             return SmoothDamp(current, target, ref currentVelocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
-        }
-
-        /// <summary>Smoothly moves current towards target with a maximum speed.</summary>
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed)
-        {
-            return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
         }
 
         /// <summary>Smoothly moves current towards target with a maximum speed and time step.</summary>
@@ -227,11 +185,6 @@ namespace UnityEngine
 
         /// <summary>Approximate inequality.</summary>
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-
-        /// <summary>Drops z.</summary>
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        /// <summary>Adds z = 0.</summary>
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
 
         /// <summary>Exact equality.</summary>
         public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;

@@ -18,13 +18,11 @@ namespace UnityEngine.SceneManagement
     internal sealed class SceneData
     {
         public readonly string Name;
-        public readonly int BuildIndex;
         public bool Loaded = true;
 
-        public SceneData(string name, int buildIndex)
+        public SceneData(string name)
         {
             Name = name;
-            BuildIndex = buildIndex;
         }
     }
 
@@ -42,23 +40,8 @@ namespace UnityEngine.SceneManagement
 
         /// <summary>Scene name.</summary>
         public string name => _data?.Name;
-        /// <summary>Index in the build list (order of Engine.RegisterScene).</summary>
-        public int buildIndex => _data?.BuildIndex ?? -1;
         /// <summary>True while the scene is loaded.</summary>
         public bool isLoaded => _data != null && _data.Loaded;
-
-        /// <summary>True for a real scene.</summary>
-        public bool IsValid()
-        {
-            return _data != null;
-        }
-
-        /// <summary>The scene's root objects.</summary>
-        public GameObject[] GetRootGameObjects()
-        {
-            SceneData data = _data;
-            return Engine.RootObjects().Where(g => g._scene == data).ToArray();
-        }
 
         /// <summary>Same scene.</summary>
         public static bool operator ==(Scene a, Scene b)
@@ -91,19 +74,16 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         private static readonly Dictionary<string, Action> _builders = new Dictionary<string, Action>();
-        private static readonly List<string> _buildOrder = new List<string>();
         private static readonly List<AsyncOperation> _pending = new List<AsyncOperation>();
         private static readonly List<SceneData> _loaded = new List<SceneData>();
 
-        internal static SceneData ActiveData { get; private set; } = new SceneData("Untitled", -1);
+        internal static SceneData ActiveData { get; private set; } = new SceneData("Untitled");
 
         /// <summary>Raised after a scene is loaded and its objects are awake.</summary>
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
         internal static void Register(string name, Action build)
         {
-            if (!_builders.ContainsKey(name))
-                _buildOrder.Add(name);
             _builders[name] = build;
         }
 
@@ -170,7 +150,7 @@ namespace UnityEngine.SceneManagement
 
         private static void Load(string name, LoadSceneMode mode)
         {
-            SceneData data = new SceneData(name, _buildOrder.IndexOf(name));
+            SceneData data = new SceneData(name);
             if (mode == LoadSceneMode.Single)
             {
                 foreach (GameObject root in Engine.RootObjects())
@@ -212,7 +192,7 @@ namespace UnityEngine.SceneManagement
         {
             _pending.Clear();
             _loaded.Clear();
-            ActiveData = new SceneData("Untitled", -1);
+            ActiveData = new SceneData("Untitled");
         }
     }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine
     /// </summary>
     public enum RenderMode
     {
-        ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
         WorldSpace = 2
     }
 
@@ -99,11 +97,6 @@ namespace UnityEngine
         /// Upper-right anchor, as a fraction of the parent's size.
         /// </summary>
         public Vector2 anchorMax { get => _anchorMax; set => _anchorMax = value; }
-
-        /// <summary>
-        /// Point the rectangle turns and scales around, as a fraction of its size.
-        /// </summary>
-        public Vector2 pivot { get => _pivot; set => _pivot = value; }
 
         /// <summary>
         /// Size beyond the distance between the anchors.

@@ -123,8 +123,6 @@ namespace UnityEngine.UI
         [SerializeField]
         private float _maxValue = 1f;
         [SerializeField]
-        private bool _wholeNumbers;
-        [SerializeField]
         private float _value;
         private SliderEvent _onValueChanged;
 
@@ -144,14 +142,9 @@ namespace UnityEngine.UI
         public float maxValue { get => _maxValue; set { if (_maxValue != value) { _maxValue = value; Set(_value, true); } } }
 
         /// <summary>
-        /// Whether the value is rounded to whole numbers.
+        /// Current value (clamped); setting a new value fires onValueChanged.
         /// </summary>
-        public bool wholeNumbers { get => _wholeNumbers; set { if (_wholeNumbers != value) { _wholeNumbers = value; Set(_value, true); } } }
-
-        /// <summary>
-        /// Current value (clamped, rounded when wholeNumbers); setting a new value fires onValueChanged.
-        /// </summary>
-        public virtual float value { get => _wholeNumbers ? Mathf.Round(_value) : _value; set => Set(value, true); }
+        public virtual float value { get => _value; set => Set(value, true); }
 
         /// <summary>
         /// Sets the value without firing onValueChanged.
@@ -164,8 +157,6 @@ namespace UnityEngine.UI
         private void Set(float input, bool sendCallback)
         {
             float newValue = _minValue <= _maxValue ? Mathf.Clamp(input, _minValue, _maxValue) : Mathf.Clamp(input, _maxValue, _minValue);
-            if (_wholeNumbers)
-                newValue = Mathf.Round(newValue);
             if (_value == newValue)
                 return;
             _value = newValue;
@@ -199,15 +190,7 @@ namespace UnityEngine.UI
         /// <summary>
         /// Current state; setting a new state fires onValueChanged.
         /// </summary>
-        public bool isOn { get => _isOn; set => Set(value, true); }
-
-        /// <summary>
-        /// Sets the state without firing onValueChanged.
-        /// </summary>
-        public void SetIsOnWithoutNotify(bool value)
-        {
-            Set(value, false);
-        }
+        public bool isOn { get => _isOn; set => Set(value); }
 
         /// <summary>
         /// A click flips the state when the toggle is active and interactable.
@@ -218,13 +201,12 @@ namespace UnityEngine.UI
                 isOn = !isOn;
         }
 
-        private void Set(bool value, bool sendCallback)
+        private void Set(bool value)
         {
             if (_isOn == value)
                 return;
             _isOn = value;
-            if (sendCallback)
-                onValueChanged.Invoke(value);
+            onValueChanged.Invoke(value);
         }
     }
 }

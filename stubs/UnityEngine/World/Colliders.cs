@@ -5,23 +5,12 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     /// <summary>
-    /// A collision shape in world space, found by Physics queries while enabled on an active object.
+    /// A collision shape in world space, found by Physics queries while its object is active.
     /// </summary>
     public abstract class Collider : Component
     {
         /// <summary>Colliders awoken in the live world (destroyed ones are pruned by queries).</summary>
         internal static readonly List<Collider> _registry = new List<Collider>();
-        private bool _enabled = true;
-
-        /// <summary>Disabled colliders are skipped by queries and triggers.</summary>
-        public bool enabled
-        {
-            get => _enabled;
-            set => _enabled = value;
-        }
-
-        internal override bool IsEnabledSelf => _enabled;
-
         /// <summary>A trigger only reports overlaps (OnTriggerEnter).</summary>
         public bool isTrigger { get; set; }
 
@@ -33,7 +22,7 @@ namespace UnityEngine
         }
 
         /// <summary>True while the collider takes part in queries.</summary>
-        internal bool IsLive => !_destroyed && _enabled && _gameObject != null && !_gameObject._destroyed
+        internal bool IsLive => !_destroyed && _gameObject != null && !_gameObject._destroyed
             && _gameObject._live && _gameObject.activeInHierarchy;
 
         /// <summary>The Rigidbody on this object or a parent.</summary>
@@ -87,12 +76,11 @@ namespace UnityEngine
             return points;
         }
 
-        /// <summary>Ray (unit direction) against the shape from outside: entry distance and normal.</summary>
-        internal virtual bool RaycastShape(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
+        /// <summary>Ray (unit direction) against the shape from outside: entry distance.</summary>
+        internal virtual bool RaycastShape(Vector3 origin, Vector3 direction, out float distance)
         {
             GetSegment(out Vector3 a, out Vector3 b, out float r);
             distance = float.PositiveInfinity;
-            normal = Vector3.zero;
             if ((origin - ClosestOnSegment(a, b, origin)).sqrMagnitude < r * r)
                 return false;
             foreach (Vector3 c in new[] { a, b })
@@ -101,10 +89,7 @@ namespace UnityEngine
                 float bq = Vector3.Dot(m, direction), disc = bq * bq - (m.sqrMagnitude - r * r);
                 float t = disc >= 0f ? -bq - (float)Math.Sqrt(disc) : -1f;
                 if (t >= 0f && t < distance)
-                {
                     distance = t;
-                    normal = (origin + direction * t - c).normalized;
-                }
             }
             Vector3 ab = b - a;
             float len = ab.magnitude;
@@ -119,10 +104,7 @@ namespace UnityEngine
                     float t = (-qb - (float)Math.Sqrt(disc)) / (2f * qa);
                     float s = Vector3.Dot(m + direction * t, u);
                     if (t >= 0f && s >= 0f && s <= len && t < distance)
-                    {
                         distance = t;
-                        normal = (mm + dd * t).normalized;
-                    }
                 }
             }
             return !float.IsPositiveInfinity(distance);
@@ -193,10 +175,9 @@ namespace UnityEngine
             return null;
         }
 
-        internal override bool RaycastShape(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
+        internal override bool RaycastShape(Vector3 origin, Vector3 direction, out float distance)
         {
             distance = 0f;
-            normal = Vector3.zero;
             Quaternion r = transform.rotation;
             Quaternion inv = Quaternion.Inverse(r);
             Vector3 o = inv * (origin - WorldPoint(center));
@@ -224,10 +205,7 @@ namespace UnityEngine
             }
             if (axis < 0 || tMin > tMax || tMin < 0f)
                 return false;
-            Vector3 n = Vector3.zero;
-            n[axis] = d[axis] > 0f ? -1f : 1f;
             distance = tMin;
-            normal = r * n;
             return true;
         }
     }

@@ -12,14 +12,10 @@ namespace UnityEngine
     {
         /// <summary>World point where the ray met the collider.</summary>
         public Vector3 point { get; set; }
-        /// <summary>Surface normal at the point.</summary>
-        public Vector3 normal { get; set; }
         /// <summary>Distance from the ray's origin.</summary>
         public float distance { get; set; }
         /// <summary>The collider that was hit.</summary>
         public Collider collider { get; set; }
-        /// <summary>The hit collider's Transform.</summary>
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     /// <summary>
@@ -114,8 +110,8 @@ namespace UnityEngine
                 return hits;
             foreach (Collider c in Live(layerMask))
             {
-                if (c.RaycastShape(origin, dir, out float t, out Vector3 n) && t <= maxDistance)
-                    hits.Add(new RaycastHit { point = origin + dir * t, normal = n, distance = t, collider = c });
+                if (c.RaycastShape(origin, dir, out float t) && t <= maxDistance)
+                    hits.Add(new RaycastHit { point = origin + dir * t, distance = t, collider = c });
             }
             return hits;
         }

@@ -49,30 +49,6 @@ namespace UnityEngine
 
         internal override bool IsEnabledSelf => enabled;
 
-        /// <summary>The shared materials, one per slot.</summary>
-        public Material[] sharedMaterials
-        {
-            get => (Material[])_materials.Clone();
-            set
-            {
-                _materials = (Material[])(value ?? new Material[0]).Clone();
-                _instanced = false;
-            }
-        }
-
-        /// <summary>The first shared material.</summary>
-        public Material sharedMaterial
-        {
-            get => _materials.Length > 0 ? _materials[0] : null;
-            set
-            {
-                if (_materials.Length == 0)
-                    _materials = new Material[1];
-                _materials[0] = value;
-                _instanced = false;
-            }
-        }
-
         /// <summary>This renderer's own copies of its materials (made on first use, as Unity does).</summary>
         public Material[] materials
         {
@@ -87,7 +63,11 @@ namespace UnityEngine
                 }
                 return (Material[])_materials.Clone();
             }
-            set => sharedMaterials = value;
+            set
+            {
+                _materials = (Material[])(value ?? new Material[0]).Clone();
+                _instanced = false;
+            }
         }
 
         /// <summary>This renderer's own copy of its first material.</summary>
@@ -98,7 +78,13 @@ namespace UnityEngine
                 Material[] all = materials;
                 return all.Length > 0 ? all[0] : null;
             }
-            set => sharedMaterial = value;
+            set
+            {
+                if (_materials.Length == 0)
+                    _materials = new Material[1];
+                _materials[0] = value;
+                _instanced = false;
+            }
         }
     }
 
@@ -160,14 +146,8 @@ namespace UnityEngine
         public void SetInteger(string name, int value) => _ints[name] = value;
         /// <summary>Reads an int parameter.</summary>
         public int GetInteger(string name) => _ints.TryGetValue(name, out int v) ? v : 0;
-        /// <summary>Sets a bool parameter.</summary>
-        public void SetBool(string name, bool value) => _bools[name] = value;
-        /// <summary>Reads a bool or trigger parameter.</summary>
-        public bool GetBool(string name) => _bools.TryGetValue(name, out bool v) && v;
-        /// <summary>Sets a trigger (GetBool reads it as true).</summary>
+        /// <summary>Sets a trigger.</summary>
         public void SetTrigger(string name) => _bools[name] = true;
-        /// <summary>Clears a trigger.</summary>
-        public void ResetTrigger(string name) => _bools[name] = false;
     }
 
     /// <summary>

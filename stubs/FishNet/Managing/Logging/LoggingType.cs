@@ -7,8 +7,6 @@ namespace FishNet.Managing.Logging
     public enum LoggingType : byte
     {
         Off = 0,
-        Error = 1,
-        Warning = 2,
-        Common = 3
+        Warning = 2
     }
 }

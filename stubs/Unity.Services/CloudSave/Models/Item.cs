@@ -1,27 +1,21 @@
-// Stand-in for Unity.Services.CloudSave.Models (Unity Gaming Services): a stored key and its JSON value.
+// Stand-in for Unity.Services.CloudSave.Models (Unity Gaming Services): a stored key's JSON value.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Unity.Services.CloudSave.Models
 {
     /// <summary>
-    /// One stored key with its value.
+    /// The value of one stored key.
     /// </summary>
     public sealed class Item
     {
-        /// <summary>
-        /// The key.
-        /// </summary>
-        public string Key { get; }
-
         /// <summary>
         /// The stored value.
         /// </summary>
         public IDeserializable Value { get; }
 
-        internal Item(string key, JToken value)
+        internal Item(JToken value)
         {
-            Key = key;
             Value = new JsonValue(value);
         }
 
