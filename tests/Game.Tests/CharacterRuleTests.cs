@@ -50,7 +50,7 @@ namespace Game.Tests
             Health first = Target(shooter.gameObject, 5f);
             Health behind = Target(shooter.gameObject, 8f);
             Health aside = Target(shooter.gameObject, 5f);
-            aside.transform.position += Vector3.right * 3f;
+            aside.transform.position += new Vector3(3f, 0f, 0f);
 
             shooter.TriggerPull();
 

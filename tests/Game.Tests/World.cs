@@ -109,5 +109,23 @@ namespace Game.Tests
             bot.GetComponent<SimpleNavMeshBot>().enabled = false;
             bot.GetComponent<SimpleAIShooter>().enabled = false;
         }
+
+        /// <summary>
+        /// The object of that name or path, found as the host's commands find it.
+        /// </summary>
+        public static GameObject Named(string name)
+        {
+            return Host.HostCommands.Find(name, TextWriter.Null, true);
+        }
+
+        /// <summary>
+        /// Moves a navigation agent's object at once and drops its path.
+        /// </summary>
+        public static void Warp(UnityEngine.AI.NavMeshAgent agent, Vector3 position)
+        {
+            agent.ResetPath();
+            agent.velocity = Vector3.zero;
+            agent.transform.position = position;
+        }
     }
 }

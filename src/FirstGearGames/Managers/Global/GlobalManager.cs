@@ -18,15 +18,6 @@ namespace FirstGearGames.Managers.Global
         /// The layers the game uses; never null.
         /// </summary>
         public static LayerManager LayerManager => _layerManager ??= new LayerManager();
-
-        /// <summary>
-        /// Names the game's layers at load.
-        /// </summary>
-        [RuntimeInitializeOnLoadMethod]
-        private static void InitializeOnce()
-        {
-            _ = LayerManager;
-        }
     }
 
     /// <summary>
@@ -60,14 +51,5 @@ namespace FirstGearGames.Managers.Global
         /// Layers that stop movement, sight and shots.
         /// </summary>
         public readonly LayerMask MovementBlockingLayers = 1 << 0;
-
-        /// <summary>
-        /// Registers the layer names.
-        /// </summary>
-        public LayerManager()
-        {
-            LayerMask.SetLayerName(CHARACTER_LAYER_NUMBER, "Character");
-            LayerMask.SetLayerName(HITBOX_LAYER_NUMBER, "Hitbox");
-        }
     }
 }
