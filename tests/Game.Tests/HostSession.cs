@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Host;
 using UnityEngine;
 
@@ -42,7 +43,10 @@ namespace Game.Tests
         {
             var session = new HostSession();
             if (settle)
+            {
                 session.WaitForShow("Please sign in to access your player profile");
+                session.WaitForMenuStart();
+            }
             return session;
         }
 
@@ -81,6 +85,18 @@ namespace Game.Tests
             Engine.Reset();
             HostLoop.StartGame();
             WaitForShow("Please sign in to access your player profile");
+            WaitForMenuStart();
+        }
+
+        /// <summary>
+        /// Runs frames until the main menu's own start has finished: 0.5 s after the services are
+        /// ready it shows the login screen again, or loads the data of a player signed in by then,
+        /// which would undo what a quicker test typed or opened.
+        /// </summary>
+        private void WaitForMenuStart()
+        {
+            var started = typeof(MainMenuManager).GetField("_isInitialized", BindingFlags.NonPublic | BindingFlags.Instance);
+            Xunit.Assert.True(WaitFor(() => (bool)started.GetValue(UnityEngine.Object.FindObjectOfType<MainMenuManager>())));
         }
 
         /// <summary>

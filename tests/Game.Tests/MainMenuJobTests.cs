@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using FirstGearGames.FPSLand.Audio;
 using FirstGearGames.FPSLand.Characters.Stats;
@@ -39,7 +38,7 @@ namespace Game.Tests
         [Fact]
         public void AccountSignUpWrongPasswordStaysThenRightPasswordFindsSavedData()
         {
-            using var host = AtLoginPanel();
+            using var host = HostSession.AtMainMenu();
             SignUp(host, "alice");
             Complete(host, CloudSaveManager.I.Save(50, 2));
             host.Do("click SignOutButton");
@@ -88,7 +87,7 @@ namespace Game.Tests
         [Fact]
         public void LoadoutWeaponAndSkinChoiceIsSavedAndBackAfterRestart()
         {
-            using var host = AtLoginPanel();
+            using var host = HostSession.AtMainMenu();
             SignUp(host, "bob");
             // The Arctic skin as a weapon level-up in a match unlocks it.
             Complete(host, CloudSaveManager.I.SaveWithSkins(0, 1, skinUnlocks: new Dictionary<string, int> { ["M4A1_Arctic"] = 1 }));
@@ -102,7 +101,6 @@ namespace Game.Tests
             Assert.DoesNotContain("WeaponSkinUI", host.Show());
 
             host.Restart();
-            WaitForMenuStart(host);
             SignIn(host, "bob", Password);
             host.WaitForShow("Welcome, bob");
             string shown = host.Do("click LoadoutButton", "show");
@@ -158,7 +156,7 @@ namespace Game.Tests
         [Fact]
         public void SignUpRefusesEmptyShortAndWeakPasswordsWithTheirMessages()
         {
-            using var host = AtLoginPanel();
+            using var host = HostSession.AtMainMenu();
             Assert.Contains("Please enter username and password", host.Do("type UsernameInput carol", "click SignUpButton", "show"));
             Assert.Contains("Password must be at least 8 characters", host.Do("type PasswordInput Ab1!", "click SignUpButton", "show"));
             Assert.Contains("Password must contain: 1 uppercase", host.Do("type PasswordInput Abcdefg1", "click SignUpButton", "show"));
@@ -168,7 +166,7 @@ namespace Game.Tests
         [Fact]
         public void SignUpWithTakenUsernameKeepsTheReason()
         {
-            using var host = AtLoginPanel();
+            using var host = HostSession.AtMainMenu();
             SignUp(host, "dave");
             host.Do("click SignOutButton");
 
@@ -203,23 +201,6 @@ namespace Game.Tests
             Assert.Contains("PreviewUnlockStatusText \"Requires Level 2\"", skin);
             Assert.Contains("refused", host.Do("click EquipSkinButton"));
             Assert.Equal(WeaponNames.M5A1, CloudSaveManager.I.LoadedPrimaryWeapon);
-        }
-
-        /// <summary>
-        /// The login panel once the menu's own start has finished: it shows the login screen again
-        /// 0.5 s after the services are ready, which would clear what a quicker test typed.
-        /// </summary>
-        private static HostSession AtLoginPanel()
-        {
-            var host = HostSession.AtMainMenu();
-            WaitForMenuStart(host);
-            return host;
-        }
-
-        private static void WaitForMenuStart(HostSession host)
-        {
-            var started = typeof(MainMenuManager).GetField("_isInitialized", BindingFlags.NonPublic | BindingFlags.Instance);
-            Assert.True(host.WaitFor(() => (bool)started.GetValue(Object.FindObjectOfType<MainMenuManager>())));
         }
 
         private static void SignUp(HostSession host, string username)
