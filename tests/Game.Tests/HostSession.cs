@@ -170,25 +170,18 @@ namespace Game.Tests
         public static HostSession HostingInLobby()
         {
             var session = SignedInAsGuest();
-            session.Do("click PlayButton");
-            session.WaitForShow("ShowConnectionPanelButton", 10);
-            session.Do("click ShowConnectionPanelButton", "click HostButton");
-            session.WaitFor(() => FishNet.InstanceFinder.NetworkManager?.ClientManager?.Started == true, 10);
-            session.WaitForShow("Text \"Start Game\"", 10);
+            session.HostRoom();
             return session;
         }
 
         /// <summary>
-        /// Hosts in the Lobby, picks the mode (its dropdown text) and the bot count, starts the
-        /// match and waits until the match controller runs it (InGame).
+        /// Signs in as a guest, hosts in the Lobby, picks the mode (its dropdown text) and the bot
+        /// count, starts the match and waits until the match controller runs it (InGame).
         /// </summary>
         public static HostSession InMatch(string mode, int bots = 0)
         {
-            var session = HostingInLobby();
-            var modes = World.Named("GameModeDropdown").GetComponent<TMPro.TMP_Dropdown>().options;
-            session.Do($"select GameModeDropdown {modes.FindIndex(o => o.text == mode)}", $"slide BotCountSlider {bots}",
-                "click StartGameButton");
-            session.WaitFor(() => Match?._gameState == FirstGearGames.FPSLand.GameModes.GameState.InGame, 20);
+            var session = SignedInAsGuest();
+            session.PlayMatch(mode, bots);
             return session;
         }
 
@@ -224,15 +217,24 @@ namespace Game.Tests
         /// </summary>
         public void PlayMatch(string mode, int bots = 0)
         {
+            HostRoom();
+            var modes = World.Named("GameModeDropdown").GetComponent<TMPro.TMP_Dropdown>().options;
+            Do($"select GameModeDropdown {modes.FindIndex(o => o.text == mode)}", $"slide BotCountSlider {bots}",
+                "click StartGameButton");
+            WaitFor(() => Match?._gameState == FirstGearGames.FPSLand.GameModes.GameState.InGame, 20);
+        }
+
+        /// <summary>
+        /// From the signed-in main menu: plays into the Lobby and hosts a room, until the start
+        /// button is usable.
+        /// </summary>
+        private void HostRoom()
+        {
             Do("click PlayButton");
             WaitForShow("ShowConnectionPanelButton", 10);
             Do("click ShowConnectionPanelButton", "click HostButton");
             WaitFor(() => FishNet.InstanceFinder.NetworkManager?.ClientManager?.Started == true, 10);
             WaitForShow("Text \"Start Game\"", 10);
-            var modes = World.Named("GameModeDropdown").GetComponent<TMPro.TMP_Dropdown>().options;
-            Do($"select GameModeDropdown {modes.FindIndex(o => o.text == mode)}", $"slide BotCountSlider {bots}",
-                "click StartGameButton");
-            WaitFor(() => Match?._gameState == FirstGearGames.FPSLand.GameModes.GameState.InGame, 20);
         }
     }
 }
