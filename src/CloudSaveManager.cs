@@ -34,6 +34,9 @@ public class CloudSaveManager : MonoBehaviour
     private OverallStats loadedCareerStats = new OverallStats();
     private Dictionary<string, WeaponStats> loadedCareerWeaponStats = new Dictionary<string, WeaponStats>();
     private Dictionary<string, GameModeStats> loadedCareerGameModeStats = new Dictionary<string, GameModeStats>();
+    // True while the career stats cache holds the stored stats: after a load that succeeded or a
+    // save that wrote them.
+    private bool careerStatsLoaded;
 
     /// <summary>
     /// These strings are the cloud keys. Renaming one orphans the data already stored under the old
@@ -664,6 +667,7 @@ public class CloudSaveManager : MonoBehaviour
             // IsLoaded is set on failure as well, in the catch below, so it means "attempt
             // finished", not "cloud data present". Callers needing to tell the two apart must use
             // the returned bool or OnLoadFailed.
+            careerStatsLoaded = true;
             IsLoaded = true;
             OnLoadCompleted?.Invoke();
 
@@ -682,6 +686,7 @@ public class CloudSaveManager : MonoBehaviour
             loadedCareerStats = new OverallStats();
             loadedCareerWeaponStats.Clear();
             loadedCareerGameModeStats.Clear();
+            careerStatsLoaded = false;
             IsLoaded = true;
             OnLoadFailed?.Invoke(e.Message);
             return false;
@@ -839,6 +844,7 @@ public class CloudSaveManager : MonoBehaviour
                 // The caller's OverallStats instance is kept by reference, not copied. Later
                 // changes the caller makes to it show through LoadedCareerStats.
                 loadedCareerStats = careerStats;
+                careerStatsLoaded = true;
             }
             if (careerWeaponStats != null)
             {
@@ -917,8 +923,8 @@ public class CloudSaveManager : MonoBehaviour
                 data[EQUIPPED_SKINS_KEY] = JsonUtility.ToJson(equippedSkinsSerializable);
             }
 
-            // Save career stats if available in memory (preserve from before)
-            if (loadedCareerStats != null)
+            // Save career stats if the cache holds the stored ones (preserve from before)
+            if (careerStatsLoaded)
             {
                 var careerStatsSerializable = new SerializableOverallStats(loadedCareerStats);
                 data[CAREER_OVERALL_STATS_KEY] = JsonUtility.ToJson(careerStatsSerializable);
@@ -1123,6 +1129,7 @@ public class CloudSaveManager : MonoBehaviour
         loadedPrimaryWeapon = WeaponNames.M5A1;
         loadedSecondaryWeapon = WeaponNames.Glock19;
         loadedMeleeWeapon = WeaponNames.Knife;
+        careerStatsLoaded = false;
         IsLoaded = true;
         Debug.Log("[CloudSave] Player data reset to defaults (including career stats)");
     }
@@ -1133,6 +1140,7 @@ public class CloudSaveManager : MonoBehaviour
     public void ClearLoadedState()
     {
         IsLoaded = false;
+        careerStatsLoaded = false;
         loadedXP = 0;
         loadedLevel = 1;
         loadedWeaponXP.Clear();

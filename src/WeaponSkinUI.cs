@@ -359,15 +359,15 @@ public class WeaponSkinUI : MonoBehaviour
     
     /// <summary>
     /// Saves whole-dictionary copies together with the account XP and level that were loaded
-    /// earlier. It does nothing unless the user is signed in. Callers discard the task, so
-    /// overlapping saves can finish in any order.
+    /// earlier. It does nothing unless the user is signed in and the cloud data has loaded.
+    /// Callers discard the task, so overlapping saves can finish in any order.
     /// </summary>
     private async Task SaveMainMenuDataToCloud()
     {
         if (!isMainMenuMode) return;
         
         // Using existing CloudSaveManager methods
-        if (!BootstrapManager.IsSignedIn || CloudSaveManager.I == null) return;
+        if (!BootstrapManager.IsSignedIn || CloudSaveManager.I == null || !CloudSaveManager.I.IsLoaded) return;
         
         // Use existing save methods
         int currentXP = CloudSaveManager.I.LoadedXP;

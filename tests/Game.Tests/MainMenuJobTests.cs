@@ -109,6 +109,35 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void MenuStartingSignedInBeforeDataLoadsKeepsSavedProgressAndSkins()
+        {
+            using var host = HostSession.AtMainMenu();
+            SignUp(host, "erin");
+            Complete(host, CloudSaveManager.I.SaveWithSkins(50, 2, skinUnlocks: new Dictionary<string, int> { ["M4A1_Arctic"] = 1 }));
+
+            RestartSignedIn(host);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
+
+            Assert.Contains("Level 2 | XP: 50", host.WaitForShow("Welcome, erin"));
+            Assert.Equal(1, CloudSaveManager.I.LoadedSkinData.GetValueOrDefault("M4A1_Arctic"));
+        }
+
+        [Fact]
+        public void WeaponSaveBeforeDataIsLoadedKeepsCareerStats()
+        {
+            using var host = HostSession.AtMainMenu();
+            SignUp(host, "fay");
+            Complete(host, CloudSaveManager.I.SaveWithCareerStats(0, 1, careerStats: new OverallStats { totalKills = 12, totalMatches = 3 }));
+
+            RestartSignedIn(host);
+            // A weapon's XP saved before any load, as WeaponProgression saves it.
+            Complete(host, CloudSaveManager.I.SaveWithSkins(0, 1, new Dictionary<string, int> { ["M4A1"] = 30 }));
+            Complete(host, CloudSaveManager.I.LoadPlayerData());
+
+            Assert.Equal((12, 3), (CloudSaveManager.I.LoadedCareerStats.totalKills, CloudSaveManager.I.LoadedCareerStats.totalMatches));
+        }
+
+        [Fact]
         public void MusicPlaysMovesOnTogglesAndKeepsMuteAndTrackAcrossRestart()
         {
             using var host = HostSession.AtMainMenu(settle: false);
@@ -207,6 +236,17 @@ namespace Game.Tests
         {
             host.Do($"type UsernameInput {username}", $"type PasswordInput {Password}", "click SignUpButton");
             host.WaitForShow($"Welcome, {username}");
+        }
+
+        /// <summary>
+        /// A restart where the kept session signs the player in again before anything loads the
+        /// player's data.
+        /// </summary>
+        private static void RestartSignedIn(HostSession host)
+        {
+            host.Restart();
+            _ = AuthenticationService.Instance.SignInAnonymouslyAsync();
+            Assert.True(host.WaitFor(() => AuthenticationService.Instance.IsSignedIn));
         }
 
         private static void SignIn(HostSession host, string username, string password)
