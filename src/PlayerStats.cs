@@ -231,11 +231,13 @@ public class PlayerStats : NetworkBehaviour
             Debug.Log($"[PlayerStats] SERVER loading cloud data for OWNER player {Owner?.ClientId}");
             yield return StartCoroutine(ServerLoadCloudData());
         }
-        else
+        else if (IsOwner || !Owner.IsValid)
         {
             Debug.Log($"[PlayerStats] SERVER using defaults for NON-OWNER player {Owner?.ClientId}");
             ServerCompleteInitialization();
         }
+        // A remote client's player is initialized by that client's CmdApplyCloudDataOnServer or
+        // CmdUseDefaultStats.
     }
 
     private IEnumerator ServerLoadCloudData()
@@ -369,6 +371,9 @@ public class PlayerStats : NetworkBehaviour
     {
         Debug.Log($"[PlayerStats] SERVER received cloud data from client: XP={cloudXP}, Level={cloudLevel}");
         
+        // The client's cloud data is taken once, to initialize; after that the server owns XP.
+        if (_isInitialized) return;
+        
         if (!ValidateCloudData(cloudXP, cloudLevel))
         {
             Debug.LogWarning($"[PlayerStats] SERVER invalid cloud data from client");
@@ -433,6 +438,12 @@ public class PlayerStats : NetworkBehaviour
         }
         
         OnStatsChanged?.Invoke();
+        
+        // XP the server gives a remote client's player is saved by that client, to its own cloud.
+        if (!asServer && IsOwner && !IsServer && _allowSaving)
+        {
+            ScheduleSave();
+        }
     }
 
     private void OnLevelChanged(int oldLevel, int newLevel, bool asServer)
@@ -446,6 +457,11 @@ public class PlayerStats : NetworkBehaviour
         }
         
         OnStatsChanged?.Invoke();
+        
+        if (!asServer && IsOwner && !IsServer && _allowSaving)
+        {
+            ScheduleSave();
+        }
     }
 
     private void ScheduleSave()
