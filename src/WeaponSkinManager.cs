@@ -114,7 +114,7 @@ public class WeaponSkinManager : NetworkBehaviour
         if (weapons.Length > 0)
         {
             if (debugMode) Debug.Log($"[WeaponSkinManager] Sending initial skin data: {weapons.Length} skins");
-            RpcSyncAllSkins(weapons, skinIds);
+            ServerRpcSyncAllSkins(weapons, skinIds);
         }
     }
     
@@ -180,9 +180,8 @@ public class WeaponSkinManager : NetworkBehaviour
         
         // Send skin data to other players via equipped slot (always send when weapon becomes available)
         var skin = GetEquippedSkin(weaponName);
-        // Default skins are not sent. Observers without an entry for this weapon already resolve
-        // to the default.
-        if (skin != null && !skin.isDefaultSkin)
+        // Default skins are sent too, so observers drop a skin they stored earlier for this weapon.
+        if (skin != null)
         {
             string skinId = GetSkinId(skin);
             Debug.Log($"[WeaponSkinManager] SENDING ServerRPC: {weaponName} = {skinId} from player {base.Owner?.ClientId}");
@@ -196,6 +195,15 @@ public class WeaponSkinManager : NetworkBehaviour
     {
         if (debugMode) Debug.Log($"[WeaponSkinManager] Server received skin: {weapon} = {skinId} for player {base.Owner?.ClientId}");
         ObserversRpcSyncSkin(weapon, skinId);
+    }
+    
+    /// <summary>
+    /// The owner's equipped skins go through the server, which sends them on to the observers.
+    /// </summary>
+    [ServerRpc]
+    private void ServerRpcSyncAllSkins(WeaponNames[] weapons, string[] skinIds)
+    {
+        RpcSyncAllSkins(weapons, skinIds);
     }
     
     /// <summary>
@@ -587,8 +595,8 @@ public class WeaponSkinManager : NetworkBehaviour
         
         // Sync to other players immediately
         var skinId = GetSkinId(skin);
-        // Owner copies return early inside this RPC, so only other clients store and apply it.
-        RpcSyncSkin(weapon, skinId);
+        // The server sends it on to the other clients; the owner is left out.
+        ServerRpcSyncSkin(weapon, skinId);
         
         // Apply to current weapon if this weapon is equipped
         if (weaponHandler?.Weapon?.WeaponName == weapon)
