@@ -193,7 +193,7 @@ namespace FirstGearGames.FPSLand.Characters.Stats
             if (PersistentGameManager.Instance != null)
             {
                 // These are static events, and they are subscribed only when the manager instance
-                // exists at this moment. OnDestroy uses the same check before unsubscribing.
+                // exists at this moment. OnDestroy unsubscribes them in any case.
                 PersistentGameManager.OnGameEnded += OnGameEnded;
                 PersistentGameManager.OnGameStateChanged += OnGameStateChanged;
             }
@@ -1016,13 +1016,10 @@ namespace FirstGearGames.FPSLand.Characters.Stats
             if (weaponHandler != null)
                 weaponHandler.OnWeaponEquipped -= OnWeaponEquipped;
 
-            // This uses the same instance check as the subscription. If the manager is gone by
-            // now, the static handlers stay attached.
-            if (PersistentGameManager.Instance != null)
-            {
-                PersistentGameManager.OnGameEnded -= OnGameEnded;
-                PersistentGameManager.OnGameStateChanged -= OnGameStateChanged;
-            }
+            // The events are static, so they are left whether or not the manager is still there.
+            // Removing a handler that was never added has no effect.
+            PersistentGameManager.OnGameEnded -= OnGameEnded;
+            PersistentGameManager.OnGameStateChanged -= OnGameStateChanged;
         }
     }
 }
