@@ -361,8 +361,11 @@ public class WeaponUnlockDatabase : ScriptableObject
             return;
         }
         
+        // Empty slots are skipped, as Initialize skips them.
+        var unlocks = allWeaponUnlocks.Where(unlock => unlock != null).ToArray();
+        
         // Check for duplicate weapons
-        var duplicates = allWeaponUnlocks
+        var duplicates = unlocks
             .GroupBy(unlock => unlock.weaponName)
             .Where(group => group.Count() > 1)
             .Select(group => group.Key);
@@ -375,7 +378,7 @@ public class WeaponUnlockDatabase : ScriptableObject
         }
         
         // Check that each category has a default weapon
-        foreach (var categoryGroup in allWeaponUnlocks.GroupBy(unlock => unlock.category))
+        foreach (var categoryGroup in unlocks.GroupBy(unlock => unlock.category))
         {
             var category = categoryGroup.Key;
             // A category passes this check if any of its entries has the default flag, whatever
@@ -389,7 +392,7 @@ public class WeaponUnlockDatabase : ScriptableObject
         }
         
         // Validate individual unlock data
-        var invalidUnlocks = allWeaponUnlocks.Where(unlock => !unlock.ValidateUnlockData()).ToList();
+        var invalidUnlocks = unlocks.Where(unlock => !unlock.ValidateUnlockData()).ToList();
         foreach (var invalidUnlock in invalidUnlocks)
         {
             Debug.LogError($"[WeaponUnlockDatabase] Invalid unlock data for weapon: {invalidUnlock.weaponName}");
@@ -439,8 +442,10 @@ public class WeaponUnlockDatabase : ScriptableObject
             unlocks.Add(unlock);
         }
         
-        // The whole array is replaced, so any entries configured by hand are discarded.
+        // The whole array is replaced, so any entries configured by hand are discarded. The
+        // lookups are built again from it on the next Initialize.
         allWeaponUnlocks = unlocks.ToArray();
+        isInitialized = false;
         Debug.Log($"[WeaponUnlockDatabase] Generated {unlocks.Count} sample unlocks");
     }
     

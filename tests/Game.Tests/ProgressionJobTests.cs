@@ -167,6 +167,18 @@ namespace Game.Tests
             Assert.Contains("--- FreeForAll ---\\nMatches: 1\\nWins: 1\\n", modes);
         }
 
+        [Fact]
+        public void UnlockDatabaseWithEmptySlotValidatesFromMenu()
+        {
+            using var host = HostSession.AtMainMenu();
+            Host.Assets.Asset<WeaponUnlockDatabase>("SparseUnlockDatabase", db => Host.SceneKit.Set(db, "allWeaponUnlocks",
+                Host.Assets.UnlockDatabase.AllWeaponUnlocks.Append(null).ToArray()));
+
+            // Initialize skips an empty slot; validation does too, and runs to its end.
+            Assert.StartsWith("menu: ran", host.Do("menu SparseUnlockDatabase Validate Database"));
+            Assert.Contains("[WeaponUnlockDatabase] Validation complete", host.Log);
+        }
+
         // ---------- helpers ----------
 
         /// <summary>
