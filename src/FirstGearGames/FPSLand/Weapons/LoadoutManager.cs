@@ -66,7 +66,7 @@ namespace FirstGearGames.FPSLand.Weapons
             if (elapsed >= timeout)
             {
                 Debug.LogError("[LoadoutManager] CloudSave timeout - using default loadout");
-                currentLoadout = new PlayerLoadout(WeaponNames.M5A1, WeaponNames.Glock, WeaponNames.Knife);
+                currentLoadout = new PlayerLoadout(WeaponNames.M5A1, WeaponNames.Glock19, WeaponNames.Knife);
                 return;
             }
             Debug.Log("[LoadoutManager] CloudSave is ready, loading loadout...");
