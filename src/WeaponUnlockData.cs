@@ -36,7 +36,7 @@ public class WeaponUnlockData : ScriptableObject
     public string unlockDescription = "";
     
     // Properties
-    public int RequiredPlayerLevel => requiredPlayerLevel;
+    public int RequiredPlayerLevel { get => requiredPlayerLevel; set => requiredPlayerLevel = value; }
     public WeaponNames KillsWithWeapon => killsWithWeapon;
     public int RequiredKills => requiredKills;
     public int RequiredTotalKills => requiredTotalKills;

@@ -435,7 +435,7 @@ public class WeaponUnlockDatabase : ScriptableObject
             else
             {
                 unlock.unlockType = UnlockType.PlayerLevel;
-                // The level is written only into the description text.
+                unlock.RequiredPlayerLevel = GetSuggestedLevel(weaponName);
                 unlock.unlockDescription = $"Unlocked at level {GetSuggestedLevel(weaponName)}";
             }
             
