@@ -710,17 +710,18 @@ public class WeaponSkinUI : MonoBehaviour
         
         DebugLog($"=== OnPlayerCharacterUpdated: {playerObj?.name ?? "NULL"} ===");
         
+        // The earlier player's handlers go first, so the same or a new player is subscribed once.
+        if (loadoutManager != null)
+        {
+            loadoutManager.OnLoadoutChanged -= OnLoadoutChanged;
+        }
+        if (skinManager != null)
+        {
+            skinManager.OnSkinChanged -= OnSkinChanged;
+        }
+        
         if (playerObj == null)
         {
-            if (loadoutManager != null)
-            {
-                loadoutManager.OnLoadoutChanged -= OnLoadoutChanged;
-            }
-            if (skinManager != null)
-            {
-                skinManager.OnSkinChanged -= OnSkinChanged;
-            }
-            
             loadoutManager = null;
             weaponProgression = null;
             skinManager = null;
