@@ -612,6 +612,9 @@ namespace FirstGearGames.FPSLand.Characters.Stats
             // Rate limit: minimum 5 seconds between actual saves
             if (Time.time - _lastSaveTime < MIN_SAVE_INTERVAL)
             {
+                // After a save that has already finished, nothing else takes the pending flag up.
+                if (!_pendingSave && !_saveScheduled && !_isSaving)
+                    StartCoroutine(DelayedReschedule());
                 _pendingSave = true;
                 if (debugMode)
                     Debug.Log($"[PlayerCareerStats] Save rate limited, pending save marked");
@@ -684,6 +687,8 @@ namespace FirstGearGames.FPSLand.Characters.Stats
             // By the time this ends, at least 5 seconds have passed since _lastSaveTime, so the
             // rate limit will not block this call.
             yield return new WaitForSeconds(5f); // Wait 5 seconds before processing pending save
+            // The save scheduled here takes up every request that is pending by now.
+            _pendingSave = false;
             ScheduleSave();
         }
 
