@@ -564,8 +564,7 @@ namespace FirstGearGames.FPSLand.Characters.Stats
             while (!saveTask.IsCompleted)
                 yield return null;
 
-            // SaveToCloud catches its own exceptions and logs a false result, so this branch only
-            // sees faults raised outside its try block.
+            // SaveToCloud logs a failed save and then faults, so this branch sees every failure.
             if (saveTask.IsFaulted)
             {
                 Debug.LogError($"[PlayerCareerStats] Critical save failed: {saveTask.Exception?.GetBaseException().Message}");
@@ -942,11 +941,13 @@ namespace FirstGearGames.FPSLand.Characters.Stats
                 if (success && debugMode)
                     Debug.Log($"[PlayerCareerStats] Career stats saved - {careerStats.totalKills} kills, {careerStats.totalPlaytimeHours:F2} hours");
                 else if (!success)
-                    Debug.LogWarning($"[PlayerCareerStats] Failed to save career stats");
+                    throw new System.Exception("Failed to save career stats");
             }
             catch (System.Exception e)
             {
                 Debug.LogError($"[PlayerCareerStats] Save error: {e.Message}");
+                // The task faults, so a caller that checks it (the match-result save) can retry.
+                throw;
             }
         }
 
