@@ -128,6 +128,8 @@ namespace Game.Tests
                 Run(0.15f);
             }
             Assert.True(bot.CurrentHealth <= 0);
+            // A further hit before the bot respawns is no second kill.
+            bot.Hitboxes[0].Hit(player, 10);
             Assert.Equal(1, HostSession.Match.PlayerScores.Single(s => !s.isBot).kills);
             Assert.True(stats.GetTotalXPEarned() > xp, "the kill gives XP");
         }

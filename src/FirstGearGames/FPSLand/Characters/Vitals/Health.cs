@@ -563,8 +563,9 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 }
             }
 
-            // Check if dead.
-            if (CurrentHealth <= 0)
+            // Check if dead; only the hit that takes health to zero or below counts, so a
+            // further hit on the dead before respawning does not report the death again.
+            if (prevHealth > 0 && CurrentHealth <= 0)
             {
                 HealthDepleted();
             }
