@@ -53,6 +53,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void SprintAtHighFrameRateReportsStaminaChange()
+        {
+            using var host = HostSession.InMatch("Free For All");
+            Stamina stamina = Player(host).GetComponent<Stamina>();
+            float shown = stamina.MaxStamina;
+            stamina.OnStaminaChanged += (current, max) => shown = current;
+
+            host.Do("hold W", "hold LeftShift");
+            for (int i = 0; i < 120; i++)
+                Engine.Frame(1f / 120f);
+            Assert.True(stamina.CurrentStamina < stamina.MaxStamina - 0.5f);
+            Assert.Equal(stamina.CurrentStamina, shown);
+            host.Do("release LeftShift", "release W");
+        }
+
+        [Fact]
         public void MouseFiresAtTargetClipEmptiesReloadsAndKeysSwitch()
         {
             using var host = HostSession.InMatch("Free For All");

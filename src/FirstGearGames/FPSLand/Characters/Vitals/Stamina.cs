@@ -78,7 +78,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
 
 
             // Notify UI if stamina changed
-            if (Mathf.Abs(previousStamina - _currentStamina) > 0.01f)
+            if (previousStamina != _currentStamina)
             {
                 OnStaminaChanged?.Invoke(_currentStamina, _maxStamina);
             }
