@@ -313,6 +313,13 @@ namespace Game.Tests
             Assert.False(ads.IsAiming);
             Assert.True(ads.transform.localPosition.magnitude < 0.02f);
             Assert.True(arms.enabled);
+
+            // A reset while aiming ends the aim: the arms show once the button is up.
+            host.Do("hold Mouse1");
+            Run(1f);
+            ads.ForceReset();
+            host.Do("release Mouse1");
+            Assert.True(arms.enabled);
         }
 
         // ---------- helpers ----------

@@ -168,6 +168,9 @@ namespace FirstGearGames.FPSLand.Weapons
         public void ForceReset()
         {
             Debug.Log("[WeaponADS] ForceReset - Clearing all references");
+            // Back to hip with the current profile first, so hidden arms show and Looking stops
+            // aiming before the profile is cleared.
+            ResetToHip();
             _lastActiveWeapon = null;
             _currentWeaponData = null;
             _adsProfile = null;
