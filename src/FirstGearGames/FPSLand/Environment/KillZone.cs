@@ -137,7 +137,9 @@ namespace FirstGearGames.FPSLand.Environment
                 }
                 else
                 {
-                    Gizmos.DrawWireCube(col.bounds.center - transform.position, col.bounds.size);
+                    // Other colliders give only world-space bounds, drawn in world space.
+                    Gizmos.matrix = Matrix4x4.identity;
+                    Gizmos.DrawWireCube(col.bounds.center, col.bounds.size);
                 }
             }
         }
