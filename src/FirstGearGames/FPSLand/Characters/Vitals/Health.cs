@@ -279,17 +279,17 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 UnityEngine.Debug.LogWarning("[Health] NetworkGameManager not found for individual scoring - may not be spawned yet");
                 
                 // Delay retry to handle spawning order issues
-                StartCoroutine(RetryReportKillToScoringSystem());
+                StartCoroutine(RetryReportKillToScoringSystem(WasLastHitHeadshot()));
                 return;
             }
             
-            ProcessKillReport(networkGameManager);
+            ProcessKillReport(networkGameManager, WasLastHitHeadshot());
         }
         
         /// <summary>
         /// Retry reporting kill after delay for spawning order issues
         /// </summary>
-        private System.Collections.IEnumerator RetryReportKillToScoringSystem()
+        private System.Collections.IEnumerator RetryReportKillToScoringSystem(bool wasHeadshot)
         {
             // Only one retry is made; if the manager is still missing after 0.5 s the kill is
             // dropped and only logged.
@@ -299,7 +299,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
             if (networkGameManager != null)
             {
                 UnityEngine.Debug.Log("[Health] NetworkGameManager found on retry - reporting kill");
-                ProcessKillReport(networkGameManager);
+                ProcessKillReport(networkGameManager, wasHeadshot);
             }
             else
             {
@@ -310,7 +310,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
         /// <summary>
         /// Process the actual kill report to NetworkGameManager
         /// </summary>
-        private void ProcessKillReport(FirstGearGames.FPSLand.GameModes.NetworkGameManager networkGameManager)
+        private void ProcessKillReport(FirstGearGames.FPSLand.GameModes.NetworkGameManager networkGameManager, bool wasHeadshot)
         
         {
             // Reads _lastAttacker when the report runs, so a delayed retry uses whatever attacker
@@ -325,7 +325,6 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 
                 // Get weapon used
                 var weaponUsed = GetAttackerWeapon(_lastAttacker);
-                bool wasHeadshot = WasLastHitHeadshot();
                 float damageReceived = actualDamageReceived;
                 
                 UnityEngine.Debug.Log($"[Health] Reporting kill to scoring system:");
@@ -399,9 +398,8 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
             lastHitMultiplier = 1f; // Default for non-multiplier damage
             lastHitTime = UnityEngine.Time.time;
             
-            // This skips the multiplier overload, so actualDamageReceived is not updated for this
-            // hit.
-            RemoveHealth(value);
+            // Through the multiplier overload at 1x, so actualDamageReceived records this hit.
+            RemoveHealth(value, 1f);
         }
 
         /// <summary>
