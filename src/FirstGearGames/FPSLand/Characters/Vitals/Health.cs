@@ -550,9 +550,9 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                     var aiPlayerData = attacker.GetComponent<FirstGearGames.FPSLand.AI.AIPlayerIdData>();
                     if (aiPlayerData != null)
                     {
-                        // AI ids are floored at 2 before negating, so the encoded value is never
-                        // -1 (no attacker) or 0 (a human owner id).
-                        attackerId = -Math.Max(2, aiPlayerData.playerId); // Negative ID for AI bots (must be <= -2)
+                        // AI ids are shifted by 2 before negating, so the encoded value is never
+                        // -1 (no attacker) or 0 (a human owner id) and each bot keeps its own.
+                        attackerId = -(aiPlayerData.playerId + 2); // Negative ID for AI bots (must be <= -2)
                     }
                     else if (attacker.GetComponent<FirstGearGames.FPSLand.AI.SimpleNavMeshBot>() != null)
                     {
@@ -1086,7 +1086,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 else if (attackerId <= -2)
                 {
                     // AI bot attacker
-                    int aiPlayerId = -attackerId; // Convert back from negative
+                    int aiPlayerId = -attackerId - 2; // Convert back from negative
                     UnityEngine.Debug.Log($"[Health] CLIENT looking for AI bot with player ID: {aiPlayerId}");
                     
                     var aiBots = FindObjectsOfType<FirstGearGames.FPSLand.AI.AIPlayerIdData>();
