@@ -214,6 +214,8 @@ namespace Game.Tests
             mate.GetComponent<PlayerTeam>().SetTeam(Team(player));
             host.Do("press Mouse0");
             Assert.Equal(mate.MaximumHealth, mate.CurrentHealth);
+            // A refused hit leaves no attacker to credit a later death to.
+            Assert.Null(mate.LastAttacker);
         }
 
         [Fact]

@@ -139,6 +139,13 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
             // Debug logging
             UnityEngine.Debug.Log($"[Health] OnHit called - Hitbox: {hitbox.name}, Damage: {damage}, Multiplier: {hitbox.Multiplier}, LastAttacker: {(hitbox.LastAttacker != null ? hitbox.LastAttacker.name : "NULL")}");
 
+            // Check for friendly fire BEFORE keeping the attacker or applying damage
+            if (hitbox.LastAttacker != null && !IsFriendlyFireAllowed(hitbox.LastAttacker, gameObject))
+            {
+                UnityEngine.Debug.Log($"[Health] BLOCKED FRIENDLY FIRE - {hitbox.LastAttacker.name} tried to damage teammate {gameObject.name}");
+                return; // Block the damage completely
+            }
+
             // Overwritten on every hit, so a kill is credited to whoever landed the final hit, not
             // to whoever did the most damage.
             _lastAttacker = hitbox.LastAttacker;
@@ -150,13 +157,6 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
             lastHitTime = Time.time;
             
             UnityEngine.Debug.Log($"[Health] Set _lastAttacker to: {(_lastAttacker != null ? _lastAttacker.name : "NULL")}");
-            
-            // Check for friendly fire BEFORE applying damage
-            if (_lastAttacker != null && !IsFriendlyFireAllowed(_lastAttacker, gameObject))
-            {
-                UnityEngine.Debug.Log($"[Health] BLOCKED FRIENDLY FIRE - {_lastAttacker.name} tried to damage teammate {gameObject.name}");
-                return; // Block the damage completely
-            }
             
             RemoveHealth(damage, hitbox.Multiplier);
         }
