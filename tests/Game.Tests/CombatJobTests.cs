@@ -322,6 +322,14 @@ namespace Game.Tests
             ads.ForceReset();
             host.Do("release Mouse1");
             Assert.True(arms.enabled);
+
+            // So does a switch, while aiming, to a weapon whose aim keeps the arms.
+            host.Do("hold Mouse1");
+            Run(1f);
+            host.Do("press Alpha1");
+            Run(0.1f);
+            host.Do("release Mouse1");
+            Assert.True(arms.enabled);
         }
 
         // ---------- helpers ----------

@@ -131,7 +131,9 @@ namespace FirstGearGames.FPSLand.Weapons
                 Debug.Log($"[WeaponADS] Notified Looking component - IsAiming: {aiming}");
             }
 
-            if (_adsProfile != null && _adsProfile.hideArmsWhileAiming && _armRenderers != null)
+            // Arms hide only for a profile that hides them, but always show again on release,
+            // whichever weapon's profile is current by then.
+            if ((!aiming || (_adsProfile != null && _adsProfile.hideArmsWhileAiming)) && _armRenderers != null)
             {
                 foreach (Renderer renderer in _armRenderers)
                 {
@@ -155,7 +157,7 @@ namespace FirstGearGames.FPSLand.Weapons
                 _looking.SetAiming(false);
             }
 
-            if (_adsProfile != null && _adsProfile.hideArmsWhileAiming && _armRenderers != null)
+            if (_armRenderers != null)
             {
                 foreach (Renderer renderer in _armRenderers)
                 {
@@ -168,8 +170,7 @@ namespace FirstGearGames.FPSLand.Weapons
         public void ForceReset()
         {
             Debug.Log("[WeaponADS] ForceReset - Clearing all references");
-            // Back to hip with the current profile first, so hidden arms show and Looking stops
-            // aiming before the profile is cleared.
+            // Back to hip first, so hidden arms show and Looking stops aiming.
             ResetToHip();
             _lastActiveWeapon = null;
             _currentWeaponData = null;
