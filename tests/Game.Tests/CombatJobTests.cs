@@ -53,6 +53,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void SprintAtHighFrameRateReportsStaminaChange()
+        {
+            using var host = HostSession.InMatch("Free For All");
+            Stamina stamina = Player(host).GetComponent<Stamina>();
+            float shown = stamina.MaxStamina;
+            stamina.OnStaminaChanged += (current, max) => shown = current;
+
+            host.Do("hold W", "hold LeftShift");
+            for (int i = 0; i < 120; i++)
+                Engine.Frame(1f / 120f);
+            Assert.True(stamina.CurrentStamina < stamina.MaxStamina - 0.5f);
+            Assert.Equal(stamina.CurrentStamina, shown);
+            host.Do("release LeftShift", "release W");
+        }
+
+        [Fact]
         public void MouseFiresAtTargetClipEmptiesReloadsAndKeysSwitch()
         {
             using var host = HostSession.InMatch("Free For All");
@@ -128,6 +144,8 @@ namespace Game.Tests
                 Run(0.15f);
             }
             Assert.True(bot.CurrentHealth <= 0);
+            // A further hit before the bot respawns is no second kill.
+            bot.Hitboxes[0].Hit(player, 10);
             Assert.Equal(1, HostSession.Match.PlayerScores.Single(s => !s.isBot).kills);
             Assert.True(stats.GetTotalXPEarned() > xp, "the kill gives XP");
         }
@@ -196,6 +214,8 @@ namespace Game.Tests
             mate.GetComponent<PlayerTeam>().SetTeam(Team(player));
             host.Do("press Mouse0");
             Assert.Equal(mate.MaximumHealth, mate.CurrentHealth);
+            // A refused hit leaves no attacker to credit a later death to.
+            Assert.Null(mate.LastAttacker);
         }
 
         [Fact]
@@ -294,6 +314,21 @@ namespace Game.Tests
             Run(1f);
             Assert.False(ads.IsAiming);
             Assert.True(ads.transform.localPosition.magnitude < 0.02f);
+            Assert.True(arms.enabled);
+
+            // A reset while aiming ends the aim: the arms show once the button is up.
+            host.Do("hold Mouse1");
+            Run(1f);
+            ads.ForceReset();
+            host.Do("release Mouse1");
+            Assert.True(arms.enabled);
+
+            // So does a switch, while aiming, to a weapon whose aim keeps the arms.
+            host.Do("hold Mouse1");
+            Run(1f);
+            host.Do("press Alpha1");
+            Run(0.1f);
+            host.Do("release Mouse1");
             Assert.True(arms.enabled);
         }
 

@@ -139,6 +139,13 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
             // Debug logging
             UnityEngine.Debug.Log($"[Health] OnHit called - Hitbox: {hitbox.name}, Damage: {damage}, Multiplier: {hitbox.Multiplier}, LastAttacker: {(hitbox.LastAttacker != null ? hitbox.LastAttacker.name : "NULL")}");
 
+            // Check for friendly fire BEFORE keeping the attacker or applying damage
+            if (hitbox.LastAttacker != null && !IsFriendlyFireAllowed(hitbox.LastAttacker, gameObject))
+            {
+                UnityEngine.Debug.Log($"[Health] BLOCKED FRIENDLY FIRE - {hitbox.LastAttacker.name} tried to damage teammate {gameObject.name}");
+                return; // Block the damage completely
+            }
+
             // Overwritten on every hit, so a kill is credited to whoever landed the final hit, not
             // to whoever did the most damage.
             _lastAttacker = hitbox.LastAttacker;
@@ -150,13 +157,6 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
             lastHitTime = Time.time;
             
             UnityEngine.Debug.Log($"[Health] Set _lastAttacker to: {(_lastAttacker != null ? _lastAttacker.name : "NULL")}");
-            
-            // Check for friendly fire BEFORE applying damage
-            if (_lastAttacker != null && !IsFriendlyFireAllowed(_lastAttacker, gameObject))
-            {
-                UnityEngine.Debug.Log($"[Health] BLOCKED FRIENDLY FIRE - {_lastAttacker.name} tried to damage teammate {gameObject.name}");
-                return; // Block the damage completely
-            }
             
             RemoveHealth(damage, hitbox.Multiplier);
         }
@@ -279,17 +279,17 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 UnityEngine.Debug.LogWarning("[Health] NetworkGameManager not found for individual scoring - may not be spawned yet");
                 
                 // Delay retry to handle spawning order issues
-                StartCoroutine(RetryReportKillToScoringSystem());
+                StartCoroutine(RetryReportKillToScoringSystem(WasLastHitHeadshot()));
                 return;
             }
             
-            ProcessKillReport(networkGameManager);
+            ProcessKillReport(networkGameManager, WasLastHitHeadshot());
         }
         
         /// <summary>
         /// Retry reporting kill after delay for spawning order issues
         /// </summary>
-        private System.Collections.IEnumerator RetryReportKillToScoringSystem()
+        private System.Collections.IEnumerator RetryReportKillToScoringSystem(bool wasHeadshot)
         {
             // Only one retry is made; if the manager is still missing after 0.5 s the kill is
             // dropped and only logged.
@@ -299,7 +299,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
             if (networkGameManager != null)
             {
                 UnityEngine.Debug.Log("[Health] NetworkGameManager found on retry - reporting kill");
-                ProcessKillReport(networkGameManager);
+                ProcessKillReport(networkGameManager, wasHeadshot);
             }
             else
             {
@@ -310,7 +310,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
         /// <summary>
         /// Process the actual kill report to NetworkGameManager
         /// </summary>
-        private void ProcessKillReport(FirstGearGames.FPSLand.GameModes.NetworkGameManager networkGameManager)
+        private void ProcessKillReport(FirstGearGames.FPSLand.GameModes.NetworkGameManager networkGameManager, bool wasHeadshot)
         
         {
             // Reads _lastAttacker when the report runs, so a delayed retry uses whatever attacker
@@ -325,7 +325,6 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 
                 // Get weapon used
                 var weaponUsed = GetAttackerWeapon(_lastAttacker);
-                bool wasHeadshot = WasLastHitHeadshot();
                 float damageReceived = actualDamageReceived;
                 
                 UnityEngine.Debug.Log($"[Health] Reporting kill to scoring system:");
@@ -399,9 +398,8 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
             lastHitMultiplier = 1f; // Default for non-multiplier damage
             lastHitTime = UnityEngine.Time.time;
             
-            // This skips the multiplier overload, so actualDamageReceived is not updated for this
-            // hit.
-            RemoveHealth(value);
+            // Through the multiplier overload at 1x, so actualDamageReceived records this hit.
+            RemoveHealth(value, 1f);
         }
 
         /// <summary>
@@ -552,9 +550,9 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                     var aiPlayerData = attacker.GetComponent<FirstGearGames.FPSLand.AI.AIPlayerIdData>();
                     if (aiPlayerData != null)
                     {
-                        // AI ids are floored at 2 before negating, so the encoded value is never
-                        // -1 (no attacker) or 0 (a human owner id).
-                        attackerId = -Math.Max(2, aiPlayerData.playerId); // Negative ID for AI bots (must be <= -2)
+                        // AI ids are shifted by 2 before negating, so the encoded value is never
+                        // -1 (no attacker) or 0 (a human owner id) and each bot keeps its own.
+                        attackerId = -(aiPlayerData.playerId + 2); // Negative ID for AI bots (must be <= -2)
                     }
                     else if (attacker.GetComponent<FirstGearGames.FPSLand.AI.SimpleNavMeshBot>() != null)
                     {
@@ -563,8 +561,9 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 }
             }
 
-            // Check if dead.
-            if (CurrentHealth <= 0)
+            // Check if dead; only the hit that takes health to zero or below counts, so a
+            // further hit on the dead before respawning does not report the death again.
+            if (prevHealth > 0 && CurrentHealth <= 0)
             {
                 HealthDepleted();
             }
@@ -1087,7 +1086,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 else if (attackerId <= -2)
                 {
                     // AI bot attacker
-                    int aiPlayerId = -attackerId; // Convert back from negative
+                    int aiPlayerId = -attackerId - 2; // Convert back from negative
                     UnityEngine.Debug.Log($"[Health] CLIENT looking for AI bot with player ID: {aiPlayerId}");
                     
                     var aiBots = FindObjectsOfType<FirstGearGames.FPSLand.AI.AIPlayerIdData>();
