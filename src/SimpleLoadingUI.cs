@@ -36,6 +36,7 @@ public class SimpleLoadingUI : MonoBehaviour
     private bool eventsSubscribed = false;
     private float messageTimer = 0f;
     private int currentMessageIndex = 0;
+    private float targetProgress = 0f;
     
     /// <summary>
     /// Subscribing before hiding and checking state means a pre-game already in progress is still
@@ -104,6 +105,12 @@ public class SimpleLoadingUI : MonoBehaviour
                 CycleLoadingMessage();
                 messageTimer = 0;
             }
+        }
+        
+        // Animate progress bar towards target
+        if (progressBar != null)
+        {
+            progressBar.value = Mathf.Lerp(progressBar.value, targetProgress, Time.deltaTime * 2f);
         }
         
         // Update player count
@@ -230,8 +237,8 @@ public class SimpleLoadingUI : MonoBehaviour
     {
         if (progressBar == null) return;
         
-        // Simple progress estimation based on status
-        float targetProgress = 0f;
+        // Simple progress estimation based on status; Update animates the bar towards it
+        targetProgress = 0f;
         
         if (status.Contains("Loading") || status.Contains("Preparing"))
         {
@@ -249,9 +256,6 @@ public class SimpleLoadingUI : MonoBehaviour
         {
             targetProgress = 1f;
         }
-        
-        // Animate progress bar towards target
-        progressBar.value = Mathf.Lerp(progressBar.value, targetProgress, Time.deltaTime * 2f);
     }
     
     void ShowUI(bool show)

@@ -218,6 +218,7 @@ namespace Game.Tests
             bot.transform.position = player.transform.position + player.transform.forward * 5f;
             Run(3f);
             float near = plate.alpha;
+            Assert.Equal(1f, near, 2);
             bot.transform.position = player.transform.position + Vector3.up * 45f;
             Run(3f);
             Assert.True(plate.alpha < near - 0.1f, $"near {near}, far {plate.alpha}");
@@ -266,6 +267,15 @@ namespace Game.Tests
 
             host.Do("press Escape", "click ExitToLobbyButton");
             Assert.True(host.WaitFor(() => SceneManager.GetActiveScene().name == "Lobby", 15));
+        }
+
+        [Fact]
+        public void MapCanvasMadeDuringRunningMatchPausesOnEscape()
+        {
+            using var host = HostSession.InMatch("Free For All");
+            SceneManager.LoadScene(SceneManager.GetActiveScene().name);
+            host.Wait(0.2);
+            Assert.Contains("ResumeButton [button]", host.Do("press Escape", "show"));
         }
 
         [Fact]

@@ -114,6 +114,10 @@ namespace Game.Tests
             using var host = HostSession.AtMainMenu(settle: false);
             host.WaitFor(() => MusicManager.Instance != null);
             var music = MusicManager.Instance;
+            music.GetComponent<AudioSource>().clip = music.CurrentTrack;
+            host.Wait(0.5);
+            Assert.False(music.IsPlaying);
+            Assert.Equal(0, music.CurrentTrackIndex);
             music.SetTracks(new[] { Assets.Clip("Short", 0.2f), Assets.Clip("Long", 60f) });
             Assert.True(host.WaitFor(() => music.CurrentTrack.name == "Long" && music.IsPlaying));
 

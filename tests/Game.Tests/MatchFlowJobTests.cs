@@ -131,6 +131,9 @@ namespace Game.Tests
             using var host = HostSession.HostingInLobby();
             host.Do("click StartGameButton");
             Assert.Contains("SimpleLoadingUI", host.WaitForShow("PlayerCountText \"Players: 1/1\"", 15));
+            PersistentGameManager.OnPreGameStatusChanged?.Invoke("Waiting for players...");
+            Run(0.5f);
+            Assert.True(Named("ProgressBar").GetComponent<UnityEngine.UI.Slider>().value > 0.25f);
             Assert.Contains("StatusText \"Game starting!\"", host.WaitForShow("Game starting!", 5));
             Assert.True(host.WaitFor(() => !host.Show().Contains("SimpleLoadingUI"), 3));
             Assert.Equal(GameState.InGame, HostSession.Match._gameState);

@@ -36,7 +36,9 @@ namespace FirstGearGames.FPSLand.Audio
         private List<int> _shuffledIndices;
         private int _shufflePosition = 0;
         private bool _isTransitioning = false;
-        private bool _isStopped = false;
+        // Stopped until the delayed start or PlayMusic begins playback, so Update does not move
+        // on from a clip the source held before then.
+        private bool _isStopped = true;
 
         // Singleton
         public static MusicManager Instance { get; private set; }
@@ -72,7 +74,7 @@ namespace FirstGearGames.FPSLand.Audio
         private IEnumerator DelayedStart()
         {
             yield return new WaitForSeconds(_startDelay);
-            PlayCurrentTrack();
+            PlayMusic();
         }
 
         private void Initialize()
@@ -111,7 +113,7 @@ namespace FirstGearGames.FPSLand.Audio
 
         /// <summary>
         /// A finished track is detected by polling: a track was started (a clip is set), not
-        /// playing, not mid-fade and not stopped by the user. With looping off, the last track
+        /// playing, not mid-fade and not stopped (by the user, or not yet started). With looping off, the last track
         /// simply ends here.
         /// </summary>
         private void Update()
@@ -146,6 +148,9 @@ namespace FirstGearGames.FPSLand.Audio
         public void StopMusic()
         {
             _isStopped = true;
+            // A pending start or track change would start playback again, so it is cancelled.
+            StopAllCoroutines();
+            _isTransitioning = false;
             
             // Pause is used instead of Stop; Update still sees isPlaying as false, and only
             // _isStopped keeps it from advancing the track.
@@ -343,8 +348,7 @@ namespace FirstGearGames.FPSLand.Audio
 
         private IEnumerator FadeIn()
         {
-            // Mute is read when the fade starts; a mute change during the fade is overwritten when
-            // the fade ends.
+            // Mute is read again on every step, so a mute change during the fade is kept.
             float targetVolume = _isMuted ? 0f : _volume;
             float elapsed = 0f;
             _audioSource.volume = 0f;
@@ -352,11 +356,12 @@ namespace FirstGearGames.FPSLand.Audio
             while (elapsed < _fadeTime)
             {
                 elapsed += Time.deltaTime;
+                targetVolume = _isMuted ? 0f : _volume;
                 _audioSource.volume = Mathf.Lerp(0f, targetVolume, elapsed / _fadeTime);
                 yield return null;
             }
 
-            _audioSource.volume = targetVolume;
+            UpdateAudioVolume();
         }
 
         private IEnumerator FadeOutAndStop()

@@ -702,9 +702,9 @@ namespace FirstGearGames.FPSLand.UI
             // Animate alpha if enabled
             if (_enableFadeAnimation)
             {
-                // Runs once per check interval, not every frame, so Time.deltaTime here is the
-                // last frame's delta and the fade advances only a small step each tick.
-                _currentAlpha = Mathf.Lerp(_currentAlpha, targetAlpha, Time.deltaTime * _fadeSpeed);
+                // Runs once per check interval, not every frame, so the fade steps by the
+                // interval's length each tick.
+                _currentAlpha = Mathf.Lerp(_currentAlpha, targetAlpha, _lineOfSightCheckInterval * _fadeSpeed);
             }
             else
             {

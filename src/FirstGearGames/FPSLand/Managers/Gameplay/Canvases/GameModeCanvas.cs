@@ -512,6 +512,7 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
 			// Check PersistentGameManager state
 			if (PersistentGameManager.Instance != null)
 			{
+				_currentGameState = PersistentGameManager.Instance.CurrentState;
 				switch (PersistentGameManager.Instance.CurrentState)
 				{
 					case GameState.Lobby:
@@ -1231,9 +1232,9 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
         {
             Debug.Log("[GameModeCanvas] *** EXITING TO LOBBY (FULL CLEANUP) ***");
 
+            _isPaused = false;
             EnablePlayerInput();
             Time.timeScale = 1f;
-            _isPaused = false;
 
             if (SceneTransitionManager.Instance != null)
             {
@@ -1253,9 +1254,9 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
         {
             Debug.Log("[GameModeCanvas] *** QUITTING GAME (FULL CLEANUP) ***");
 
+            _isPaused = false;
             EnablePlayerInput();
             Time.timeScale = 1f;
-            _isPaused = false;
 
             if (SceneTransitionManager.Instance != null)
             {
@@ -2136,8 +2137,9 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
             UnityEngine.Cursor.lockState = CursorLockMode.None;
             UnityEngine.Cursor.visible = true;
             
-            // The winner comes as a name ("Red Team", "Guest", or "Draw"): "Red Team Wins!", "Draw!".
-            if (_winnerText != null) _winnerText.text = winner == "Draw" ? "Draw!" : winner + " Wins!";
+            // The winner comes as a name ("Red Team", "Guest", or "Draw"): "Red Team Wins!", "Draw!";
+            // "Game Over", for a game over with no known winner, shows as it is.
+            if (_winnerText != null) _winnerText.text = winner == "Draw" ? "Draw!" : winner == "Game Over" ? winner : winner + " Wins!";
             
             StartCoroutine(UpdateFinalScoresDelayed());
             
