@@ -84,19 +84,17 @@ public class MainMenuManager : MonoBehaviour
         
         // Wait for services to be ready
         Debug.Log("[MainMenuManager] About to wait for Unity Services...");
+        bool servicesWereReady = BootstrapManager.ServicesReady;
         // Handlers are subscribed before this wait so a ServicesInitialized event raised during it
         // still reaches OnServicesInitialized. If the services became ready before Start, that
         // event has already fired, so the ServicesReady branch below does the same work by hand.
         await WaitForUnityServices();
         Debug.Log("[MainMenuManager] WaitForUnityServices completed");
         
-        // Check ServicesReady property after WaitForUnityServices completes
-        if (BootstrapManager.ServicesReady)
+        // Only services that were ready before the wait are handled here; when they became ready
+        // during it, OnServicesInitialized has already shown the login screen or started loading.
+        if (servicesWereReady)
         {
-            // When services finish during the wait, OnServicesInitialized may also have run, so
-            // loading player data can start twice. The loop in WaitForUnityServices only exits
-            // once ServicesReady is true, so the else branch below only runs if the flag changes
-            // back during the 500 ms pause.
             Debug.Log("[MainMenuManager] Services were already ready, triggering manually");
             
             // Check if player is already signed in
@@ -116,7 +114,7 @@ public class MainMenuManager : MonoBehaviour
         }
         else
         {
-            Debug.Log("[MainMenuManager] Services not ready yet, waiting for event");
+            Debug.Log("[MainMenuManager] Services became ready during the wait, handled by the event");
         }
         
         _isInitialized = true;

@@ -97,7 +97,8 @@ public class SimpleLoadingUI : MonoBehaviour
         }
         
         // Cycle through loading messages if no specific status
-        if (statusText != null && (statusText.text.Contains("Loading") || statusText.text.Contains("Preparing")))
+        if (statusText != null && (statusText.text.Contains("Loading") || statusText.text.Contains("Preparing")
+            || System.Array.IndexOf(loadingMessages, statusText.text) >= 0))
         {
             messageTimer += Time.deltaTime;
             if (messageTimer >= 2f) // Change message every 2 seconds

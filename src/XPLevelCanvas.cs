@@ -39,6 +39,13 @@ public class XPLevelCanvas : MonoBehaviour
         UpdateUI();
     }
 
+    private void OnDestroy()
+    {
+        // The stats object can outlive this canvas.
+        if (playerStats != null)
+            playerStats.OnStatsChanged -= UpdateUI;
+    }
+
     private void UpdateUI()
     {
         int xp = playerStats.GetXP();

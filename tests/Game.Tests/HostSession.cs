@@ -89,9 +89,10 @@ namespace Game.Tests
         }
 
         /// <summary>
-        /// Runs frames until the main menu's own start has finished: 0.5 s after the services are
-        /// ready it shows the login screen again, or loads the data of a player signed in by then,
-        /// which would undo what a quicker test typed or opened.
+        /// Runs frames until the main menu's own start has finished: when the services were ready
+        /// before it began (after a restart), 0.5 s later it shows the login screen again, or loads
+        /// the data of a player signed in by then, which would undo what a quicker test typed or
+        /// opened.
         /// </summary>
         private void WaitForMenuStart()
         {

@@ -29,9 +29,9 @@ namespace FirstGearGames.FPSLand.Audio
 
         public static bool ShouldPlayBulletWhiz()
         {
-            // The bullet whiz passes two gates. A separate key allows one whiz per 0.1 s, and the
-            // "bullet_whiz" key allows at most two within the 2 s window.
-            if (!ShouldPlaySound("whiz_cooldown", 1, WHIZ_COOLDOWN))
+            // The bullet whiz passes two gates. A separate key allows one whiz per 0.1 s (its count
+            // is not limited), and the "bullet_whiz" key allows at most two within the 2 s window.
+            if (!ShouldPlaySound("whiz_cooldown", int.MaxValue, WHIZ_COOLDOWN))
                 return false;
                 
             return ShouldPlaySound("bullet_whiz", MAX_BULLET_WHIZ);

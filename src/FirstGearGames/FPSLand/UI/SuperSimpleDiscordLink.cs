@@ -179,8 +179,9 @@ namespace FirstGearGames.FPSLand.UI
 
         private IEnumerator QuickClickFeedback()
         {
-            // Quick scale down and up for click feedback
-            Vector3 originalScale = _pulseTarget.localScale;
+            // Quick scale down and up for click feedback, from the base scale so that quick
+            // repeated clicks do not compound
+            Vector3 originalScale = _baseScale;
             _pulseTarget.localScale = originalScale * 0.95f;
             
             yield return new WaitForSeconds(0.1f);

@@ -207,14 +207,9 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
             PersistentGameManager.OnPreGameStarted -= OnPreGameStarted;
             PersistentGameManager.OnPreGameEnded -= OnPreGameEnded;
             
-            // The map events are only subscribed when OnMapLoadStarted already had a handler; this
-            // check mirrors that one so removal stays symmetrical.
-            if (MapLoader.OnMapLoadStarted != null)
-            {
-                MapLoader.OnMapLoadStarted -= MapLoader_OnMapLoadStarted;
-                MapLoader.OnMapLoadCompleted -= MapLoader_OnMapLoadCompleted;
-                MapLoader.OnMapLoadFailed -= MapLoader_OnMapLoadFailed;
-            }
+            MapLoader.OnMapLoadStarted -= MapLoader_OnMapLoadStarted;
+            MapLoader.OnMapLoadCompleted -= MapLoader_OnMapLoadCompleted;
+            MapLoader.OnMapLoadFailed -= MapLoader_OnMapLoadFailed;
             
             if (_resumeButton != null) _resumeButton.onClick.RemoveListener(ResumeGame);
             if (_exitToLobbyButton != null) _exitToLobbyButton.onClick.RemoveListener(ExitToLobby);
@@ -259,12 +254,9 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
             PersistentGameManager.OnPreGameEnded += OnPreGameEnded;
             
             // Subscribe to static map events directly
-            if (MapLoader.OnMapLoadStarted != null)
-            {
-                MapLoader.OnMapLoadStarted += MapLoader_OnMapLoadStarted;
-                MapLoader.OnMapLoadCompleted += MapLoader_OnMapLoadCompleted;
-                MapLoader.OnMapLoadFailed += MapLoader_OnMapLoadFailed;
-            }
+            MapLoader.OnMapLoadStarted += MapLoader_OnMapLoadStarted;
+            MapLoader.OnMapLoadCompleted += MapLoader_OnMapLoadCompleted;
+            MapLoader.OnMapLoadFailed += MapLoader_OnMapLoadFailed;
             
             // Setup pause menu buttons
             SetupPauseMenu();
@@ -1491,9 +1483,10 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
         private IEnumerator WaitForNameplateResolution(GameObject killer)
 		{
 			PlayerNameplate nameplate = killer?.GetComponentInParent<PlayerNameplate>();
-			// The fallback is computed before waiting, so a killer destroyed during the wait still
-			// gets a name.
+			// The fallback name and team are computed before waiting, so a killer destroyed during
+			// the wait still gets them.
 			string fallbackName = GetPlayerNameEnhanced(killer);
+			TeamType fallbackTeam = GetPlayerTeam(killer);
 
 			float maxWaitTime = 3f;
 			float elapsed = 0f;
@@ -1519,9 +1512,7 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
 			}
 
 			Debug.Log($"[GameModeCanvas] PlayerNameplate resolution timeout, using fallback: '{fallbackName}'");
-			// If the killer was destroyed, GetPlayerTeam is called on a destroyed object, so team
-			// detection here depends on how Unity handles that.
-			DisplayKillUI(fallbackName, GetPlayerTeam(killer));
+			DisplayKillUI(fallbackName, fallbackTeam);
 		}
 		
         private IEnumerator RetryKillDisplayWithDelay(GameObject killer, string fallbackName)
@@ -1561,7 +1552,7 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
 				elapsed += 0.2f;
 			}
 
-			DisplayKillUI(bestName, GetPlayerTeam(killer));
+			DisplayKillUI(bestName, killer != null ? GetPlayerTeam(killer) : TeamType.None);
 		}
         
         private void DisplayKillUI(string killerName, TeamType killerTeam)

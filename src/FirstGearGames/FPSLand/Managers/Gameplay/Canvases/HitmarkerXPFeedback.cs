@@ -47,6 +47,7 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
         private CanvasGroup _canvasGroup;
         private PlayerStats _localPlayerStats;
         private Coroutine _hitmarkerCoroutine;
+        private Coroutine _initializeCoroutine;
         private bool _isSubscribedToStats = false;
         private AudioSource _audioSource;
         private bool _readyForXPFeedback = false;
@@ -211,8 +212,10 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
             _localPlayerStats.OnStatsChanged += PlayerStats_OnStatsChanged;
             _isSubscribedToStats = true;
             
-            // Start initialization process
-            StartCoroutine(InitializeWithDelay());
+            // Start initialization process; a wait begun for an earlier player object is dropped
+            if (_initializeCoroutine != null)
+                StopCoroutine(_initializeCoroutine);
+            _initializeCoroutine = StartCoroutine(InitializeWithDelay());
             
             Debug.Log("[HitmarkerXPFeedback] Subscribed to new player stats");
         }
@@ -418,9 +421,16 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
         private void CleanupAllXPFeedback()
         {
             // This stops every coroutine on this component, not only XP popups. That includes the
-            // hitmarker flash, which is left at its current color, and a pending
-            // InitializeWithDelay, so readiness stays false until the next spawn starts a new one.
+            // hitmarker flash, whose image is cleared here, and a pending InitializeWithDelay, so
+            // readiness stays false until the next spawn starts a new one.
             StopAllCoroutines();
+            if (_hitmarkerImage != null)
+            {
+                Color hitmarkerClear = _hitmarkerImage.color;
+                hitmarkerClear.a = 0f;
+                _hitmarkerImage.color = hitmarkerClear;
+            }
+            _hitmarkerCoroutine = null;
             
             // Destroyed entries are skipped. The list is cleared afterwards whatever it held.
             for (int i = _activeXPFeedback.Count - 1; i >= 0; i--)
