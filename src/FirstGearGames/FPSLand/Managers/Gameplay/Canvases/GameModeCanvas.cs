@@ -207,14 +207,9 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
             PersistentGameManager.OnPreGameStarted -= OnPreGameStarted;
             PersistentGameManager.OnPreGameEnded -= OnPreGameEnded;
             
-            // The map events are only subscribed when OnMapLoadStarted already had a handler; this
-            // check mirrors that one so removal stays symmetrical.
-            if (MapLoader.OnMapLoadStarted != null)
-            {
-                MapLoader.OnMapLoadStarted -= MapLoader_OnMapLoadStarted;
-                MapLoader.OnMapLoadCompleted -= MapLoader_OnMapLoadCompleted;
-                MapLoader.OnMapLoadFailed -= MapLoader_OnMapLoadFailed;
-            }
+            MapLoader.OnMapLoadStarted -= MapLoader_OnMapLoadStarted;
+            MapLoader.OnMapLoadCompleted -= MapLoader_OnMapLoadCompleted;
+            MapLoader.OnMapLoadFailed -= MapLoader_OnMapLoadFailed;
             
             if (_resumeButton != null) _resumeButton.onClick.RemoveListener(ResumeGame);
             if (_exitToLobbyButton != null) _exitToLobbyButton.onClick.RemoveListener(ExitToLobby);
@@ -259,12 +254,9 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
             PersistentGameManager.OnPreGameEnded += OnPreGameEnded;
             
             // Subscribe to static map events directly
-            if (MapLoader.OnMapLoadStarted != null)
-            {
-                MapLoader.OnMapLoadStarted += MapLoader_OnMapLoadStarted;
-                MapLoader.OnMapLoadCompleted += MapLoader_OnMapLoadCompleted;
-                MapLoader.OnMapLoadFailed += MapLoader_OnMapLoadFailed;
-            }
+            MapLoader.OnMapLoadStarted += MapLoader_OnMapLoadStarted;
+            MapLoader.OnMapLoadCompleted += MapLoader_OnMapLoadCompleted;
+            MapLoader.OnMapLoadFailed += MapLoader_OnMapLoadFailed;
             
             // Setup pause menu buttons
             SetupPauseMenu();
@@ -512,6 +504,7 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
 			// Check PersistentGameManager state
 			if (PersistentGameManager.Instance != null)
 			{
+				_currentGameState = PersistentGameManager.Instance.CurrentState;
 				switch (PersistentGameManager.Instance.CurrentState)
 				{
 					case GameState.Lobby:
@@ -1231,9 +1224,9 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
         {
             Debug.Log("[GameModeCanvas] *** EXITING TO LOBBY (FULL CLEANUP) ***");
 
+            _isPaused = false;
             EnablePlayerInput();
             Time.timeScale = 1f;
-            _isPaused = false;
 
             if (SceneTransitionManager.Instance != null)
             {
@@ -1253,9 +1246,9 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
         {
             Debug.Log("[GameModeCanvas] *** QUITTING GAME (FULL CLEANUP) ***");
 
+            _isPaused = false;
             EnablePlayerInput();
             Time.timeScale = 1f;
-            _isPaused = false;
 
             if (SceneTransitionManager.Instance != null)
             {
@@ -1490,9 +1483,10 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
         private IEnumerator WaitForNameplateResolution(GameObject killer)
 		{
 			PlayerNameplate nameplate = killer?.GetComponentInParent<PlayerNameplate>();
-			// The fallback is computed before waiting, so a killer destroyed during the wait still
-			// gets a name.
+			// The fallback name and team are computed before waiting, so a killer destroyed during
+			// the wait still gets them.
 			string fallbackName = GetPlayerNameEnhanced(killer);
+			TeamType fallbackTeam = GetPlayerTeam(killer);
 
 			float maxWaitTime = 3f;
 			float elapsed = 0f;
@@ -1518,9 +1512,7 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
 			}
 
 			Debug.Log($"[GameModeCanvas] PlayerNameplate resolution timeout, using fallback: '{fallbackName}'");
-			// If the killer was destroyed, GetPlayerTeam is called on a destroyed object, so team
-			// detection here depends on how Unity handles that.
-			DisplayKillUI(fallbackName, GetPlayerTeam(killer));
+			DisplayKillUI(fallbackName, fallbackTeam);
 		}
 		
         private IEnumerator RetryKillDisplayWithDelay(GameObject killer, string fallbackName)
@@ -1560,7 +1552,7 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
 				elapsed += 0.2f;
 			}
 
-			DisplayKillUI(bestName, GetPlayerTeam(killer));
+			DisplayKillUI(bestName, killer != null ? GetPlayerTeam(killer) : TeamType.None);
 		}
         
         private void DisplayKillUI(string killerName, TeamType killerTeam)
@@ -2136,8 +2128,9 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
             UnityEngine.Cursor.lockState = CursorLockMode.None;
             UnityEngine.Cursor.visible = true;
             
-            // The winner comes as a name ("Red Team", "Guest", or "Draw"): "Red Team Wins!", "Draw!".
-            if (_winnerText != null) _winnerText.text = winner == "Draw" ? "Draw!" : winner + " Wins!";
+            // The winner comes as a name ("Red Team", "Guest", or "Draw"): "Red Team Wins!", "Draw!";
+            // "Game Over", for a game over with no known winner, shows as it is.
+            if (_winnerText != null) _winnerText.text = winner == "Draw" ? "Draw!" : winner == "Game Over" ? winner : winner + " Wins!";
             
             StartCoroutine(UpdateFinalScoresDelayed());
             
