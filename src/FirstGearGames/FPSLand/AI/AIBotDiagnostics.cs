@@ -293,7 +293,7 @@ namespace FirstGearGames.FPSLand.AI
                 return;
             }
 
-            if (health.Hitboxes == null || health.Hitboxes.Length == 0)
+            if (health.Hitboxes == null || health.Hitboxes.Length == 0 || health.Hitboxes[0] == null)
             {
                 Debug.LogError("❌ No hitboxes found for damage test!");
                 return;

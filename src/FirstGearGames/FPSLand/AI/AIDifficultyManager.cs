@@ -71,7 +71,6 @@ namespace FirstGearGames.FPSLand.AI
             // filled array is kept as it is.
             if (_difficultyPresets == null || _difficultyPresets.Length == 0)
             {
-                // Order matters: the fallback in GetPresetForDifficulty takes index 1 as Normal.
                 _difficultyPresets = new DifficultyPreset[]
                 {
                     new DifficultyPreset
@@ -241,11 +240,10 @@ namespace FirstGearGames.FPSLand.AI
                     return preset;
             }
 
-            // Fallback to normal
-            Debug.LogWarning($"[DifficultyManager] No preset found for {difficulty}, using Normal");
-            // Index 1 assumes an array of at least two entries with Normal in second place. That
-            // holds for the defaults but not for every Inspector setup.
-            return _difficultyPresets[1]; // Normal
+            // Fallback to normal, else to the first preset
+            DifficultyPreset fallback = System.Array.Find(_difficultyPresets, p => p.difficulty == GameModeCanvas.BotDifficulty.Normal) ?? _difficultyPresets[0];
+            Debug.LogWarning($"[DifficultyManager] No preset found for {difficulty}, using {fallback.difficulty}");
+            return fallback;
         }
 
         /// <summary>

@@ -248,6 +248,12 @@ namespace FirstGearGames.FPSLand.AI
         [ContextMenu("Test Shoot At Nearest Player")]
         public void TestShootAtNearestPlayer()
         {
+            if (_cameraTransform == null)
+            {
+                Debug.LogError("[AIShootingDebugger] No camera transform for shooting test!");
+                return;
+            }
+            
             // Find players
             var spawners = FindObjectsOfType<Clients.CustomPlayerSpawner>();
             Transform nearestTarget = null;

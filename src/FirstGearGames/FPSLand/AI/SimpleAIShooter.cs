@@ -294,7 +294,7 @@ namespace FirstGearGames.FPSLand.AI
             // Boost accuracy if we haven't hit in a while (desperation mode)
             if (Time.time - _lastSuccessfulShotTime > 5f)
             {
-                effectiveAccuracy *= 1.2f; // 20% accuracy boost
+                effectiveAccuracy = Mathf.Min(effectiveAccuracy * 1.2f, 1f); // 20% accuracy boost, at most perfect aim
             }
 
             // Convert accuracy to spread angle

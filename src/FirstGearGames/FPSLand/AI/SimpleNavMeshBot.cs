@@ -193,8 +193,8 @@ namespace FirstGearGames.FPSLand.AI
             // Setup periodic status logging if enabled
             if (_enablePeriodicStatus)
             {
-                // The first status log comes after 10 s, then one every 15 s. InvokeRepeating
-                // keeps going after _enablePeriodicStatus is later cleared.
+                // The first status log comes after 10 s, then one every 15 s, until Disable Debug
+                // Mode cancels it.
                 InvokeRepeating(nameof(LogPeriodicStatus), 10f, 15f); // Every 15 seconds
             }
             
@@ -418,10 +418,6 @@ namespace FirstGearGames.FPSLand.AI
                 if (targetHealth.gameObject == gameObject || targetHealth.CurrentHealth <= 0)
                     continue;
                 
-                // The counter is incremented before the distance test, so out-of-range entities
-                // still use up the check budget.
-                checksPerformed++;
-                
                 // Quick distance check first (cheapest test)
                 float distance = Vector3.Distance(transform.position, targetHealth.transform.position);
                 if (distance > _detectionRange)
@@ -431,6 +427,10 @@ namespace FirstGearGames.FPSLand.AI
                 PlayerTeam targetTeam = targetHealth.GetComponent<PlayerTeam>();
                 if (!IsEnemy(targetTeam))
                     continue;
+                
+                // Only enemies in range use up the check budget, which limits the costlier view
+                // and sight tests below.
+                checksPerformed++;
                 
                 // Field of view check
                 if (!IsInFieldOfView(targetHealth.transform))
@@ -799,9 +799,9 @@ namespace FirstGearGames.FPSLand.AI
                     _patrolWaitTimer = 0f;
                 }
             }
-            else
+            else if (!_navAgent.hasPath)
             {
-                // Set minimum cooldown for destination changes
+                // A bot still walking to its patrol point keeps it; one with no path gets a new one
                 _nextRoamTime = Time.time + 3f; // At least 3 seconds before switching again
                 SetNewPatrolDestination();
             }
@@ -926,6 +926,7 @@ namespace FirstGearGames.FPSLand.AI
             _debugMode = false;
             _debugCombat = false;
             _enablePeriodicStatus = false;
+            CancelInvoke(); // The periodic status log is the only invoke
             UnityEngine.Debug.Log($"[AI Bot] Debug mode disabled for {name}");
         }
         
