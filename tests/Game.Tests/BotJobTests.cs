@@ -219,6 +219,56 @@ namespace Game.Tests
             Assert.Contains($"Current Target: {player.name}", host.Log.Substring(before));
         }
 
+        [Fact]
+        public void BotFindsNearEnemyBehindManyFarOnes()
+        {
+            using var host = HostSession.InMatch("Free For All", 1);
+            GameObject player = Player(host);
+            Health bot = WaitForBots(host, 1)[0];
+            Assert.True(host.WaitFor(() => bot.GetComponent<SimpleNavMeshBot>().enabled, 10));
+            Freeze(bot);
+            Warp(bot.GetComponent<NavMeshAgent>(), new Vector3(0f, 0f, -10f));
+            bot.transform.rotation = Quaternion.identity;
+
+            // Ten characters 100 m away, looked at before one 10 m ahead of the bot.
+            player.transform.position = new Vector3(0f, 0f, 100f);
+            for (int i = 0; i < 10; i++)
+                Target(player, 0f);
+            Health near = Target(bot.gameObject, 10f);
+            near.name = "NearTarget";
+
+            int before = host.Log.Length;
+            host.Do($"menu {bot.name} Force Target Search");
+            Assert.Contains($"{bot.name} acquired target: NearTarget", host.Log.Substring(before));
+        }
+
+        [Fact]
+        public void PatrollingBotKeepsItsPatrolPointUntilItGetsThere()
+        {
+            using var host = HostSession.InMatch("Free For All", 1);
+            GameObject player = Player(host);
+            Health bot = WaitForBots(host, 1)[0];
+            Assert.True(host.WaitFor(() => bot.GetComponent<SimpleNavMeshBot>().enabled, 10));
+
+            // No enemy in reach: the bot patrols in straight legs of 10 to 20 m, and turns to a
+            // new point only once it has stopped at the last one.
+            player.transform.position = new Vector3(0f, 0f, 100f);
+            NavMeshAgent agent = bot.GetComponent<NavMeshAgent>();
+            Warp(agent, new Vector3(10f, 0f, -10f));
+            Vector3 last = Vector3.zero;
+            bool walked = false;
+            for (int i = 0; i < 420; i++)
+            {
+                Engine.Frame(Step);
+                Vector3 now = agent.velocity;
+                if (last.sqrMagnitude > 0.01f && now.sqrMagnitude > 0.01f)
+                    Assert.True(Vector3.Angle(last, now) < 1f, "turned to a new patrol point while walking to the last one");
+                walked |= now.sqrMagnitude > 0.01f;
+                last = now;
+            }
+            Assert.True(walked);
+        }
+
         // ---------- helpers ----------
 
         /// <summary>

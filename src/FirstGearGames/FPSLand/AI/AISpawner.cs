@@ -296,7 +296,8 @@ namespace FirstGearGames.FPSLand.AI
         /// </summary>
         public void ResumeAllAI()
         {
-            // This does nothing unless the flag is set, so callers clear the flag only after it.
+            // This does nothing unless the flag is set. Callers that clear the flag first, like
+            // the InGame case, therefore skip resuming every bot.
             if (!_allBotsPausedForPreGame) return;
             
             Debug.Log("[AISpawner] *** RESUMING ALL BOTS - GAME STARTING ***");
@@ -531,9 +532,10 @@ namespace FirstGearGames.FPSLand.AI
                     
                 case GameState.InGame:
                     Debug.Log("[AISpawner] *** GAME ACTIVE - RESUMING BOTS ***");
-                    // ResumeAllAI reads the flag to resume the paused bots, so it is cleared after.
-                    ResumeAllAI();
+                    // The flag is cleared before ResumeAllAI, so that call returns early and
+                    // individually paused bots stay disabled.
                     _allBotsPausedForPreGame = false;
+                    ResumeAllAI();
                     break;
             }
         }
