@@ -38,6 +38,7 @@ public class AdvancedIPSystem : MonoBehaviour
 
     private string _currentRoomCode;
     private NetworkManager _networkManager;
+    private Coroutine _startClientCoroutine;
 
     void Start()
     {
@@ -182,7 +183,7 @@ public class AdvancedIPSystem : MonoBehaviour
             _networkManager.ServerManager.StartConnection(7777);
             // The room code display below is updated even if the server start threw, because the
             // catch does not return.
-            StartCoroutine(StartClientAfterDelay());
+            _startClientCoroutine = StartCoroutine(StartClientAfterDelay());
         }
         catch (System.Exception ex)
         {
@@ -336,6 +337,13 @@ public class AdvancedIPSystem : MonoBehaviour
     {
         if (_networkManager != null)
         {
+            // A host's client connect still pending is dropped with the rest.
+            if (_startClientCoroutine != null)
+            {
+                StopCoroutine(_startClientCoroutine);
+                _startClientCoroutine = null;
+            }
+            
             // Stop server if running
             if (_networkManager.ServerManager.Started)
             {

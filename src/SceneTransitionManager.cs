@@ -34,8 +34,8 @@ public class SceneTransitionManager : MonoBehaviour
     public static SceneTransitionManager Instance { get; private set; }
     
     /// <summary>
-    /// Set only inside the load methods and cleared in their finally blocks, so a failed load never
-    /// leaves later transitions blocked.
+    /// Set when a transition begins (before any networking cleanup) and cleared in the load
+    /// methods' finally blocks, so a failed load never leaves later transitions blocked.
     /// </summary>
     private bool _isTransitioning = false;
     
@@ -62,6 +62,7 @@ public class SceneTransitionManager : MonoBehaviour
     {
         // A second request during a transition is dropped silently rather than queued.
         if (_isTransitioning) return;
+        _isTransitioning = true;
         
         Debug.Log("[SceneTransitionManager] Returning to main menu...");
         
@@ -101,8 +102,8 @@ public class SceneTransitionManager : MonoBehaviour
     /// </summary>
     private async Task TransitionToScene(string sceneName, string loadingMessage = "Loading...")
     {
-        // The flag is set here rather than before CleanupNetworking, so a second call can slip in
-        // while networking is still shutting down.
+        // Callers that clean up networking first have set the flag already, so a second call
+        // cannot slip in while networking is still shutting down.
         _isTransitioning = true;
         
         try
@@ -162,11 +163,13 @@ public class SceneTransitionManager : MonoBehaviour
         // Networking is always stopped before the lobby loads, so the player arrives with no
         // server or client connection.
         if (_isTransitioning) return;
+        _isTransitioning = true;
         
         Debug.Log("[SceneTransitionManager] Returning to lobby with FULL cleanup...");
         
         // Clean up all networking and game state
         await CleanupNetworking();
+        CleanupGameObjects();
         
         // Load lobby scene
         await TransitionToScene(_lobbySceneName, "Returning to lobby...");

@@ -204,6 +204,7 @@ namespace FirstGearGames.FPSLand.Clients
             );
 
             Spawn(playerObject, Owner);
+            SetupCharacterComponents(playerObject);
             SetupSpawnedCharacterData(playerObject);
             TargetCharacterSpawned(Owner, SpawnedCharacterData.NetworkObject);
         }

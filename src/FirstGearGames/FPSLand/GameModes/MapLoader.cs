@@ -197,10 +197,24 @@ namespace FirstGearGames.FPSLand.GameModes
            // WAIT MINIMUM 3 SECONDS FOR PROPER LOADING TIME
            yield return new WaitForSeconds(3f);
 
+              // Then waits until the map scene is the active scene; after 15 seconds of unscaled
+              // time without it, the load fails.
+              float deadline = Time.unscaledTime + 15f;
+              while (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != mapData.sceneName && Time.unscaledTime < deadline)
+              {
+                  yield return null;
+              }
+              if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != mapData.sceneName)
+              {
+                  Debug.LogError($"[MapLoader] Timeout loading map scene: {mapData.sceneName}");
+                  _isLoading = false;
+                  OnMapLoadFailed?.Invoke();
+                  yield break;
+              }
+
               // Wait for scene to be considered loaded
               Debug.Log($"[MapLoader] Waiting {_mapLoadDelay}s for map to settle...");
-              // The scene is not checked here. Completion rests only on elapsed time, 3s plus
-              // _mapLoadDelay, which is 5s by default.
+              // The scene exists by now; this is settle time only.
               yield return new WaitForSeconds(_mapLoadDelay);
               
               // Update current map tracking

@@ -125,7 +125,7 @@ namespace FirstGearGames.FPSLand.GameModes
         /// <summary>
         /// Handle player kill events (LEGACY - for team scoring)
         /// </summary>
-        [ServerRpc(RequireOwnership = false)]
+        [Server]
         public void CmdPlayerKilled(int killerTeamInt, int victimTeamInt)
         {
             TeamType killerTeam = (TeamType)killerTeamInt;
@@ -156,7 +156,7 @@ namespace FirstGearGames.FPSLand.GameModes
         /// <summary>
         /// NEW: Handle detailed player kill events with full player information
         /// </summary>
-        [ServerRpc(RequireOwnership = false)]
+        [Server]
         public void CmdPlayerKilledDetailed(int killerPlayerId, int victimPlayerId, int weaponInt, 
                                            bool wasHeadshot, float damageDealt)
         {
@@ -230,7 +230,7 @@ namespace FirstGearGames.FPSLand.GameModes
         /// <summary>
         /// Track damage dealt by player
         /// </summary>
-        [ServerRpc(RequireOwnership = false)]
+        [Server]
         public void CmdPlayerDamageDealt(int playerId, float damage)
         {
             PlayerScoreData? player = _playerScores.GetPlayer(playerId);
@@ -247,7 +247,7 @@ namespace FirstGearGames.FPSLand.GameModes
         /// <summary>
         /// Award points to a player (for objectives, assists, etc.)
         /// </summary>
-        [ServerRpc(RequireOwnership = false)]
+        [Server]
         public void CmdPlayerAddScore(int playerId, int points, string reason)
         {
             PlayerScoreData? player = _playerScores.GetPlayer(playerId);
@@ -275,9 +275,10 @@ namespace FirstGearGames.FPSLand.GameModes
         [ObserversRpc]
         private void ObserversPlayerScoresUpdated(PlayerScoreData[] scores)
         {
-            if (IsServer) return; // Server already has the data
-            
-            _playerScores.playerScores = scores;
+            if (!IsServer) // Server already has the data
+            {
+                _playerScores.playerScores = scores;
+            }
             Debug.Log($"[NetworkGameManager] Client received score update for {scores.Length} players");
             
             // Notify UI systems
@@ -366,7 +367,7 @@ namespace FirstGearGames.FPSLand.GameModes
         /// <summary>
         /// Server-side method to update a player's name (for AI bots or name changes)
         /// </summary>
-        [ServerRpc(RequireOwnership = false)]
+        [Server]
         public void CmdUpdatePlayerName(int playerId, string newName)
         {
             PlayerScoreData? player = _playerScores.GetPlayer(playerId);
@@ -384,7 +385,7 @@ namespace FirstGearGames.FPSLand.GameModes
         /// <summary>
         /// Server-side method to update a player's team (for team changes)
         /// </summary>
-        [ServerRpc(RequireOwnership = false)]
+        [Server]
         public void CmdUpdatePlayerTeam(int playerId, TeamType newTeam)
         {
             PlayerScoreData? player = _playerScores.GetPlayer(playerId);
@@ -630,7 +631,7 @@ namespace FirstGearGames.FPSLand.GameModes
             }
         }
         
-        [ServerRpc(RequireOwnership = false)]
+        [Server]
         public void CmdPlayerEnvironmentalDeath(int victimPlayerId)
         {
             Debug.Log($"[NetworkGameManager] Environmental death: Victim {victimPlayerId}");
@@ -858,21 +859,21 @@ namespace FirstGearGames.FPSLand.GameModes
         }
         
         // Legacy pass-throughs
-        [ServerRpc(RequireOwnership = false)]
+        [Server]
         public void CmdChangeGameMode(GameModeType newMode)
         {
             Debug.Log($"[NetworkGameManager] Mode change requested: {newMode}");
             PersistentGameManager.Instance?.ChangeGameMode(newMode);
         }
 
-        [ServerRpc(RequireOwnership = false)]
+        [Server]
         public void CmdChangeMap(string mapName)
         {
             Debug.Log($"[NetworkGameManager] Map change requested: {mapName}");
             PersistentGameManager.Instance?.ChangeMap(mapName);
         }
         
-        [ServerRpc(RequireOwnership = false)]
+        [Server]
         public void CmdForceStart()
         {
             Debug.Log("[NetworkGameManager] Force start requested");

@@ -294,6 +294,7 @@ namespace FirstGearGames.FPSLand.GameModes
                 if (networkManager.ServerManager != null)
                 {
                     networkManager.ServerManager.OnServerConnectionState -= OnServerConnectionStateChanged;
+                    networkManager.ServerManager.OnServerConnectionState -= OnServerStateChanged;
                 }
                 if (networkManager.ClientManager != null)
                 {
@@ -663,11 +664,15 @@ namespace FirstGearGames.FPSLand.GameModes
         }
 
         /// <summary>
-        /// This keeps the old display name, so CurrentModeSettings can still resolve to the
-        /// previous named config instead of the new type.
+        /// A new type drops the stored display name, so CurrentModeSettings resolves to the first
+        /// config of the new type instead of the previous named config.
         /// </summary>
         public void ChangeGameMode(GameModeType newMode)
         {
+            if (newMode != _currentGameMode)
+            {
+                _currentGameModeDisplayName = "";
+            }
             _currentGameMode = newMode;
             OnGameSettingsChanged?.Invoke(_currentGameMode, _currentMapName);
         }
