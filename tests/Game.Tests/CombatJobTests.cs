@@ -4,6 +4,7 @@ using FirstGearGames.FPSLand.Audios;
 using FirstGearGames.FPSLand.Characters.Motors;
 using FirstGearGames.FPSLand.Characters.Vitals;
 using FirstGearGames.FPSLand.Characters.Weapons;
+using FirstGearGames.FPSLand.Clients;
 using FirstGearGames.FPSLand.GameModes;
 using FirstGearGames.FPSLand.Managers.Gameplay.Canvases;
 using FirstGearGames.FPSLand.Teams;
@@ -196,6 +197,15 @@ namespace Game.Tests
             mate.GetComponent<PlayerTeam>().SetTeam(Team(player));
             host.Do("press Mouse0");
             Assert.Equal(mate.MaximumHealth, mate.CurrentHealth);
+        }
+
+        [Fact]
+        public void TeamAssignedBeforeSpawnIsTheCharactersTeam()
+        {
+            using var host = HostSession.HostingInLobby();
+            Object.FindObjectsOfType<CustomPlayerSpawner>().Single(s => s.IsOwner).AssignTeam(TeamType.Blue);
+            host.Do("click StartGameButton");
+            Assert.Equal(TeamType.Blue, Team(Player(host)));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using FirstGearGames.FPSLand.AI;
 using FirstGearGames.FPSLand.Characters.Stats;
 using FirstGearGames.FPSLand.Characters.Vitals;
@@ -38,6 +39,9 @@ namespace Game.Tests
                 (manager.BotsEnabled, manager.MaxBotCount, manager.BotDifficulty, manager.AutoBalanceBots));
             Assert.Equal((false, 3, GameModeCanvas.BotDifficulty.Hard, false),
                 (spawner.BotsEnabled, spawner.MaxBotCount, spawner.BotDifficulty, spawner.AutoBalanceBots));
+
+            manager.ChangeGameMode(GameModeType.FreeForAll);
+            Assert.Equal(GameModeType.FreeForAll, manager.CurrentModeSettings.gameMode);
         }
 
         [Fact]
@@ -152,6 +156,9 @@ namespace Game.Tests
                 .Where(l => l.Contains("NameText") || l.Contains("KillsText")).Select(l => l.Trim()).ToArray();
             Assert.Equal(new[] { $"NameText \"{leader}\"", "KillsText \"1\"" }, rows.Take(2));
             Assert.Equal(6, rows.Length);
+            Kill(Bots()[0], Player(host));
+            int kills = HostSession.Match.PlayerScores.Sum(s => s.kills);
+            Assert.Equal(kills, Regex.Matches(host.Show(), "KillsText \"([0-9]+)\"").Sum(m => int.Parse(m.Groups[1].Value)));
             host.Do("press Tab");
             Assert.True(host.WaitFor(() => !host.Show().Contains("ScoreboardPanel"), 2));
 
