@@ -275,7 +275,7 @@ namespace FirstGearGames.FPSLand.GameModes
         [ObserversRpc]
         private void ObserversPlayerScoresUpdated(PlayerScoreData[] scores)
         {
-            if (!IsServer) // Server already has the data
+            if (!IsServer) // The server keeps its own data; only clients take the copy
             {
                 _playerScores.playerScores = scores;
             }
