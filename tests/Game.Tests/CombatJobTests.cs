@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text.RegularExpressions;
+using FirstGearGames.FPSLand.AI;
 using FirstGearGames.FPSLand.Audios;
 using FirstGearGames.FPSLand.Characters.Motors;
 using FirstGearGames.FPSLand.Characters.Vitals;
@@ -244,6 +245,8 @@ namespace Game.Tests
             Assert.Equal(PlayerTeam.GetTeamColor(team).r, background.color.r, 2);
 
             CanvasGroup plate = bot.GetComponentInChildren<CanvasGroup>();
+            // Frozen after the match start's own resume, which would wake the bot again.
+            Assert.True(host.WaitFor(() => bot.GetComponent<SimpleNavMeshBot>().enabled, 10));
             Freeze(bot);
             bot.transform.position = player.transform.position + player.transform.forward * 5f;
             Run(3f);

@@ -2484,8 +2484,8 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
             {
                 if (_networkGameManager != null)
                 {
-                    // Goes through the network manager when present, so the choice is sent across
-                    // the network; otherwise it only changes the local setting.
+                    // Goes through the network manager when present, which takes it on the server
+                    // only; otherwise it only changes the local setting.
                     _networkGameManager.CmdChangeMap(availableMaps[0].mapName);
                 }
                 else if (PersistentGameManager.Instance != null)
