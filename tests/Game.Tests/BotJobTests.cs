@@ -198,7 +198,7 @@ namespace Game.Tests
             GameObject player = Player(host);
             Health bot = WaitForBots(host, 1)[0];
             Assert.True(host.WaitFor(() => bot.GetComponent<SimpleNavMeshBot>().enabled, 10));
-            host.Do($"menu {bot.name} Enable Debug Mode FIXED");
+            host.Do($"menu {bot.name} Enable Debug Mode");
             int before = host.Log.Length;
 
             // The player kept 30 m ahead across the yard: in sight, out of shooting range, so the

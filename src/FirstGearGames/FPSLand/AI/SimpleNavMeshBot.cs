@@ -36,11 +36,11 @@ namespace FirstGearGames.FPSLand.AI
         [SerializeField] private float _maxShootingTime = 8f;        // Force exit after this time
         
         [Header("Debug")]
-        [SerializeField] private bool _debugMode = false;            // Default false, enable with Right-click -> Enable Debug Mode FIXED
+        [SerializeField] private bool _debugMode = false;            // Default false, enable with Right-click -> Enable Debug Mode
         [SerializeField] private bool _debugCombat = false;          // Combat debugging
         [SerializeField] private bool _enablePeriodicStatus = false; // Periodic status logging
         
-        [Header("*** NEW: Shot Detection ***")]
+        [Header("Shot Detection")]
         [SerializeField] private float _shotDetectionRange = 30f;   // Range to alert nearby friendly bots when shot
         [SerializeField] private float _underAttackPriorityTime = 5f; // How long to prioritize attacker after being shot
         [SerializeField] private bool _alertNearbyBots = true;      // Should this bot alert nearby friendlies when shot
@@ -912,8 +912,8 @@ namespace FirstGearGames.FPSLand.AI
         /// <summary>
         /// Toggle debug mode for troubleshooting specific bots.
         /// </summary>
-        [ContextMenu("Enable Debug Mode FIXED")]
-        public void EnableDebugModeFixed()
+        [ContextMenu("Enable Debug Mode")]
+        public void EnableDebugMode()
         {
             _debugMode = true;
             _debugCombat = true;
