@@ -163,7 +163,7 @@ namespace FirstGearGames.FPSLand.AI
         }
 
         // ============================================================================
-        // LOBBY CONTROL METHODS - UPDATED FOR COMPLETE CONTROL
+        // LOBBY CONTROL METHODS
         // ============================================================================
 
         public void SetBotsEnabled(bool enabled)

@@ -20,7 +20,7 @@ namespace FirstGearGames.FPSLand.AI
         [SerializeField] private bool _debugMode = false;
 
         #region Serialized Fields
-        [Header("AI Shooting Settings - BALANCED DEFAULTS")]
+        [Header("AI Shooting Settings")]
         [SerializeField] private float _aimAccuracy = 0.5f; // Base accuracy 0-1
         [SerializeField] private float _reactionTime = 0.8f; // Seconds before first shot
         [SerializeField] private float _burstFireDelay = 0.25f; // Directly configurable burst delay
