@@ -1087,7 +1087,7 @@ namespace FirstGearGames.FPSLand.AI
             // value 1. An empty or unresolved mask falls back to layer 10.
             if (characterLayer == 0 && GlobalManager.LayerManager.CharacterLayer.value != 1)
             {
-                characterLayer = 10;
+                characterLayer = LayerManager.CHARACTER_LAYER_NUMBER;
             }
             aiObject.layer = characterLayer;
 
@@ -1104,7 +1104,7 @@ namespace FirstGearGames.FPSLand.AI
                 // instead.
                 if (hitboxLayer == 0 && GlobalManager.LayerManager.HitboxLayer.value != 1)
                 {
-                    hitboxLayer = 11;
+                    hitboxLayer = LayerManager.HITBOX_LAYER_NUMBER;
                 }
 
                 // Find any hitbox components by looking for components with "Hitbox" in type name
