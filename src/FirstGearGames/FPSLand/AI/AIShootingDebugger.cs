@@ -45,14 +45,14 @@ namespace FirstGearGames.FPSLand.AI
             if (_cameraTransform == null)
             {
                 // Try to find any camera-like component
-                var cameras = GetComponentsInChildren<Transform>();
-                foreach (var cam in cameras)
+                var children = GetComponentsInChildren<Transform>();
+                foreach (var child in children)
                 {
                     // The first match in hierarchy order is taken, so a bone or object named with
                     // "head" can be picked before a real camera child.
-                    if (cam.name.ToLower().Contains("camera") || cam.name.ToLower().Contains("head"))
+                    if (child.name.ToLower().Contains("camera") || child.name.ToLower().Contains("head"))
                     {
-                        _cameraTransform = cam;
+                        _cameraTransform = child;
                         break;
                     }
                 }

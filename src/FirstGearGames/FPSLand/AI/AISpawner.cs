@@ -1314,19 +1314,19 @@ namespace FirstGearGames.FPSLand.AI
         {
             yield return new WaitForSeconds(1f);
             
-            int aliveAI = _spawnedAI.Count;
+            int botCount = _spawnedAI.Count;
             int targetCount = _maxBotCountFromLobby;
             
             // The comparison counts every tracked bot, dead ones waiting to respawn too.
-            if (aliveAI > targetCount)
+            if (botCount > targetCount)
             {
-                RemoveExcessAI(aliveAI - targetCount);
+                RemoveExcessAI(botCount - targetCount);
             }
-            else if (aliveAI < targetCount)
+            else if (botCount < targetCount)
             {
                 // SpawnAdditionalAI runs a full game-mode spawn, which computes its own count, so
                 // it replaces the bots already there rather than adding a second set beside them.
-                SpawnAdditionalAI(targetCount - aliveAI);
+                SpawnAdditionalAI(targetCount - botCount);
             }
         }
 
