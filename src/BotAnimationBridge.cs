@@ -181,8 +181,7 @@ public class BotAnimationBridge : MonoBehaviour
             // a negative pitch. For example, a target 10 up and 10 ahead gives y 0.707, which is
             // 45 degrees and so a pitch of -45. An explicit target is not clamped and can reach
             // ±90.
-            float pitch = -Mathf.Asin(directionToTarget.y) * Mathf.Rad2Deg;
-            return pitch;
+            return -Mathf.Asin(directionToTarget.y) * Mathf.Rad2Deg;
         }
         
         // Otherwise, look at the nearest player if close enough

@@ -589,10 +589,8 @@ namespace FirstGearGames.FPSLand.AI
                 Transform targetRoot = target.root;
 
                 // Accept hit if it's our target
-                bool hitTarget = (hitRoot == targetRoot) ||
-                                (hit.collider.transform == target);
-
-                return hitTarget;
+                return (hitRoot == targetRoot) ||
+                       (hit.collider.transform == target);
             }
 
             // No hit means clear shot
