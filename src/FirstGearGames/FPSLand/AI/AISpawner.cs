@@ -163,7 +163,7 @@ namespace FirstGearGames.FPSLand.AI
         }
 
         // ============================================================================
-        // LOBBY CONTROL METHODS - UPDATED FOR COMPLETE CONTROL
+        // LOBBY CONTROL METHODS
         // ============================================================================
 
         public void SetBotsEnabled(bool enabled)
@@ -1087,7 +1087,7 @@ namespace FirstGearGames.FPSLand.AI
             // value 1. An empty or unresolved mask falls back to layer 10.
             if (characterLayer == 0 && GlobalManager.LayerManager.CharacterLayer.value != 1)
             {
-                characterLayer = 10;
+                characterLayer = LayerManager.CHARACTER_LAYER_NUMBER;
             }
             aiObject.layer = characterLayer;
 
@@ -1104,7 +1104,7 @@ namespace FirstGearGames.FPSLand.AI
                 // instead.
                 if (hitboxLayer == 0 && GlobalManager.LayerManager.HitboxLayer.value != 1)
                 {
-                    hitboxLayer = 11;
+                    hitboxLayer = LayerManager.HITBOX_LAYER_NUMBER;
                 }
 
                 // Find any hitbox components by looking for components with "Hitbox" in type name
@@ -1314,19 +1314,19 @@ namespace FirstGearGames.FPSLand.AI
         {
             yield return new WaitForSeconds(1f);
             
-            int aliveAI = _spawnedAI.Count;
+            int botCount = _spawnedAI.Count;
             int targetCount = _maxBotCountFromLobby;
             
             // The comparison counts every tracked bot, dead ones waiting to respawn too.
-            if (aliveAI > targetCount)
+            if (botCount > targetCount)
             {
-                RemoveExcessAI(aliveAI - targetCount);
+                RemoveExcessAI(botCount - targetCount);
             }
-            else if (aliveAI < targetCount)
+            else if (botCount < targetCount)
             {
                 // SpawnAdditionalAI runs a full game-mode spawn, which computes its own count, so
                 // it replaces the bots already there rather than adding a second set beside them.
-                SpawnAdditionalAI(targetCount - aliveAI);
+                SpawnAdditionalAI(targetCount - botCount);
             }
         }
 
