@@ -23,14 +23,14 @@ namespace FirstGearGames.FPSLand.Environment
         public override void Awake()
         {
             // A missing collider is only logged, so the zone will never fire.
-            InitializePrediction();
+            EnsureTriggerCollider();
             base.Awake();
         }
 
         /// <summary>
         /// Ensures this object has a collider which is set as a trigger.
         /// </summary>
-        private void InitializePrediction()
+        private void EnsureTriggerCollider()
         {
             //Ensure we have a collider and it's a trigger
             Collider col = GetComponent<Collider>();
