@@ -1067,8 +1067,8 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 // Check if it's an AI bot (negative IDs)
                 if (attackerId >= 0)
                 {
-                    var attacker = FindObjectsOfType<FishNet.Object.NetworkObject>();
-                    foreach (var attackerObject in attacker)
+                    var networkObjects = FindObjectsOfType<FishNet.Object.NetworkObject>();
+                    foreach (var attackerObject in networkObjects)
                     {
                         if (attackerObject.OwnerId == attackerId)
                         {
