@@ -15,7 +15,7 @@ using Random = UnityEngine.Random;
 namespace FirstGearGames.FPSLand.Characters.Vitals
 {
     /// <summary>
-    /// Modified Health script compatible with PersistentGameManager team system
+    /// Health script compatible with PersistentGameManager team system
     /// </summary>
     public class Health : NetworkBehaviour
     {
@@ -90,7 +90,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
         [SerializeField]
         private float headshotMultiplierThreshold = 2.5f;
 
-        // Added to track if last hit was headshot
+        // Tracks if last hit was headshot
         private float lastHitMultiplier = 1f;
         #endregion
 
@@ -422,7 +422,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
             // Same team damage - check friendly fire setting from current game mode
             if (attackerTeam == victimTeam && attackerTeam != TeamType.None)
             {
-                // PROPERLY get the current game mode's friendly fire setting from GameModeSettings
+                // Get the current game mode's friendly fire setting from GameModeSettings
                 bool friendlyFire = false;
                 
                 // Any missing manager or mode settings resolves to no friendly fire except in
@@ -517,7 +517,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
 
             OnHealthChanged?.Invoke(prevHealth, CurrentHealth, MaximumHealth);
 
-            // Original local hitmarker support
+            // Local hitmarker support
             NotifyAttackerOfHit(value, killedTarget);
             
             // AI REACTION: If this is an AI bot that survived the hit, notify it of being shot
