@@ -832,7 +832,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
         }
 
         /// <summary>
-        /// Get player team using the enhanced team system from PlayerTeam component and GameScoring
+        /// Get player team using the enhanced team system from PlayerTeam component and the game mode
         /// </summary>
         private TeamType GetPlayerTeamTypeEnhanced(GameObject player)
         {
@@ -848,7 +848,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 return teamType;
             }
             
-            // Priority 2: Get player ID from AIPlayerIdData and use GameScoring to assign team
+            // Priority 2: Get player ID from AIPlayerIdData and use the game mode to assign team
             var aiPlayerData = player.GetComponentInParent<FirstGearGames.FPSLand.AI.AIPlayerIdData>();
             if (aiPlayerData != null)
             {
@@ -881,7 +881,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 }
             }
             
-            // Priority 4: Get player ID from NetworkObject and use GameScoring for network players
+            // Priority 4: Get player ID from NetworkObject and use the game mode for network players
             var networkObject = player.GetComponentInParent<NetworkObject>();
             if (networkObject != null)
             {
@@ -916,7 +916,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
         }
 
         /// <summary>
-        /// Get player team using PersistentGameManager and GameScoring team system (legacy method)
+        /// Get player team using PersistentGameManager and the game mode's team system (legacy method)
         /// </summary>
         private TeamType GetPlayerTeamType(GameObject player)
         {
@@ -931,7 +931,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 return teamType;
             }
 
-            // Priority 2: Get player ID from AIPlayerIdData and use GameScoring to assign team
+            // Priority 2: Get player ID from AIPlayerIdData and use the game mode to assign team
             var aiPlayerData = player.GetComponentInParent<FirstGearGames.FPSLand.AI.AIPlayerIdData>();
             if (aiPlayerData != null)
             {
@@ -945,7 +945,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 }
             }
 
-            // Priority 3: Get player ID from NetworkObject and use GameScoring for network players
+            // Priority 3: Get player ID from NetworkObject and use the game mode for network players
             var networkObject = player.GetComponentInParent<NetworkObject>();
             if (networkObject != null)
             {
