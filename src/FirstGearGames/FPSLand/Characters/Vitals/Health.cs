@@ -15,7 +15,7 @@ using Random = UnityEngine.Random;
 namespace FirstGearGames.FPSLand.Characters.Vitals
 {
     /// <summary>
-    /// Modified Health script compatible with PersistentGameManager team system
+    /// Health script compatible with PersistentGameManager team system
     /// </summary>
     public class Health : NetworkBehaviour
     {
@@ -90,7 +90,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
         [SerializeField]
         private float headshotMultiplierThreshold = 2.5f;
 
-        // Added to track if last hit was headshot
+        // Tracks if last hit was headshot
         private float lastHitMultiplier = 1f;
         #endregion
 
@@ -422,7 +422,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
             // Same team damage - check friendly fire setting from current game mode
             if (attackerTeam == victimTeam && attackerTeam != TeamType.None)
             {
-                // PROPERLY get the current game mode's friendly fire setting from GameModeSettings
+                // Get the current game mode's friendly fire setting from GameModeSettings
                 bool friendlyFire = false;
                 
                 // Any missing manager or mode settings resolves to no friendly fire except in
@@ -517,7 +517,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
 
             OnHealthChanged?.Invoke(prevHealth, CurrentHealth, MaximumHealth);
 
-            // Original local hitmarker support
+            // Local hitmarker support
             NotifyAttackerOfHit(value, killedTarget);
             
             // AI REACTION: If this is an AI bot that survived the hit, notify it of being shot
@@ -832,7 +832,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
         }
 
         /// <summary>
-        /// Get player team using the enhanced team system from PlayerTeam component and GameScoring
+        /// Get player team using the enhanced team system from PlayerTeam component and the game mode
         /// </summary>
         private TeamType GetPlayerTeamTypeEnhanced(GameObject player)
         {
@@ -848,7 +848,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 return teamType;
             }
             
-            // Priority 2: Get player ID from AIPlayerIdData and use GameScoring to assign team
+            // Priority 2: Get player ID from AIPlayerIdData and use the game mode to assign team
             var aiPlayerData = player.GetComponentInParent<FirstGearGames.FPSLand.AI.AIPlayerIdData>();
             if (aiPlayerData != null)
             {
@@ -881,7 +881,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 }
             }
             
-            // Priority 4: Get player ID from NetworkObject and use GameScoring for network players
+            // Priority 4: Get player ID from NetworkObject and use the game mode for network players
             var networkObject = player.GetComponentInParent<NetworkObject>();
             if (networkObject != null)
             {
@@ -916,7 +916,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
         }
 
         /// <summary>
-        /// Get player team using PersistentGameManager and GameScoring team system (legacy method)
+        /// Get player team using PersistentGameManager and the game mode's team system (legacy method)
         /// </summary>
         private TeamType GetPlayerTeamType(GameObject player)
         {
@@ -931,7 +931,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 return teamType;
             }
 
-            // Priority 2: Get player ID from AIPlayerIdData and use GameScoring to assign team
+            // Priority 2: Get player ID from AIPlayerIdData and use the game mode to assign team
             var aiPlayerData = player.GetComponentInParent<FirstGearGames.FPSLand.AI.AIPlayerIdData>();
             if (aiPlayerData != null)
             {
@@ -945,7 +945,7 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 }
             }
 
-            // Priority 3: Get player ID from NetworkObject and use GameScoring for network players
+            // Priority 3: Get player ID from NetworkObject and use the game mode for network players
             var networkObject = player.GetComponentInParent<NetworkObject>();
             if (networkObject != null)
             {
@@ -1067,8 +1067,8 @@ namespace FirstGearGames.FPSLand.Characters.Vitals
                 // Check if it's an AI bot (negative IDs)
                 if (attackerId >= 0)
                 {
-                    var attacker = FindObjectsOfType<FishNet.Object.NetworkObject>();
-                    foreach (var attackerObject in attacker)
+                    var networkObjects = FindObjectsOfType<FishNet.Object.NetworkObject>();
+                    foreach (var attackerObject in networkObjects)
                     {
                         if (attackerObject.OwnerId == attackerId)
                         {
