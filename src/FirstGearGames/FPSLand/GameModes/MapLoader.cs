@@ -300,7 +300,7 @@ namespace FirstGearGames.FPSLand.GameModes
          /// </summary>
          private IEnumerator PostMapLoadSetup()
           {
-            Debug.Log("[MapLoader] *** POST MAP LOAD SETUP - SIMPLIFIED ***");
+            Debug.Log("[MapLoader] *** POST MAP LOAD SETUP ***");
 
               // Wait for scene objects to be ready
               yield return new WaitForSeconds(_setupDelay);

@@ -13,7 +13,7 @@ namespace FirstGearGames.FPSLand.GameModes
 {
     public class NetworkGameManager : NetworkBehaviour
     {
-        [Header("Team Scoring (Existing)")]
+        [Header("Team Scoring")]
         [SyncVar] public GameModeType _currentGameMode;
         [SyncVar] public string _currentMapName = "";
         [SyncVar(OnChange = nameof(OnGameStateChanged))] public GameState _gameState;
@@ -21,7 +21,7 @@ namespace FirstGearGames.FPSLand.GameModes
         [SyncVar(OnChange = nameof(OnRedScoreChanged))] public int _redTeamScore;
         [SyncVar(OnChange = nameof(OnBlueScoreChanged))] public int _blueTeamScore;
         
-        [Header("Individual Player Scoring (New)")]
+        [Header("Individual Player Scoring")]
         private PlayerScoreCollection _playerScores = new PlayerScoreCollection();
         private List<NetworkConnection> _connectedPlayers = new List<NetworkConnection>();
         /// <summary>
@@ -34,7 +34,7 @@ namespace FirstGearGames.FPSLand.GameModes
         public static System.Action<PlayerScoreData[]> OnPlayerScoresUpdated;
         public static System.Action<int, string, int, int, bool> OnPlayerScoreChanged; // playerID, name, kills, deaths, updated
         
-        // Public access to team scores (existing)
+        // Public access to team scores
         public int RedTeamScore => _redTeamScore;
         public int BlueTeamScore => _blueTeamScore;
         public PlayerScoreData[] PlayerScores => _playerScores.playerScores;
@@ -123,7 +123,7 @@ namespace FirstGearGames.FPSLand.GameModes
         }
 
         /// <summary>
-        /// Handle player kill events (LEGACY - for team scoring)
+        /// Handle player kill events (for team scoring)
         /// </summary>
         [Server]
         public void CmdPlayerKilled(int killerTeamInt, int victimTeamInt)
@@ -154,7 +154,7 @@ namespace FirstGearGames.FPSLand.GameModes
         }
         
         /// <summary>
-        /// NEW: Handle detailed player kill events with full player information
+        /// Handle detailed player kill events with full player information
         /// </summary>
         [Server]
         public void CmdPlayerKilledDetailed(int killerPlayerId, int victimPlayerId, int weaponInt, 
@@ -168,7 +168,7 @@ namespace FirstGearGames.FPSLand.GameModes
             // Update individual player stats
             UpdatePlayerKillStats(killerPlayerId, victimPlayerId, wasHeadshot, damageDealt);
             
-            // Update team scores (existing system)
+            // Update team scores
             PlayerScoreData? killer = _playerScores.GetPlayer(killerPlayerId);
             PlayerScoreData? victim = _playerScores.GetPlayer(victimPlayerId);
             
@@ -858,7 +858,7 @@ namespace FirstGearGames.FPSLand.GameModes
             }
         }
         
-        // Legacy pass-throughs
+        // Pass-throughs
         [Server]
         public void CmdChangeGameMode(GameModeType newMode)
         {

@@ -208,7 +208,7 @@ namespace FirstGearGames.FPSLand.GameModes
                 yield return new WaitForSeconds(0.1f);
             }
             
-            // Subscribe to the CORRECT connection state events
+            // Subscribe to the connection state events
             var networkManager = InstanceFinder.NetworkManager;
             
             if (networkManager.ServerManager != null)
