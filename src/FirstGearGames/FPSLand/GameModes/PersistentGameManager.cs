@@ -101,8 +101,7 @@ namespace FirstGearGames.FPSLand.GameModes
                 }
                 
                 // Fallback to game type lookup (return FIRST match)
-                var fallbackConfig = _gameConfig.GetGameMode(_currentGameMode);
-                return fallbackConfig;
+                return _gameConfig.GetGameMode(_currentGameMode);
             } 
         }
         
