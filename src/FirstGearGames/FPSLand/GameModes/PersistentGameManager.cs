@@ -101,8 +101,7 @@ namespace FirstGearGames.FPSLand.GameModes
                 }
                 
                 // Fallback to game type lookup (return FIRST match)
-                var fallbackConfig = _gameConfig.GetGameMode(_currentGameMode);
-                return fallbackConfig;
+                return _gameConfig.GetGameMode(_currentGameMode);
             } 
         }
         
@@ -208,7 +207,7 @@ namespace FirstGearGames.FPSLand.GameModes
                 yield return new WaitForSeconds(0.1f);
             }
             
-            // Subscribe to the CORRECT connection state events
+            // Subscribe to the connection state events
             var networkManager = InstanceFinder.NetworkManager;
             
             if (networkManager.ServerManager != null)
