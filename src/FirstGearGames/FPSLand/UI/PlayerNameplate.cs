@@ -100,7 +100,7 @@ namespace FirstGearGames.FPSLand.UI
             return displayName;
         }
 
-        #region Enhanced Server and Client Initialization
+        #region Server and Client Initialization
 
         public override void OnStartServer()
         {
