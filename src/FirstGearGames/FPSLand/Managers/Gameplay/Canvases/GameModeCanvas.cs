@@ -1663,8 +1663,8 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
         {
             try
             {
-                // Reads the private _playerName field by reflection; renaming that field makes
-                // this quietly return null.
+                // Looks _playerName up by reflection as a non-public field; the field is public,
+                // so the lookup finds nothing and this returns null.
                 var field = typeof(PlayerNameplate).GetField("_playerName", 
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
                 
