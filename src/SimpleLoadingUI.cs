@@ -191,8 +191,7 @@ public class SimpleLoadingUI : MonoBehaviour
         
         // Wraps around; with four messages the index goes 1, 2, 3, 0.
         currentMessageIndex = (currentMessageIndex + 1) % loadingMessages.Length;
-        string message = loadingMessages[currentMessageIndex];
-        SetStatus(message, loadingColor);
+        SetStatus(loadingMessages[currentMessageIndex], loadingColor);
     }
     
     void UpdatePlayerCountDisplay()

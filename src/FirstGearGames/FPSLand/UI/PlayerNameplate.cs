@@ -620,8 +620,7 @@ namespace FirstGearGames.FPSLand.UI
             _nameText.text = displayName;
 
             // Update text color based on team
-            Color textColor = GetTeamTextColor(_currentTeam);
-            _nameText.color = textColor;
+            _nameText.color = GetTeamTextColor(_currentTeam);
 
             // Update background color if enabled
             if (_backgroundImage != null && _useTeamBackgroundColor)

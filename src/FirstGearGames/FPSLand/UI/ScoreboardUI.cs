@@ -368,8 +368,7 @@ namespace FirstGearGames.FPSLand.UI
             // Create player rows
             for (int i = 0; i < sortedScores.Length; i++)
             {
-                var playerData = sortedScores[i];
-                CreatePlayerRow(playerData, _ffaPlayerContainer, i + 1);
+                CreatePlayerRow(sortedScores[i], _ffaPlayerContainer, i + 1);
             }
             
             // Update header with leader info

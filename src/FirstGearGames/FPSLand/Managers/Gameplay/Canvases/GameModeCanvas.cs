@@ -1691,9 +1691,8 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
             try
             {
                 Transform nameplateTransform = nameplate.transform;
-                Transform playerTransform = player.transform;
                 
-                Transform current = playerTransform;
+                Transform current = player.transform;
                 while (current != null)
                 {
                     // Walks up the player's ancestors, so a nameplate anywhere under the player's
@@ -1732,8 +1731,7 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
         
         private void DisplayKillInformation()
         {
-            var attacker = _localPlayerHealth?.LastAttacker;
-            DisplayKillInformationWithKiller(attacker);
+            DisplayKillInformationWithKiller(_localPlayerHealth?.LastAttacker);
         }
         
         private void HideKillDisplay()

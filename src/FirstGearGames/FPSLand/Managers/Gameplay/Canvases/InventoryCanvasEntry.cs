@@ -62,8 +62,7 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
         {
             // Only the background tint changes. Selected is a light translucent white and
             // deselected a fainter black, so the slot's text stays readable either way.
-            Color c = (selected) ? _selectedColor : _deselectedColor;
-            _backgroundImage.color = c;
+            _backgroundImage.color = selected ? _selectedColor : _deselectedColor;
         }
 
         /// <summary>
