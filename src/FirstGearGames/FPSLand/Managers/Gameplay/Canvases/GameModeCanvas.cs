@@ -2182,7 +2182,6 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
                 // Only the server may start, and only from the lobby state.
                 bool canStart = isHost;
                 _startGameButton.interactable = canStart && isLobbyState;
-                _startGameButton.interactable = canStart && isLobbyState;
                 
                 var buttonText = _startGameButton.GetComponentInChildren<TextMeshProUGUI>();
                 if (buttonText != null)
