@@ -100,7 +100,7 @@ namespace FirstGearGames.FPSLand.UI
             return displayName;
         }
 
-        #region Enhanced Server and Client Initialization
+        #region Server and Client Initialization
 
         public override void OnStartServer()
         {
@@ -620,8 +620,7 @@ namespace FirstGearGames.FPSLand.UI
             _nameText.text = displayName;
 
             // Update text color based on team
-            Color textColor = GetTeamTextColor(_currentTeam);
-            _nameText.color = textColor;
+            _nameText.color = GetTeamTextColor(_currentTeam);
 
             // Update background color if enabled
             if (_backgroundImage != null && _useTeamBackgroundColor)

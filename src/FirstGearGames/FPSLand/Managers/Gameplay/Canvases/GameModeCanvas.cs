@@ -1663,8 +1663,8 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
         {
             try
             {
-                // Reads the private _playerName field by reflection; renaming that field makes
-                // this quietly return null.
+                // Looks _playerName up by reflection as a non-public field; the field is public,
+                // so the lookup finds nothing and this returns null.
                 var field = typeof(PlayerNameplate).GetField("_playerName", 
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
                 
@@ -1691,9 +1691,8 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
             try
             {
                 Transform nameplateTransform = nameplate.transform;
-                Transform playerTransform = player.transform;
                 
-                Transform current = playerTransform;
+                Transform current = player.transform;
                 while (current != null)
                 {
                     // Walks up the player's ancestors, so a nameplate anywhere under the player's
@@ -1732,8 +1731,7 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
         
         private void DisplayKillInformation()
         {
-            var attacker = _localPlayerHealth?.LastAttacker;
-            DisplayKillInformationWithKiller(attacker);
+            DisplayKillInformationWithKiller(_localPlayerHealth?.LastAttacker);
         }
         
         private void HideKillDisplay()
@@ -2183,7 +2181,6 @@ namespace FirstGearGames.FPSLand.Managers.Gameplay.Canvases
             {
                 // Only the server may start, and only from the lobby state.
                 bool canStart = isHost;
-                _startGameButton.interactable = canStart && isLobbyState;
                 _startGameButton.interactable = canStart && isLobbyState;
                 
                 var buttonText = _startGameButton.GetComponentInChildren<TextMeshProUGUI>();
