@@ -30,7 +30,7 @@ public class CloudSaveManager : MonoBehaviour
     private Dictionary<string, int> loadedSkinData = new Dictionary<string, int>();
     private Dictionary<string, string> loadedEquippedSkins = new Dictionary<string, string>();
 
-    // Phase 5: Career stats
+    // Career stats
     private OverallStats loadedCareerStats = new OverallStats();
     private Dictionary<string, WeaponStats> loadedCareerWeaponStats = new Dictionary<string, WeaponStats>();
     private Dictionary<string, GameModeStats> loadedCareerGameModeStats = new Dictionary<string, GameModeStats>();
@@ -52,7 +52,7 @@ public class CloudSaveManager : MonoBehaviour
     private const string SKIN_UNLOCK_KEY = "skin_unlock_data";
     private const string EQUIPPED_SKINS_KEY = "equipped_skins_data";
 
-    // Phase 5: Career stats keys
+    // Career stats keys
     private const string CAREER_OVERALL_STATS_KEY = "career_overall_stats";
     private const string CAREER_WEAPON_STATS_KEY = "career_weapon_stats";
     private const string CAREER_GAMEMODE_STATS_KEY = "career_gamemode_stats";
@@ -109,7 +109,7 @@ public class CloudSaveManager : MonoBehaviour
     public Dictionary<string, int> LoadedSkinData => loadedSkinData;
     public Dictionary<string, string> LoadedEquippedSkins => loadedEquippedSkins;
 
-    // Phase 5: Career stats accessors
+    // Career stats accessors
     public OverallStats LoadedCareerStats => loadedCareerStats;
     public Dictionary<string, WeaponStats> LoadedCareerWeaponStats => loadedCareerWeaponStats;
     public Dictionary<string, GameModeStats> LoadedCareerGameModeStats => loadedCareerGameModeStats;

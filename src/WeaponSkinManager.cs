@@ -438,7 +438,7 @@ public class WeaponSkinManager : NetworkBehaviour
         int currentXP = CloudSaveManager.I.LoadedXP; // XP (preserved from cloud)
         int currentLevel = CloudSaveManager.I.LoadedLevel; // Level (preserved from cloud)
         
-        // BEST PROGRESS PRESERVATION: Use higher values from cloud OR PlayerStats
+        // Use higher values from cloud OR PlayerStats
         if (playerStats != null && playerStats.IsInitialized)
         {
             int statsXP = playerStats.GetXP();
@@ -465,7 +465,7 @@ public class WeaponSkinManager : NetworkBehaviour
             if (debugMode) Debug.Log($"[WeaponSkinManager] PlayerStats not ready - preserving cloud data: Level {currentLevel}, XP {currentXP}");
         }
         
-        // Save with PRESERVATION system (not overwrite!) - now includes ALL weapon progression
+        // Save with the XP and level kept above (not overwritten), including ALL weapon progression
         bool success = await CloudSaveManager.I.SaveWithSkins(currentXP, currentLevel, allWeaponsXP, allWeaponsLevel, unlockedSkinsData, equippedSkinsData);
         
         if (debugMode) Debug.Log($"[WeaponSkinManager] Cloud save {(success ? "successful" : "failed")} - preserved player stats");
