@@ -408,7 +408,7 @@ public class WeaponUnlockDatabase : ScriptableObject
     [ContextMenu("Generate Sample Unlocks")]
     public void GenerateSampleUnlocks()
     {
-        // Every enum value is used except Empty. New enum members get entries automatically, with
+        // Every enum value is used except Unset. New enum members get entries automatically, with
         // category and level taken from the fallbacks below.
         var weaponNames = System.Enum.GetValues(typeof(WeaponNames)).Cast<WeaponNames>();
         var unlocks = new List<WeaponUnlockData>();

@@ -108,7 +108,7 @@ namespace FirstGearGames.FPSLand.Weapons
             WeaponNames[] allWeapons = (WeaponNames[])System.Enum.GetValues(typeof(WeaponNames));
             foreach (WeaponNames weapon in allWeapons)
             {
-                // skip 'none'
+                // skip Unset
                 if (weapon == WeaponNames.Unset) continue;
 
                 weaponProgressionData.Add(new WeaponXPData(weapon, 0, 1));
@@ -186,7 +186,7 @@ namespace FirstGearGames.FPSLand.Weapons
                 weaponLevels[weaponName] = wpData.level;
             }
 
-            // save to cloud using your existing CloudSaveManager. Skins are left out (null keeps
+            // save to cloud through CloudSaveManager. Skins are left out (null keeps
             // them): WeaponSkinManager saves them itself, also a skin this same level-up unlocks.
             bool success = await CloudSaveManager.I.SaveWithSkins(
                 CloudSaveManager.I.LoadedXP,
