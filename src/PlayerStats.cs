@@ -52,8 +52,8 @@ public class PlayerStats : NetworkBehaviour
         if (level >= 100)
             return 0;
         
-        int currentLevelXP = CalculateXPForLevel(level + 1);
-        int xpRemaining = currentLevelXP - xp;
+        int xpForNextLevel = CalculateXPForLevel(level + 1);
+        int xpRemaining = xpForNextLevel - xp;
         return Mathf.Max(0, xpRemaining);
     }
 

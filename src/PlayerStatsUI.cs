@@ -334,15 +334,14 @@ public class PlayerStatsUI : MonoBehaviour
         
         // Calculate K/D ratio
         string kdRatio = $"K/D: {GetKDRatio(stats.totalKills, stats.totalDeaths):F2}";
-        // This holds the win rate, despite its name. It stays empty when no matches have been
-        // played, which avoids dividing by zero.
-        string playtime = "";
+        // The win rate stays empty when no matches have been played, which avoids dividing by zero.
+        string winRateText = "";
         if (stats.totalMatches > 0)
         {
             float winRate = (float)stats.totalWins / stats.totalMatches * 100f;
-            playtime = $"Win Rate: {winRate:F1}%";
+            winRateText = $"Win Rate: {winRate:F1}%";
         }
-        statsText += $"{kdRatio,-31} {playtime}\n";
+        statsText += $"{kdRatio,-31} {winRateText}\n";
         
         // Headshots and playtime
         string headshots = $"Headshots: {stats.totalHeadshots:N0}";

@@ -383,9 +383,9 @@ public class WeaponUnlockDatabase : ScriptableObject
             var category = categoryGroup.Key;
             // A category passes this check if any of its entries has the default flag, whatever
             // its unlock type.
-            var weaponsInCategory = categoryGroup.Where(unlock => unlock.isDefaultWeapon).ToList();
+            var defaultWeapons = categoryGroup.Where(unlock => unlock.isDefaultWeapon).ToList();
             
-            if (weaponsInCategory.Count == 0)
+            if (defaultWeapons.Count == 0)
             {
                 Debug.LogWarning($"[WeaponUnlockDatabase] No default weapon found for category: {category}");
             }
