@@ -513,8 +513,7 @@ public class PlayerStats : NetworkBehaviour
             int oldLevel = level;
             
             // Add XP
-            int totalXP = xp + amount;
-            xp = totalXP;
+            xp += amount;
             
             Debug.Log($"[PlayerStats] Added {amount} XP: {oldXP} -> {xp}");
             
@@ -531,12 +530,8 @@ public class PlayerStats : NetworkBehaviour
                     break;
                 
                 // Level up!
-                int remainingXP = xp - xpNeeded;
-                int newLevel = level + 1;
-                
-                // Set new values
-                level = newLevel;
-                xp = remainingXP;
+                level++;
+                xp -= xpNeeded;
                 
                 leveledUp = true;
                 safetyLoops++;

@@ -566,15 +566,13 @@ public class WeaponSkinUI : MonoBehaviour
         // Fallback to hardcoded weapons if no unlock database assigned
         DebugLog($"Main menu mode: No unlock database assigned, using fallback for {category}");
         
-        var fallbackWeapons = category switch
+        return category switch
         {
             WeaponCategory.Primary => new List<WeaponNames> { WeaponNames.M4A1, WeaponNames.M5A1, WeaponNames.UZI, WeaponNames.Intervention },
             WeaponCategory.Secondary => new List<WeaponNames> { WeaponNames.Glock19, WeaponNames.DesertEagle },
             WeaponCategory.Melee => new List<WeaponNames> { WeaponNames.Knife },
             _ => new List<WeaponNames>()
         };
-        
-        return fallbackWeapons;
     }
 
     /// <summary>
@@ -1198,8 +1196,7 @@ public class WeaponSkinUI : MonoBehaviour
         
         if (currentWeaponNameText != null)
         {
-            string displayName = GetWeaponDisplayName(selectedWeapon);
-            currentWeaponNameText.text = displayName;
+            currentWeaponNameText.text = GetWeaponDisplayName(selectedWeapon);
             currentWeaponNameText.color = Color.white;
         }
         
@@ -1222,8 +1219,7 @@ public class WeaponSkinUI : MonoBehaviour
         {
             if (currentSkinNameText != null)
             {
-                string skinDisplayName = equippedSkin.isDefaultSkin ? "Default" : equippedSkin.skinName;
-                currentSkinNameText.text = skinDisplayName;
+                currentSkinNameText.text = equippedSkin.isDefaultSkin ? "Default" : equippedSkin.skinName;
                 currentSkinNameText.color = equippedSkin.rarityColor;
             }
             
