@@ -685,7 +685,7 @@ namespace FirstGearGames.FPSLand.Characters.Stats
         {
             // By the time this ends, at least 5 seconds have passed since _lastSaveTime, so the
             // rate limit will not block this call.
-            yield return new WaitForSeconds(5f); // Wait 5 seconds before processing pending save
+            yield return new WaitForSeconds(MIN_SAVE_INTERVAL); // Wait 5 seconds before processing pending save
             // The save scheduled here takes up every request that is pending by now.
             _pendingSave = false;
             ScheduleSave();
