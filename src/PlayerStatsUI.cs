@@ -368,8 +368,8 @@ public class PlayerStatsUI : MonoBehaviour
         // Damage ratio (if we have received damage)
         if (stats.totalDamageDealt > 0 && stats.totalDamageReceived > 0)
         {
-            // If the damage fields are integers this is integer division, truncated before the
-            // float conversion (7/2 shows 3.00). Both must be above 0 before it runs.
+            // Both damage totals are floats, so 7 dealt over 2 received shows 3.50. Both must be
+            // above 0 before it runs.
             float damageRatio = stats.totalDamageDealt / stats.totalDamageReceived;
             statsText += $"Damage Ratio: {damageRatio:F2}\n";
         }
