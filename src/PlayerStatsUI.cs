@@ -478,10 +478,10 @@ public class PlayerStatsUI : MonoBehaviour
         else
         {
             // Sort weapons by kills (descending)
-            var sortedWeapons = System.Linq.Enumerable.OrderByDescending(
-                System.Linq.Enumerable.Where(weaponStats, kvp => kvp.Value.kills > 0), 
-                kvp => kvp.Value.kills
-            ).ToList();
+            var sortedWeapons = weaponStats
+                .Where(kvp => kvp.Value.kills > 0)
+                .OrderByDescending(kvp => kvp.Value.kills)
+                .ToList();
             
             if (sortedWeapons.Count == 0)
             {
@@ -541,10 +541,10 @@ public class PlayerStatsUI : MonoBehaviour
         else
         {
             // Sort game modes by matches played (descending)
-            var sortedGameModes = System.Linq.Enumerable.OrderByDescending(
-                System.Linq.Enumerable.Where(gameModeStats, kvp => kvp.Value.matches > 0), 
-                kvp => kvp.Value.matches
-            ).ToList();
+            var sortedGameModes = gameModeStats
+                .Where(kvp => kvp.Value.matches > 0)
+                .OrderByDescending(kvp => kvp.Value.matches)
+                .ToList();
             
             if (sortedGameModes.Count == 0)
             {
