@@ -334,15 +334,14 @@ public class PlayerStatsUI : MonoBehaviour
         
         // Calculate K/D ratio
         string kdRatio = $"K/D: {GetKDRatio(stats.totalKills, stats.totalDeaths):F2}";
-        // This holds the win rate, despite its name. It stays empty when no matches have been
-        // played, which avoids dividing by zero.
-        string playtime = "";
+        // The win rate stays empty when no matches have been played, which avoids dividing by zero.
+        string winRateText = "";
         if (stats.totalMatches > 0)
         {
             float winRate = (float)stats.totalWins / stats.totalMatches * 100f;
-            playtime = $"Win Rate: {winRate:F1}%";
+            winRateText = $"Win Rate: {winRate:F1}%";
         }
-        statsText += $"{kdRatio,-31} {playtime}\n";
+        statsText += $"{kdRatio,-31} {winRateText}\n";
         
         // Headshots and playtime
         string headshots = $"Headshots: {stats.totalHeadshots:N0}";
@@ -369,8 +368,8 @@ public class PlayerStatsUI : MonoBehaviour
         // Damage ratio (if we have received damage)
         if (stats.totalDamageDealt > 0 && stats.totalDamageReceived > 0)
         {
-            // If the damage fields are integers this is integer division, truncated before the
-            // float conversion (7/2 shows 3.00). Both must be above 0 before it runs.
+            // Both damage totals are floats, so 7 dealt over 2 received shows 3.50. Both must be
+            // above 0 before it runs.
             float damageRatio = stats.totalDamageDealt / stats.totalDamageReceived;
             statsText += $"Damage Ratio: {damageRatio:F2}\n";
         }
@@ -479,10 +478,10 @@ public class PlayerStatsUI : MonoBehaviour
         else
         {
             // Sort weapons by kills (descending)
-            var sortedWeapons = System.Linq.Enumerable.OrderByDescending(
-                System.Linq.Enumerable.Where(weaponStats, kvp => kvp.Value.kills > 0), 
-                kvp => kvp.Value.kills
-            ).ToList();
+            var sortedWeapons = weaponStats
+                .Where(kvp => kvp.Value.kills > 0)
+                .OrderByDescending(kvp => kvp.Value.kills)
+                .ToList();
             
             if (sortedWeapons.Count == 0)
             {
@@ -542,10 +541,10 @@ public class PlayerStatsUI : MonoBehaviour
         else
         {
             // Sort game modes by matches played (descending)
-            var sortedGameModes = System.Linq.Enumerable.OrderByDescending(
-                System.Linq.Enumerable.Where(gameModeStats, kvp => kvp.Value.matches > 0), 
-                kvp => kvp.Value.matches
-            ).ToList();
+            var sortedGameModes = gameModeStats
+                .Where(kvp => kvp.Value.matches > 0)
+                .OrderByDescending(kvp => kvp.Value.matches)
+                .ToList();
             
             if (sortedGameModes.Count == 0)
             {
